@@ -1,0 +1,19 @@
+/*
+ * States and report rows for batches judged against their expiry date.
+ */
+namespace Pos.Core.Inventory;
+
+public enum ExpiryState
+{
+    Fine,
+    Soon,
+    Expired,
+    SoldOut,
+}
+
+public sealed record ExpiryRow(
+    ExpiryProduct Product,
+    ExpiryBatch Batch,
+    decimal EstimatedQty,
+    int? DaysLeft,
+    ExpiryState State);

@@ -1,0 +1,4 @@
+namespace Pos.Core.Suppliers;
+
+/// <summary>How money was paid.</summary>
+public enum PaymentMethod { Cash, Bank, JazzCash, Easypaisa, Cheque }

@@ -1,0 +1,5 @@
+namespace Pos.Presentation.Suppliers;
+
+public sealed partial class SuppliersViewModel
+{
+}
