@@ -20,7 +20,7 @@ public static class AccountRules
     public const int MinPassword = 8;
 
     /// <summary>
-    /// Count and length pairs, in the order Lines takes them as maxLines and maxLength.
+    /// Count and length pairs, in the order Lines takes them as maximumLines and maximumLineLength.
     /// </summary>
     public const int AddressLines = 3;
     public const int AddressLineMax = 60;
@@ -28,7 +28,7 @@ public static class AccountRules
     public const int HeaderLineMax = 48;
 
     /// <summary>Enough of an email that they have not mistyped it.</summary>
-    public static string Email(string email)
+    public static string? Email(string email)
     {
         var value = (email ?? string.Empty).Trim();
         if (value.Length is < 3 or > 254 || !value.Contains('@') || value.StartsWith('@') ||
@@ -42,7 +42,7 @@ public static class AccountRules
     /// <summary>
     /// The length is counted untrimmed, so spaces count towards the eight characters.
     /// </summary>
-    public static string Password(string password) =>
+    public static string? Password(string password) =>
         (password ?? string.Empty).Length >= MinPassword
             ? null
             : $"Use at least {MinPassword} characters";
@@ -51,12 +51,12 @@ public static class AccountRules
     /// Blank or whitespace-only text asks for the field; otherwise the trimmed length must be at
     /// most 80.
     /// </summary>
-    public static string Required(string text, string what) =>
+    public static string? Required(string text, string what) =>
         string.IsNullOrWhiteSpace(text) ? "Enter the " + what :
             text.Trim().Length > 80 ? "The " + what + " is too long (80 characters at most)" : null;
 
     /// <summary>The password a new computer is signed in with (B16): six digits.</summary>
-    public static string Code(string code) =>
+    public static string? Code(string code) =>
         code is { Length: 6 } && code.All(char.IsAsciiDigit)
             ? null
             : "Enter the 6-digit code from the email";
@@ -67,11 +67,11 @@ public static class AccountRules
     /// <summary>
     /// The optional paper-bill lines (business profile, B5/C2) fit the bill.
     /// </summary>
-    public static string Lines(System.Collections.Generic.IReadOnlyList<string> lines, int maxLines, int maxLength, string what)
+    public static string? Lines(System.Collections.Generic.IReadOnlyList<string> lines, int maximumLines, int maximumLineLength, string field)
     {
         if (lines is null) return null;
-        if (lines.Count > maxLines) return $"Use up to {maxLines} lines for the {what}";
-        if (lines.Any(line => line.Length > maxLength)) return $"Each {what} line fits {maxLength} characters";
+        if (lines.Count > maximumLines) return $"Use up to {maximumLines} lines for the {field}";
+        if (lines.Any(line => line.Length > maximumLineLength)) return $"Each {field} line fits {maximumLineLength} characters";
         return null;
     }
 

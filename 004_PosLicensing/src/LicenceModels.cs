@@ -15,25 +15,6 @@ using System.Text.Json.Serialization;
 namespace Pos.Licensing;
 
 /// <summary>
-/// What a licence allows (licensing.md section 3). Account state is shown as the words in
-/// D1 everywhere it appears; these names are the ones that read that way.
-/// </summary>
-public enum LicenceType
-{
-    /// <summary>Full use, no end date.</summary>
-    Full,
-    /// <summary>Full use until <see cref="LicencePayload.ValidUntilUtc"/>; also how paid use runs.</summary>
-    Trial,
-    /// <summary>
-    /// The enum has no converter, so licences store these members as their numbers; inserting or
-    /// reordering members changes the meaning of licences already signed.
-    /// </summary>
-    Support,
-    /// <summary>The shop is turned off – the screen that says to call "because the licence is locked".</summary>
-    Locked
-}
-
-/// <summary>
 /// The body of a licence, signed by the seller and checked here (licensing.md section 3).
 /// Everything the limits mean lives on the website: <see cref="Features"/> and
 /// <see cref="Limits"/> decide what is allowed, and the names here – "full", "trial",

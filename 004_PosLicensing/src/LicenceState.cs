@@ -1,24 +1,9 @@
 /*
  * Describes the outcome of the start-up licence check and what it permits. CanWrite is true only
- * for Ok and Expired. Has needs CanWrite as well as the feature code in the licence, so
- * Unlicensed, Locked and Moved turn every feature off even when a payload is present.
+ * for Active and Warning. Has needs CanWrite as well as the feature code in the licence, so
+ * Unlicensed and ReadOnly turn every feature off even when a payload is present.
  */
 namespace Pos.Licensing;
-
-/// <summary>The outcome of checking the licence before the app runs (licensing.md section 5).</summary>
-public enum LicenceStatus
-{
-    /// <summary>No licence file on the disk, or the signature is wrong: run in read-only mode.</summary>
-    Unlicensed,
-    /// <summary>Inside validity: full use, with <see cref="LicenceState.Banner"/> when paid time is ending.</summary>
-    Ok,
-    /// <summary>Past the valid-until date.</summary>
-    Expired,
-    /// <summary>The shop is switched off: read-only until the support fix switches it back on.</summary>
-    Locked,
-    /// <summary>The licence names a different device: read-only, with the device ids to send.</summary>
-    Moved
-}
 
 /// <summary>
 /// What the check made of the licence file.
@@ -26,7 +11,7 @@ public enum LicenceStatus
 public sealed record LicenceState(LicenceStatus Status, LicencePayload? Licence, string? Banner)
 {
     /// <summary>Adding (B6) and editing stock (B9, B13) need a valid licence; selling and credit stay open.</summary>
-    public bool CanWrite => Status is LicenceStatus.Ok or LicenceStatus.Expired;
+    public bool CanWrite => Status is LicenceStatus.Active or LicenceStatus.Warning;
 
     /// <summary>
     /// Whether the licence covers a feature (licensing.md section 4), counted from day one

@@ -10,7 +10,7 @@ namespace Pos.Licensing;
 /// Licence types are read and written in JSON by name, for example "Trial", rather than by number.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<LicenceType>))]
-public enum LicenceType { Trial, Subscription, LumpSum }
+public enum LicenceType { Trial, Subscription, LumpSum, Cloud }
 
 /// <summary>
 /// Evaluate returns Unlicensed only when there is no payload and no valid signature. ReadOnly still

@@ -54,3 +54,17 @@ public sealed record RenewRequest(string AppVersion);
 /// supplies.
 /// </summary>
 public sealed record RenewResponse(SignedLicence Licence);
+
+/// <summary>
+/// A new account: the owner, the shop and its profile. Address and Header are the trimmed,
+/// non-empty lines of the boxes (AccountRules.SplitLines); Phone is null when left blank.
+/// </summary>
+public sealed record RegisterRequest(
+    string  OwnerName,
+    string  ShopName,
+    string  Email,
+    string  Password,
+    string? Phone,
+    string  BusinessType,
+    IReadOnlyList<string> Address,
+    IReadOnlyList<string> Header);

@@ -53,7 +53,7 @@ public sealed class LicenceGuard : ILicenceGate, ILicenceRefresh
     public LicenceState State { get; private set; }
     public bool CanWrite => State.CanWrite;
     /// <summary>
-    /// Any status except Unlicensed counts here, including Invalid.
+    /// Any status except Unlicensed counts here, including a licence that no longer verifies (ReadOnly).
     /// </summary>
     public bool IsLicensed => State.Status != LicenceStatus.Unlicensed;
     /// <summary>
@@ -145,7 +145,7 @@ public sealed class LicenceGuard : ILicenceGate, ILicenceRefresh
         }
         if (_verifier.Verify(saved.Licence) is not { } payload)
         {
-            return new LicenceState(LicenceStatus.Invalid, null,
+            return new LicenceState(LicenceStatus.ReadOnly, null,
                 "This PC's licence isn't valid any more. The owner can sign in again to activate it; your records are safe.");
         }
         return LicenceRules.Evaluate(payload, true, DeviceId, Now,

@@ -10,7 +10,7 @@ namespace Pos.Core.Licensing;
 public sealed class OpenLicenceGate : ILicenceGate
 {
     public static readonly OpenLicenceGate Instance = new();
-    public LicenceState State { get; } = new(LicenceStatus.Licensed, null, null);
+    public LicenceState State { get; } = new(LicenceStatus.Active, null, null);
     public bool CanWrite => true;
     public bool Has(string feature) => true;
     public int Limit(string code, int fallback = int.MaxValue) => fallback;
