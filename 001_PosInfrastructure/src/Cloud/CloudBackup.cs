@@ -71,7 +71,7 @@ public sealed class CloudBackup : ICloudBackup
             // Uploading needs both the cloud_backup feature and a device token. Without either,
             // the run ends as NotEntitled.
             if (!_licence.Has("cloud_backup") || _licence.DeviceToken is not { } token)
-                return new BackupOutcome(BackupState.NotEntitled, 0, null);
+                return new BackupOutcome(BackupState.NotIncluded, 0, null);
 
             var sent = 0;
             while (true)

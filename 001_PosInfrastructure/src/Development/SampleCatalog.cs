@@ -82,7 +82,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
                 Barcode = s.Barcode,
                 BarcodeKind = s.Barcode is null
                     ? null
-                    : Barcodes.IsStore(s.Barcode) ? BarcodeKind.Store : BarcodeKind.Manufacturer,
+                    : Barcodes.IsStore(s.Barcode) ? BarcodeKind.Store : BarcodeKind.Maker,
                 CategoryId = _categories.Single(c => c.Name == s.Category).Id,
                 Unit = s.Unit,
                 Price = s.Price,
@@ -105,7 +105,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
             if (startingStock[p.Name] <= 0) continue;
             // The opening receive is dated OpeningAge before DesignNow and is recorded before any
             // history movement, so it takes the lowest ids.
-            Record(p, MovementKind.Receive, startingStock[p.Name], startingStock[p.Name],
+            Record(p, MovementKind.In, startingStock[p.Name], startingStock[p.Name],
                 "Opening stock", "Development sample data", null, "Sample data",
                 (SampleHistory.DesignNow - SampleHistory.OpeningAge).UtcDateTime);
         }
@@ -178,7 +178,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
                 Id = id,
                 Name = m.Name,
                 Barcode = m.Barcode,
-                BarcodeKind = BarcodeKind.Manufacturer,
+                BarcodeKind = BarcodeKind.Maker,
                 CategoryId = tablets,
                 Unit = ProductUnit.Piece,
                 Price = packs.Smallest.Price,
@@ -211,7 +211,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
             Id = id++,
             Name = "Peditral ORS",
             Barcode = "8964000123522",
-            BarcodeKind = BarcodeKind.Manufacturer,
+            BarcodeKind = BarcodeKind.Maker,
             CategoryId = firstAid,
             Price = 25,
             StockQty = 48,
@@ -223,7 +223,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
             Id = id,
             Name = "Dettol 250 ml",
             Barcode = "8964000123539",
-            BarcodeKind = BarcodeKind.Manufacturer,
+            BarcodeKind = BarcodeKind.Maker,
             CategoryId = firstAid,
             Price = 380,
             StockQty = 12,
@@ -372,7 +372,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
                     Id = row + i,
                     Name = $"{c.Name} item {i + 1:D4}",
                     Barcode = digits + Barcodes.CheckDigit(digits),
-                    BarcodeKind = BarcodeKind.Manufacturer,
+                    BarcodeKind = BarcodeKind.Maker,
                     CategoryId = c.Id,
                     Price = 50 + (i % 400) * 5,
                     StockQty = i % 37,
@@ -442,7 +442,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
     {
         lock (_gate)
         {
-            var problem = RackRules.Validate(name, _racks, exceptId: id);
+            var problem = RackRules.Validate(name, _racks, renamingId: id);
             if (problem is not null) return Task.FromResult<RackResult>(new RackResult.Invalid(problem));
             var row = _racks.FirstOrDefault(r => r.Id == id);
             if (row is null) return Task.FromResult<RackResult>(new RackResult.Failed(
@@ -595,7 +595,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
     {
         lock (_gate)
         {
-            var problem = CategoryRules.Validate(name, _categories, exceptId: id);
+            var problem = CategoryRules.Validate(name, _categories, renamingId: id);
             if (problem is not null) return Task.FromResult<CategoryResult>(new CategoryResult.Invalid(problem));
 
             var category = _categories.FirstOrDefault(c => c.Id == id);
@@ -711,7 +711,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
             {
                 product.StockQty = valid.OpeningStock;
                 AppliedChanges++;
-                Record(product, MovementKind.Receive, valid.OpeningStock, product.StockQty,
+                Record(product, MovementKind.In, valid.OpeningStock, product.StockQty,
                     "Opening stock", null, null, "Sana Qureshi", NextLiveTime());
             }
             return Task.FromResult<SaveProductResult>(new SaveProductResult.Saved(Copy(product)));

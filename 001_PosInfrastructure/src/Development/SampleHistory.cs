@@ -79,18 +79,18 @@ public static class SampleHistory
     /// makes the Stock page's figures hang together with the bill above.</summary>
     public static readonly IReadOnlyList<Movement> Adjustments =
     [
-        new(T(0, 11, 20), "Surf Excel 1 kg", MovementKind.Adjusted, -2m, "Damaged", "Torn packs"),
-        new(T(0, 10, 5), "Olper's Full Cream Milk 1 L", MovementKind.Stocked, 48m, "New stock received", "Invoice 4471"),
-        new(T(0, 9, 40), "Dawn Bread Large", MovementKind.Stocked, 20m, "New stock received", null),
-        new(T(0, 9, 38), "Dawn Bread Large", MovementKind.Adjusted, -6m, "Expired", null),
-        new(T(-1, 20, 15), "Colgate MaxFresh 150 g", MovementKind.Adjusted, -1m, "Lost or missing", null),
-        new(T(-1, 18, 2), "Nestlé Pure Life 1.5 L", MovementKind.Stocked, 72m, "New stock received", "Invoice 4398"),
-        new(T(-1, 16, 30), "Lay's Masala 75 g", MovementKind.Stocked, 60m, "New stock received", null),
-        new(T(-1, 13, 10), "Farm Eggs, dozen", MovementKind.Adjusted, -2m, "Damaged", "Cracked tray"),
-        new(T(-1, 11, 45), "Ariel Detergent 1 kg", MovementKind.Adjusted, -1m, "Count correction", null),
-        new(T(-2, 19, 20), "Sunsilk Shampoo 360 ml", MovementKind.Stocked, 12m, "New stock received", null),
-        new(T(-2, 15, 5), "Pepsi 1.5 L", MovementKind.Stocked, 48m, "New stock received", null),
-        new(T(-2, 10, 30), "Tapal Danedar 950 g", MovementKind.Stocked, 1m, "Returned by customer", null),
+        new(T(0, 11, 20), "Surf Excel 1 kg", MovementKind.Out, -2m, "Damaged", "Torn packs"),
+        new(T(0, 10, 5), "Olper's Full Cream Milk 1 L", MovementKind.In, 48m, "New stock received", "Invoice 4471"),
+        new(T(0, 9, 40), "Dawn Bread Large", MovementKind.In, 20m, "New stock received", null),
+        new(T(0, 9, 38), "Dawn Bread Large", MovementKind.Out, -6m, "Expired", null),
+        new(T(-1, 20, 15), "Colgate MaxFresh 150 g", MovementKind.Out, -1m, "Lost or missing", null),
+        new(T(-1, 18, 2), "Nestlé Pure Life 1.5 L", MovementKind.In, 72m, "New stock received", "Invoice 4398"),
+        new(T(-1, 16, 30), "Lay's Masala 75 g", MovementKind.In, 60m, "New stock received", null),
+        new(T(-1, 13, 10), "Farm Eggs, dozen", MovementKind.Out, -2m, "Damaged", "Cracked tray"),
+        new(T(-1, 11, 45), "Ariel Detergent 1 kg", MovementKind.Out, -1m, "Count correction", null),
+        new(T(-2, 19, 20), "Sunsilk Shampoo 360 ml", MovementKind.In, 12m, "New stock received", null),
+        new(T(-2, 15, 5), "Pepsi 1.5 L", MovementKind.In, 48m, "New stock received", null),
+        new(T(-2, 10, 30), "Tapal Danedar 950 g", MovementKind.In, 1m, "Returned by customer", null),
     ];
 
     /// <summary>Opening on-hand, set this far before the demand above so no run of sales (nor a
@@ -99,7 +99,7 @@ public static class SampleHistory
 
     /// <summary>The full ledger in time order — one sequence for receipts and stock control to share.</summary>
     public static IEnumerable<Movement> AllOldestFirst()
-        => Adjustments.Concat(BillLines.Select(l => new Movement(DesignNow, l.Product, MovementKind.Sold, -l.Qty, null, null)))
+        => Adjustments.Concat(BillLines.Select(l => new Movement(DesignNow, l.Product, MovementKind.Sale, -l.Qty, null, null)))
             .OrderBy(m => m.At);
 
     /// <summary>The sample bill's discount and the cash tendered for it.</summary>

@@ -27,7 +27,7 @@ public sealed class SampleReceiptPrinterSetup : IReceiptPrinterSetup
     private ReceiptPrintMethod _method;
 
     public SampleReceiptPrinterSetup(string? printer = "EPSON TM-T82III", int paperMm = 80,
-        ReceiptPrintMethod method = ReceiptPrintMethod.Raw)
+        ReceiptPrintMethod method = ReceiptPrintMethod.EscPos)
     {
         _printer = printer;
         _paper = paperMm;

@@ -63,12 +63,12 @@ public sealed class SampleReceipts : IReceiptPrinter
     {
         // NotSet means no printer is chosen, so the message builder gets a null name rather than
         // the default one.
-        var printer = State == PrinterState.NotSet ? null : _printerName;
+        var printer = State == PrinterState.NotSetUp ? null : _printerName;
         // Ready and NotSet both fall to the default arm and report a ready spooler; only Problem
         // carries a reason text.
         var status = State switch
         {
-            PrinterState.Missing => new SpoolerStatus(SpoolerState.NotFound, null),
+            PrinterState.NotFound => new SpoolerStatus(SpoolerState.NotFound, null),
             PrinterState.Offline => new SpoolerStatus(SpoolerState.Offline, null),
             PrinterState.Problem => new SpoolerStatus(SpoolerState.Problem, "out of paper"),
             _ => new SpoolerStatus(SpoolerState.Ready, null),

@@ -494,7 +494,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
         // and the bill's id; the call is waited on because the lock can't span an await.
         foreach (var line in ret.Lines.Where(l => l.Restock))
         {
-            _catalog.ApplyAsync(new StockChange(line.ProductId, line.Qty, MovementKind.ReturnSales,
+            _catalog.ApplyAsync(new StockChange(line.ProductId, line.Qty, MovementKind.Return,
                 "Returned by customer", $"Return {saleReturn.ReturnNo}", ret.SaleId,
                 ret.Cashier, ret.CounterId)).GetAwaiter().GetResult();
         }

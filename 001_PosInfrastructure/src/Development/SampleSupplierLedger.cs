@@ -36,13 +36,13 @@ public sealed class SampleSupplierLedger : ISupplierLedgerStore
     {
         if (empty) return;
 
-        Add(1, LedgerKind.OpeningBalance, 45000m, new DateOnly(2026, 9, 1), due: new DateOnly(2026, 10, 1), note: "From the old ledger book");
-        Add(1, LedgerKind.Invoice, 38450m, new DateOnly(2026, 9, 20), due: new DateOnly(2026, 10, 20), receipt: ("G02-000001", "AMT-5521"));
-        Add(1, LedgerKind.Payment, -40000m, new DateOnly(2026, 10, 5), method: PaymentMethod.BankTransfer, reference: "HBL-88213");
-        Add(1, LedgerKind.Invoice, 22180m, new DateOnly(2026, 10, 28), due: new DateOnly(2026, 11, 27), receipt: ("G02-000004", "AMT-5602"));
-        Add(3, LedgerKind.Invoice, 18960m, new DateOnly(2026, 11, 3), due: new DateOnly(2026, 11, 18), receipt: ("G02-000003", "KBA-77120"));
-        Add(3, LedgerKind.Return, -1990.08m, new DateOnly(2026, 11, 6), ret: "SR02-000001");
-        Add(4, LedgerKind.Invoice, 12400m, new DateOnly(2026, 10, 25), due: new DateOnly(2026, 11, 1), receipt: ("G02-000002", "SSW-3310"));
+        Add(1, LedgerKind.Opening, 45000m, new DateOnly(2026, 9, 1), due: new DateOnly(2026, 10, 1), note: "From the old ledger book");
+        Add(1, LedgerKind.Bill, 38450m, new DateOnly(2026, 9, 20), due: new DateOnly(2026, 10, 20), receipt: ("G02-000001", "AMT-5521"));
+        Add(1, LedgerKind.Payment, -40000m, new DateOnly(2026, 10, 5), method: PaymentMethod.Bank, reference: "HBL-88213");
+        Add(1, LedgerKind.Bill, 22180m, new DateOnly(2026, 10, 28), due: new DateOnly(2026, 11, 27), receipt: ("G02-000004", "AMT-5602"));
+        Add(3, LedgerKind.Bill, 18960m, new DateOnly(2026, 11, 3), due: new DateOnly(2026, 11, 18), receipt: ("G02-000003", "KBA-77120"));
+        Add(3, LedgerKind.Credit, -1990.08m, new DateOnly(2026, 11, 6), ret: "SR02-000001");
+        Add(4, LedgerKind.Bill, 12400m, new DateOnly(2026, 10, 25), due: new DateOnly(2026, 11, 1), receipt: ("G02-000002", "SSW-3310"));
         Add(4, LedgerKind.Payment, -5000m, new DateOnly(2026, 10, 30), method: PaymentMethod.Cash);
 
         var orig = Add(4, LedgerKind.Payment, -2000m, new DateOnly(2026, 11, 2), method: PaymentMethod.Cheque, reference: "JC-0098812");
@@ -53,13 +53,13 @@ public sealed class SampleSupplierLedger : ISupplierLedgerStore
 
         // A fully settled invoice with its payment, so a foreman can open
         // screen-sl-statement and look at a settled bill.
-        Add(6, LedgerKind.Invoice, 9800m, new DateOnly(2026, 10, 15), due: new DateOnly(2026, 11, 29), receipt: ("G02-000005", "MHS-1187"));
+        Add(6, LedgerKind.Bill, 9800m, new DateOnly(2026, 10, 15), due: new DateOnly(2026, 11, 29), receipt: ("G02-000005", "MHS-1187"));
         Add(6, LedgerKind.Payment, -9800m, new DateOnly(2026, 10, 15), method: PaymentMethod.Cash, reference: "G02-000005", note: "Paid on delivery");
-        Add(6, LedgerKind.Invoice, 6250m, new DateOnly(2026, 11, 8), due: new DateOnly(2026, 12, 23), receipt: ("G02-000006", "MHS-1240"));
+        Add(6, LedgerKind.Bill, 6250m, new DateOnly(2026, 11, 8), due: new DateOnly(2026, 12, 23), receipt: ("G02-000006", "MHS-1240"));
 
         // An invoice with no reference from the supplier's side, so the statement shows a row
         // with a blank `your ref`.
-        Add(2, LedgerKind.Invoice, 4200m, new DateOnly(2026, 11, 10), due: new DateOnly(2026, 11, 10), receipt: ("G02-000007", null));
+        Add(2, LedgerKind.Bill, 4200m, new DateOnly(2026, 11, 10), due: new DateOnly(2026, 11, 10), receipt: ("G02-000007", null));
         Add(2, LedgerKind.Payment, -4200m, new DateOnly(2026, 11, 10), method: PaymentMethod.Cash, reference: "G02-000007", note: "Paid on delivery");
     }
 
@@ -102,8 +102,8 @@ public sealed class SampleSupplierLedger : ISupplierLedgerStore
         var reversed = _rows.Where(r => r.E.ReversesEntryId is not null).Select(r => r.E.ReversesEntryId!.Value).ToHashSet();
         // An opening balance is allowed again once the earlier one has been reversed. For example,
         // supplier 1's seeded balance blocks a new one until a reversal names its id.
-        if (entry.Kind == LedgerKind.OpeningBalance
-            && _rows.Any(r => r.E.SupplierId == entry.SupplierId && r.E.Kind == LedgerKind.OpeningBalance && !reversed.Contains(r.E.Id)))
+        if (entry.Kind == LedgerKind.Opening
+            && _rows.Any(r => r.E.SupplierId == entry.SupplierId && r.E.Kind == LedgerKind.Opening && !reversed.Contains(r.E.Id)))
             return Task.FromResult<LedgerOutcome>(new LedgerOutcome.Refused(
                 "This supplier already has an opening balance. Reverse it first to enter a new one."));
 
@@ -123,7 +123,7 @@ public sealed class SampleSupplierLedger : ISupplierLedgerStore
         if (target is null)
             return Task.FromResult<LedgerOutcome>(new LedgerOutcome.Refused("That entry no longer exists."));
         // Invoices and returns are always refused, whatever their amount.
-        if (target.Kind is not (LedgerKind.Payment or LedgerKind.OpeningBalance))
+        if (target.Kind is not (LedgerKind.Payment or LedgerKind.Opening))
             return Task.FromResult<LedgerOutcome>(new LedgerOutcome.Refused("Only a payment or an opening balance can be reversed here."));
         // Each entry can be reversed only once. Once a reversal names the entry, later attempts
         // are refused before any row or audit event is added.

@@ -36,10 +36,10 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         {
             var t = new DateTime(2026, 11, 11, 5, 10, 0, DateTimeKind.Utc);
             Add(OneStep("SR02-000001", 1, t.AddDays(-6), Line(4, "Pepsi 1.5 L", 6, ReturnReason.Other, 170m)));
-            Add(OneStep("SR02-000002", 2, t.AddDays(-1), Line(1, "Olper's Full Cream Milk 1 L", 16, ReturnReason.DamagedSpoiled, 335m, "OL-2311", new DateOnly(2026, 11, 10)),
-                Line(10, "Nestlé Dahi 400 g", 6, ReturnReason.DamagedSpoiled, 205m, "ND-88", new DateOnly(2026, 11, 9))));
+            Add(OneStep("SR02-000002", 2, t.AddDays(-1), Line(1, "Olper's Full Cream Milk 1 L", 16, ReturnReason.Damaged, 335m, "OL-2311", new DateOnly(2026, 11, 10)),
+                Line(10, "Nestlé Dahi 400 g", 6, ReturnReason.Damaged, 205m, "ND-88", new DateOnly(2026, 11, 9))));
             // 8292m / 100 gives 82.92, so this line's amount is 12 × 82.92 = 995.04.
-            var c = OneStep("SR02-000003", 3, t, Line(5, "Lay's Masala 75 g", 12, ReturnReason.ExpiredExchange, (decimal)8292m / 100));
+            var c = OneStep("SR02-000003", 3, t, Line(5, "Lay's Masala 75 g", 12, ReturnReason.Expired, (decimal)8292m / 100));
             // Cancelled after OneStep, so this return keeps its Credit decision and agreed amount
             // alongside the cancel fields.
             c.Status = SupplierReturnStatus.Cancelled; c.CancelledBy = "Ayesha Khan"; c.CancelledAtUtc = t.AddHours(1); c.CancelReason = "Saved for the wrong supplier";
@@ -48,8 +48,8 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         }
 
         var t0 = new DateTime(2026, 11, 11, 5, 10, 0, DateTimeKind.Utc);
-        var done1 = Make("SR02-000001", 1, SupplierReturnStatus.Returned, t0.AddDays(-6),
-            Line(4, "Pepsi 1.5 L", 6, ReturnReason.SlowMoving, 170m));
+        var done1 = Make("SR02-000001", 1, SupplierReturnStatus.Closed, t0.AddDays(-6),
+            Line(4, "Pepsi 1.5 L", 6, ReturnReason.Other, 170m));
         done1.HandedOverAtUtc = t0.AddDays(-5); done1.HandedOverBy = "Ayesha Khan"; done1.CollectedBy = "Imran (Al-Madina van)";
         // The agreed 1020 equals the claim total, 6 × 170 from the single line.
         done1.Decision = SupplierDecision.Credit; done1.AgreedAmount = 1020m; done1.DecidedBy = "Ayesha Khan";
@@ -57,19 +57,19 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         Add(done1);
 
         // handed over, still waiting on the supplier's decision
-        var done2 = Make("SR02-000002", 2, SupplierReturnStatus.Handed, t0.AddDays(-1),
-            Line(1, "Olper's Full Cream Milk 1 L", 16, ReturnReason.DamagedSpoiled, 335m, "OL-2311", new DateOnly(2026, 11, 10)),
-            Line(10, "Nestlé Dahi 400 g", 6, ReturnReason.DamagedSpoiled, 205m, "ND-88", new DateOnly(2026, 11, 9)));
+        var done2 = Make("SR02-000002", 2, SupplierReturnStatus.HandedOver, t0.AddDays(-1),
+            Line(1, "Olper's Full Cream Milk 1 L", 16, ReturnReason.Damaged, 335m, "OL-2311", new DateOnly(2026, 11, 10)),
+            Line(10, "Nestlé Dahi 400 g", 6, ReturnReason.Damaged, 205m, "ND-88", new DateOnly(2026, 11, 9)));
         done2.HandedOverAtUtc = t0.AddHours(-20); done2.HandedOverBy = "Bilal Ahmed"; done2.CollectedBy = "Naveed (Punjab Dairy)"; done2.SupplierRef = "GP-7781";
         Add(done2);
 
         // Same unit price as in the simple set but 24 units, giving a claim of 1990.08.
-        Add(Make("SR02-000003", 3, SupplierReturnStatus.SetAside, t0,
-            Line(5, "Lay's Masala 75 g", 24, ReturnReason.ExpiredExchange, (decimal)8292m / 100)));
+        Add(Make("SR02-000003", 3, SupplierReturnStatus.Held, t0,
+            Line(5, "Lay's Masala 75 g", 24, ReturnReason.Expired, (decimal)8292m / 100)));
 
         // still being worked on - no number yet
         var draft = Make(null, 4, SupplierReturnStatus.Draft, t0.AddHours(2),
-            Line(6, "Super Kernel Basmati 5 kg", 2, ReturnReason.PackagingDefect, 2180m));
+            Line(6, "Super Kernel Basmati 5 kg", 2, ReturnReason.Defective, 2180m));
         // Clearing the set-aside fields that Make fills in makes ListAsync fall back to this
         // draft's creation time and creator.
         draft.SetAsideAtUtc = null; draft.SetAsideBy = null;
@@ -113,7 +113,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
     /// </summary>
     private static SupplierReturn OneStep(string number, int supplierId, DateTime at, params SupplierReturnLine[] lines)
     {
-        var r = Make(number, supplierId, SupplierReturnStatus.Returned, at, lines);
+        var r = Make(number, supplierId, SupplierReturnStatus.Closed, at, lines);
         r.DecidedAtUtc = r.HandedOverAtUtc = at;
         r.Decision = SupplierDecision.Credit;
         r.AgreedAmount = r.ClaimTotal;
@@ -187,7 +187,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
             return Task.FromResult<ReturnOutcome>(new ReturnOutcome.Done(existing));
         if (existing is not null) { _returns.Remove(existing); ret.Id = existing.Id; _returns.Add(ret); }
         else Add(ret);
-        ret.Status = SupplierReturnStatus.SetAside;
+        ret.Status = SupplierReturnStatus.Held;
         // The sequence rises only here, so drafts never use up a number; set-aside time and person
         // stay as the caller sent them.
         ret.ReturnNo = SupplierReturnRules.FormatNumber(2, _nextSeq++);
@@ -201,9 +201,9 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         // Only a return that SetAsideAsync leaves in SetAside is moved on, so a repeat for one
         // already handed over or returned comes back unchanged; handover and decision copy the
         // set-aside time and person, credited for the full claim.
-        if (done is ReturnOutcome.Done d && d.Return is { Status: SupplierReturnStatus.SetAside } r)
+        if (done is ReturnOutcome.Done d && d.Return is { Status: SupplierReturnStatus.Held } r)
         {
-            r.Status = SupplierReturnStatus.Returned;
+            r.Status = SupplierReturnStatus.Closed;
             r.Decision = SupplierDecision.Credit;
             r.AgreedAmount = r.ClaimTotal;
             r.HandedOverBy = r.DecidedBy = r.SetAsideBy;
@@ -217,7 +217,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         var r = _returns.FirstOrDefault(x => x.Id == id);
         // Only a credited, returned return qualifies; cancelling it changes the status, so a
         // second reversal is refused.
-        if (r is null || r.Status != SupplierReturnStatus.Returned || r.Decision != SupplierDecision.Credit)
+        if (r is null || r.Status != SupplierReturnStatus.Closed || r.Decision != SupplierDecision.Credit)
             return Task.FromResult<ReturnOutcome>(new ReturnOutcome.Refused("Only a saved return can be reversed, once."));
         r.Status = SupplierReturnStatus.Cancelled; r.CancelledBy = user; r.CancelledAtUtc = nowUtc; r.CancelReason = reason;
         return Task.FromResult<ReturnOutcome>(new ReturnOutcome.Done(r));
@@ -227,16 +227,16 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         => Task.FromResult(_returns.RemoveAll(r => r.Id == id && r.Status == SupplierReturnStatus.Draft) > 0);
 
     public Task<ReturnOutcome> HandOverAsync(long id, string collectedBy, string? supplierRef, string user, DateTime nowUtc, AuditEvent audit, CancellationToken ct = default)
-        => Step(id, SupplierReturnStatus.SetAside, r => { r.Status = SupplierReturnStatus.Handed; r.CollectedBy = collectedBy; r.SupplierRef = supplierRef; r.HandedOverBy = user; r.HandedOverAtUtc = nowUtc; });
+        => Step(id, SupplierReturnStatus.Held, r => { r.Status = SupplierReturnStatus.HandedOver; r.CollectedBy = collectedBy; r.SupplierRef = supplierRef; r.HandedOverBy = user; r.HandedOverAtUtc = nowUtc; });
 
     public Task<ReturnOutcome> DecideAsync(long id, SupplierDecision decision, decimal? amount, string? note, string user, DateTime nowUtc, AuditEvent audit, CancellationToken ct = default)
-        => Step(id, SupplierReturnStatus.Handed, r =>
+        => Step(id, SupplierReturnStatus.HandedOver, r =>
         {
             r.Decision = decision; r.AgreedAmount = amount; r.DecisionNote = note; r.DecidedBy = user; r.DecidedAtUtc = nowUtc;
             // A Refused decision keeps the return in Handed, but since the decision is no longer
             // Pending, Step refuses every later step for it, including another decision or a
             // rejection.
-            if (decision != SupplierDecision.Refused) r.Status = SupplierReturnStatus.Returned;
+            if (decision != SupplierDecision.Rejected) r.Status = SupplierReturnStatus.Closed;
         });
 
     public Task<ReturnOutcome> RejectAsync(long id, RejectedOutcome? outcome, string? note, string user, int counterId, DateTime nowUtc, DateOnly today, AuditEvent audit, CancellationToken ct = default)
@@ -244,7 +244,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         var r = _returns.FirstOrDefault(x => x.Id == id);
         // The expiry check runs before Step, so for expired goods this message is returned even
         // when Step would have refused the return anyway.
-        if (outcome == RejectedOutcome.BackToStock && r is not null && SupplierReturnRules.HasExpired(r, today))
+        if (outcome == RejectedOutcome.BackOnSale && r is not null && SupplierReturnRules.HasExpired(r, today))
             return Task.FromResult<ReturnOutcome>(new ReturnOutcome.Refused("Expired goods can't go back on sale. Write them off instead."));
         // Any status is accepted here, as long as the decision is still Pending.
         return Step(id, null, x =>
@@ -252,12 +252,12 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
             x.DecisionNote = note;
             // With no outcome only the note is saved and the return keeps its status and Pending
             // decision, so a later decision is still possible.
-            if (outcome is not null) { x.Decision = SupplierDecision.Rejected; x.Outcome = outcome; x.DecidedBy = user; x.DecidedAtUtc = nowUtc; x.Status = SupplierReturnStatus.Returned; }
+            if (outcome is not null) { x.Decision = SupplierDecision.Rejected; x.Outcome = outcome; x.DecidedBy = user; x.DecidedAtUtc = nowUtc; x.Status = SupplierReturnStatus.Closed; }
         });
     }
 
     public Task<ReturnOutcome> CancelAsync(long id, string reason, string user, int counterId, DateTime nowUtc, AuditEvent audit, CancellationToken ct = default)
-        => Step(id, SupplierReturnStatus.SetAside, r =>
+        => Step(id, SupplierReturnStatus.Held, r =>
         { r.Status = SupplierReturnStatus.Cancelled; r.CancelledBy = user; r.CancelledAtUtc = nowUtc; r.CancelReason = reason; });
 
     private Task<ReturnOutcome> Step(long id, SupplierReturnStatus? required, Action<SupplierReturn> apply)

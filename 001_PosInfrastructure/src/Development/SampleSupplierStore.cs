@@ -88,15 +88,15 @@ public sealed class SampleSupplierStore : ISupplierStore
     {
         UpdateCalls++;
         var i = _rows.FindIndex(s => s.Id == changed.Id);
-        if (i < 0) return Task.FromResult(SupplierUpdate.NotFound);
+        if (i < 0) return Task.FromResult(SupplierUpdate.Missing);
         // A stale version leaves the row and the audit list untouched.
-        if (_rows[i].RowVersion != expectedVersion) return Task.FromResult(SupplierUpdate.Conflict);
+        if (_rows[i].RowVersion != expectedVersion) return Task.FromResult(SupplierUpdate.ChangedElsewhere);
         // A matching version moves forward by one, so expected version 3 becomes 4. The caller's
         // object carries the new version too.
         changed.RowVersion = expectedVersion + 1;
         _rows[i] = Copy(changed);
         _audit.Add(audit);
-        return Task.FromResult(SupplierUpdate.Success);
+        return Task.FromResult(SupplierUpdate.Updated);
     }
 
     /// <summary>

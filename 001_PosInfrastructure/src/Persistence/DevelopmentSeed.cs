@@ -178,7 +178,7 @@ public static class DevelopmentSeed
                     : null,
                 BarcodeKind = s.Barcode is null || s.Barcode.StartsWith("POS", StringComparison.Ordinal)
                     ? null
-                    : BarcodeKind.Manufacturer,
+                    : BarcodeKind.Maker,
                 CategoryId = categories.First(c => string.Equals(c.Name, s.Category, StringComparison.OrdinalIgnoreCase)).Id,
                 Unit = s.Unit,
                 Price = s.Price,
@@ -194,7 +194,7 @@ public static class DevelopmentSeed
 
         // A product whose stock is 0 gets no opening movement.
         foreach (var (product, stock) in added.Where(a => a.Stock > 0))
-            db.StockMovements.Add(Movement(product, MovementKind.OpeningStock, stock, 0,
+            db.StockMovements.Add(Movement(product, MovementKind.In, stock, 0,
                 "Opening stock", "Development test products", null, "Test products", counterId, DateTime.UtcNow));
         await db.SaveChangesAsync(ct);
         return added.Count;
@@ -256,7 +256,7 @@ public static class DevelopmentSeed
                     ? null
                     : s.Barcode.StartsWith("POS", StringComparison.Ordinal)
                         ? BarcodeKind.Store
-                        : BarcodeKind.Manufacturer,
+                        : BarcodeKind.Maker,
                 CategoryId = byName[s.Category].Id,
                 Unit = s.Unit,
                 Price = s.Price,
@@ -291,7 +291,7 @@ public static class DevelopmentSeed
 
             // An opening of 0 writes no movement, but the running level still starts at 0.
             if (opening > 0)
-                db.StockMovements.Add(Movement(products[s.Name], MovementKind.OpeningStock, opening, 0,
+                db.StockMovements.Add(Movement(products[s.Name], MovementKind.In, opening, 0,
                     "Opening stock", "Development sample data", null, "Sample data", counterId,
                     At(SampleHistory.DesignNow - SampleHistory.OpeningAge)));
         }

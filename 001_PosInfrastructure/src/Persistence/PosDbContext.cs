@@ -173,11 +173,11 @@ public sealed class PosDbContext(DbContextOptions<PosDbContext> options) : DbCon
             // reject 0 anyway.
             e.Property(x => x.ExpiryWarnDays).HasDefaultValue(30);
             // LowerEnum is the converter defined at the bottom of this class. It writes
-            // ToString().ToLowerInvariant(), so RefundDiscountMode.Pro is stored as "pro". It
+            // ToString().ToLowerInvariant(), so RefundDiscountMode.Share is stored as "pro". It
             // reads back with Enum.Parse ignoring case, which means "PRO" in the column still
             // loads.
             e.Property(x => x.RefundDiscountMode).HasConversion(LowerEnum<RefundDiscountMode>())
-                .HasMaxLength(8).HasDefaultValue(RefundDiscountMode.Pro);
+                .HasMaxLength(8).HasDefaultValue(RefundDiscountMode.Share);
             e.Property(x => x.DefaultReturnDays).HasDefaultValue(7);
             // Business type is free text up to 30 characters. Only the default "general" is fixed
             // here, and no check limits its values.

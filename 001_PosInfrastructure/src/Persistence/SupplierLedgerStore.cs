@@ -136,7 +136,7 @@ public sealed class SupplierLedgerStore : ISupplierLedgerStore
 
         // Only opening balances and manual ledger entries are reversed here; bills and credits
         // follow their documents, and a reversal is never reversed again.
-        if (original.Kind is not (LedgerKind.Opening or LedgerKind.Ledger))
+        if (original.Kind is not (LedgerKind.Opening or LedgerKind.Payment))
             return new LedgerOutcome.Refused(original.Kind switch
             {
                 LedgerKind.Bill => "A bill follows its goods receipt: reverse the receipt in Goods received instead.",

@@ -189,8 +189,8 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             // Both a settled hand-over from ReturnNowAsync and a LessInFuture decision from
             // DecideAsync leave this state. Because the reversal ends in Cancelled, a second
             // attempt fails here.
-            if (r.Status != SupplierReturnStatus.Returned ||
-                r.Decision != SupplierDecision.LessInFuture)
+            if (r.Status != SupplierReturnStatus.Closed ||
+                r.Decision != SupplierDecision.Credit)
                 return "Only a saved return can be reversed, once.";
 
             // The goods go back with negative stock allowed. If a product is missing, StepAsync
@@ -199,7 +199,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             if (refused is not null) return refused;
 
             var credit = await db.SupplierLedger.FirstOrDefaultAsync(e =>
-                e.SupplierReturnId == r.Id && e.Kind == LedgerKind.ReturnCredited, ct);
+                e.SupplierReturnId == r.Id && e.Kind == LedgerKind.Credit, ct);
             // There is nothing to reverse when LessInFuture was decided without an amount. A
             // credit that already has a reversing entry is not reversed again.
             if (credit is not null &&
@@ -252,7 +252,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
 
         var saved = await TakeOverAsync(db, existing, ret, ct);
         // The number is only assigned here. Drafts never consume a sequence value.
-        saved.Status = SupplierReturnStatus.SetAside;
+        saved.Status = SupplierReturnStatus.Held;
         saved.ReturnNo = SupplierReturnRules.FormatNumber(taken[0].Number, taken[0].Seq);
         saved.SetAsideBy = ret.SetAsideBy;
         saved.SetAsideAtUtc = ret.SetAsideAtUtc;
@@ -294,7 +294,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
 
         foreach (var line in saved.Lines)
         {
-            var change = new StockChange(line.ProductId, -line.Qty, MovementKind.SupplierReturn,
+            var change = new StockChange(line.ProductId, -line.Qty, MovementKind.ToSupplier,
                 SetAside, SupplierReturnRules.MovementNote(saved.ReturnNo, supplierName, line),
                 UserName: saved.SetAsideBy, CounterId: saved.CounterId, SupplierReturnId: saved.Id);
             // Setting aside must not drive stock negative. Only the two refusals below stop the
@@ -317,12 +317,12 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         {
             // The settled timestamps fall back to now when the caller left SetAsideAtUtc empty.
             var settledAt = saved.SetAsideAtUtc ?? DateTime.UtcNow;
-            saved.Status = SupplierReturnStatus.Returned;
+            saved.Status = SupplierReturnStatus.Closed;
             saved.HandedOverBy = saved.SetAsideBy;
             saved.HandedOverAtUtc = settledAt;
             // Returned with LessInFuture is exactly the state ReverseReturnAsync accepts, so this
             // settlement can later be reversed.
-            saved.Decision = SupplierDecision.LessInFuture;
+            saved.Decision = SupplierDecision.Credit;
             // What was actually asked for, so the hand-over card and the ledger
             // agree without anyone typing it twice.
             saved.AgreedAmount = saved.ClaimTotal;
@@ -334,7 +334,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             {
                 ClientKey = Guid.NewGuid(),
                 SupplierId = saved.SupplierId,
-                Kind = LedgerKind.ReturnCredited,
+                Kind = LedgerKind.Credit,
                 Amount = -saved.ClaimTotal,
                 EntryDate = DateOnly.FromDateTime(DateTime.SpecifyKind(settledAt,
                     DateTimeKind.Utc).ToLocalTime()),
@@ -395,7 +395,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         {
             // Only a set-aside return can be handed over. Refuse words the refusal from the actual
             // status.
-            if (r.Status != SupplierReturnStatus.SetAside) return Refuse(r, "handed over");
+            if (r.Status != SupplierReturnStatus.Held) return Refuse(r, "handed over");
             r.Status = SupplierReturnStatus.HandedOver;
             r.CollectedBy = collectedBy;
             r.SupplierRef = supplierRef;
@@ -412,8 +412,8 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         {
             // A decision needs the goods handed over and no earlier decision. A set-aside return
             // gets a message pointing to the missing hand-over.
-            if (r.Status != SupplierReturnStatus.HandedOver || r.Decision != SupplierDecision.None)
-                return r.Status == SupplierReturnStatus.SetAside
+            if (r.Status != SupplierReturnStatus.HandedOver || r.Decision != SupplierDecision.Pending)
+                return r.Status == SupplierReturnStatus.Held
                     ? "Record the hand-over first: the supplier decides once they have the goods."
                     : Refuse(r, "decided");
 
@@ -424,18 +424,18 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             r.DecidedAtUtc = nowUtc;
             // Replacing goods keeps the return open: the replacement arrives as
             // a delivery and the outcome is recorded when it does.
-            if (decision != SupplierDecision.Replaced)
-                r.Status = SupplierReturnStatus.Returned;
+            if (decision != SupplierDecision.Replacement)
+                r.Status = SupplierReturnStatus.Closed;
 
             // When the decision is LessInFuture but no amount was given, no ledger entry is
             // written, and ReverseReturnAsync later finds no credit to undo.
-            if (decision == SupplierDecision.LessInFuture && amount is { } cash)
+            if (decision == SupplierDecision.Credit && amount is { } cash)
                 // Signed negative: the supplier owes us.
                 db.SupplierLedger.Add(new SupplierLedgerEntry
                 {
                     ClientKey = Guid.NewGuid(),
                     SupplierId = r.SupplierId,
-                    Kind = LedgerKind.ReturnCredited,
+                    Kind = LedgerKind.Credit,
                     Amount = -cash,
                     EntryDate = DateOnly.FromDateTime(DateTime.SpecifyKind(nowUtc, DateTimeKind.Utc).ToLocalTime()),
                     SupplierReturnId = r.Id,
@@ -460,8 +460,8 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         {
             // Rejection is allowed before or after hand-over, but only once no decision has been
             // made.
-            if (r.Status is not (SupplierReturnStatus.SetAside or SupplierReturnStatus.HandedOver)
-                || r.Decision != SupplierDecision.None)
+            if (r.Status is not (SupplierReturnStatus.Held or SupplierReturnStatus.HandedOver)
+                || r.Decision != SupplierDecision.Pending)
                 return Refuse(r, "decided");
 
             r.DecisionNote = note;
@@ -485,7 +485,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             r.Outcome = outcome;
             r.DecidedBy = user;
             r.DecidedAtUtc = nowUtc;
-            r.Status = SupplierReturnStatus.Returned;
+            r.Status = SupplierReturnStatus.Closed;
             return null;
         }, ct);
 
@@ -496,7 +496,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         {
             // Only a return still set aside with no decision can be cancelled. After hand-over,
             // Refuse points to recording the decision instead.
-            if (r.Status != SupplierReturnStatus.SetAside || r.Decision != SupplierDecision.None)
+            if (r.Status != SupplierReturnStatus.Held || r.Decision != SupplierDecision.Pending)
                 // Cancelling off a draft is meaningless: no goods ever moved.
                 return r.Status == SupplierReturnStatus.Draft
                     ? "A draft took nothing out of stock: delete it instead."
@@ -558,7 +558,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         // refusal text. StepAsync then rolls back the lines already moved.
         foreach (var line in r.Lines.OrderBy(l => l.LineNo))
         {
-            var change = new StockChange(line.ProductId, line.Qty, MovementKind.SupplierReturn,
+            var change = new StockChange(line.ProductId, line.Qty, MovementKind.ToSupplier,
                 BackInStock, $"{r.ReturnNo}: {why}", UserName: user, CounterId: counterId,
                 SupplierReturnId: r.Id);
             if (await StockLedger.ApplyInTransactionAsync(db, change, allowNegative: true, ct)
@@ -577,7 +577,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
     {
         SupplierReturnStatus.Draft => "Set the return aside first.",
         SupplierReturnStatus.Cancelled => $"{r.ReturnNo} was cancelled.",
-        SupplierReturnStatus.Returned => $"{r.ReturnNo} is already settled.",
+        SupplierReturnStatus.Closed => $"{r.ReturnNo} is already settled.",
         SupplierReturnStatus.HandedOver when step == "handed over" =>
             $"{r.ReturnNo} was already handed over.",
         SupplierReturnStatus.HandedOver when step == "cancelled" =>

@@ -95,11 +95,11 @@ public sealed class SupplierStore : ISupplierStore
             .FirstOrDefaultAsync(s => s.Id == changed.Id, ct);
         // Returning here disposes the transaction without a commit, and nothing has been written.
         if (saved == null)
-            return SupplierUpdate.NotFound;
+            return SupplierUpdate.Missing;
         // Compares against the stored row: if the caller read version 4 and another save has since
         // made it 5, Conflict is returned before any write.
         if (saved.RowVersion != expectedVersion)
-            return SupplierUpdate.Conflict;
+            return SupplierUpdate.ChangedElsewhere;
 
         // Code stays put: it is fixed when the supplier is created.
         saved.Name = changed.Name;
@@ -129,14 +129,14 @@ public sealed class SupplierStore : ISupplierStore
         {
             // A concurrency failure raised while saving is reported the same way as the earlier
             // mismatch, and the uncommitted transaction rolls back on disposal.
-            return SupplierUpdate.Conflict;
+            return SupplierUpdate.ChangedElsewhere;
         }
 
         await tx.CommitAsync(ct);
         // The caller's object gets the new version only after the commit, so a failed update
         // leaves it at the old value.
         changed.RowVersion = saved.RowVersion;
-        return SupplierUpdate.Ok;
+        return SupplierUpdate.Updated;
     }
 
     public async Task<IReadOnlyList<AuditEvent>> HistoryAsync(

@@ -77,27 +77,27 @@ public sealed class UnitOfWork : IUnitOfWork, IAsyncDisposable
         {
             PostgresErrorCodes.UniqueViolation => constraint switch
             {
-                "ux_products_barcode" => DataConflict.BarcodeInUse,
+                "ux_products_barcode" => DataConflict.DuplicateBarcode,
                 // Same discipline as the barcode: a duplicate bill number is
                 // a clear, recoverable conflict, never a 500.
-                "ux_sales_bill_no" => DataConflict.BillExists,
-                "ux_categories_name" => DataConflict.CategoryInUse,
-                "ux_racks_name" => DataConflict.RackInUse,
-                _ => DataConflict.Invalid,
+                "ux_sales_bill_no" => DataConflict.DuplicateBillNumber,
+                "ux_categories_name" => DataConflict.DuplicateCategoryName,
+                "ux_racks_name" => DataConflict.DuplicateRackName,
+                _ => DataConflict.InvalidValue,
             },
             PostgresErrorCodes.CheckViolation => constraint switch
             {
                 "ck_products_price_positive" => DataConflict.PriceNotPositive,
-                "ck_products_cost_non_negative" => DataConflict.CostInvalid,
-                _ => DataConflict.Invalid,
+                "ck_products_cost_non_negative" => DataConflict.CostNegative,
+                _ => DataConflict.InvalidValue,
             },
             // A delete blocked by a foreign key is reported as a conflict so
             // the operator sees the row is still in use, not a leaked 500.
             PostgresErrorCodes.ForeignKeyViolation =>
                 pg.MessageText.Contains("still referenced", StringComparison.Ordinal)
-                    ? DataConflict.SupplierInUse
+                    ? DataConflict.InUse
                     : DataConflict.InUse,
-            PostgresErrorCodes.NotNullViolation => DataConflict.Invalid,
+            PostgresErrorCodes.NotNullViolation => DataConflict.InvalidValue,
             _ => null,
         };
         // Returned rather than thrown, so each caller decides whether to throw it; the constraint

@@ -77,7 +77,7 @@ public sealed class CounterReceiptPrinter : IReceiptPrinter
         {
             // The driver gets text lines plus the paper width to lay out, while the spooler gets
             // ready-built ESC/POS bytes.
-            if (method == ReceiptPrintMethod.Driver)
+            if (method == ReceiptPrintMethod.WindowsDriver)
             {
                 (_driver ?? throw new InvalidOperationException("driver printing isn't available here")).Print(name, $"Receipt {sale.BillNo}", EscPos.Lines(header, sale, at, width, footer, logo, borders), width);
             }
@@ -110,7 +110,7 @@ public sealed class CounterReceiptPrinter : IReceiptPrinter
         var at = new DateTimeOffset(DateTime.SpecifyKind(ret.CreatedAtUtc, DateTimeKind.Utc)).ToLocalTime();
         try
         {
-            if (method == ReceiptPrintMethod.Driver)
+            if (method == ReceiptPrintMethod.WindowsDriver)
             {
                 (_driver ?? throw new InvalidOperationException("driver printing isn't available here")).Print(name, $"Return {ret.ReturnNo}", EscPos.ReturnLines(header, ret, at, width, logo), width);
             }
@@ -144,7 +144,7 @@ public sealed class CounterReceiptPrinter : IReceiptPrinter
         var text = build(header, width);
         try
         {
-            if (method == ReceiptPrintMethod.Driver)
+            if (method == ReceiptPrintMethod.WindowsDriver)
             {
                 (_driver ?? throw new InvalidOperationException("driver printing isn't available here")).Print(name, documentName, EscPos.DocumentLines(text, header, boldLine), width);
             }
@@ -197,7 +197,7 @@ public sealed class CounterReceiptPrinter : IReceiptPrinter
             // A blank or whitespace-only name becomes null so the check reports NotSetUp;
             // otherwise it is trimmed before it reaches the spooler.
             var printer = string.IsNullOrWhiteSpace(counter?.ReceiptPrinter) ? null : counter.ReceiptPrinter.Trim();
-            return (printer, counter?.PaperMm ?? 80, branding, counter?.ReceiptPrintMethod ?? ReceiptPrintMethod.Spooler);
+            return (printer, counter?.PaperMm ?? 80, branding, counter?.ReceiptPrintMethod ?? ReceiptPrintMethod.WindowsDriver);
         }
         finally
         {

@@ -11,9 +11,9 @@ public static class LabelPrinterMessages
     /// <summary>Checks a label printer's status and describes it in one plain sentence.</summary>
     public static PrinterCheck Check(string? name, SpoolerStatus? status) => (name, status?.State) switch
     {
-        (null, _) => new(PrinterState.NotConfigured, null,
+        (null, _) => new(PrinterState.NotSetUp, null,
             "No label printer is set up for this counter."),
-        (_, SpoolerState.NotFound) => new(PrinterState.Missing, name,
+        (_, SpoolerState.NotFound) => new(PrinterState.NotFound, name,
             $"The label printer \"{name}\" isn't installed on this PC."),
         (_, SpoolerState.Offline) => new(PrinterState.Offline, name,
             $"The label printer \"{name}\" is offline. Check that it is on and connected."),

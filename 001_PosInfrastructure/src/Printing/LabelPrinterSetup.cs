@@ -54,7 +54,7 @@ public sealed class LabelPrinterSetup : ILabelPrinterSetup
             string.IsNullOrWhiteSpace(counter?.LabelPrinter) ? null : counter!.LabelPrinter,
             LabelSizes.Find(counter?.LabelSize).Id,
             counter?.LabelShowsStoreName ?? true,
-            counter?.LabelLanguage ?? LabelLanguage.English,
+            counter?.LabelLanguage ?? LabelLanguage.Tspl,
             counter?.LabelOffsetXMm ?? 0m,
             counter?.LabelOffsetYMm ?? 0m);
     }

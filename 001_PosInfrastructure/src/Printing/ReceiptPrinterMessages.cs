@@ -29,10 +29,10 @@ public static class ReceiptPrinterMessages
         // falls to the default arm and counts as Ready, so an unreadable spooler still lets a
         // print be tried.
         return name == null
-            ? new PrinterCheck(PrinterState.None, null, NotSetUp)
+            ? new PrinterCheck(PrinterState.NotSetUp, null, NotSetUp)
             : status?.State switch
             {
-                SpoolerState.NotFound => new PrinterCheck(PrinterState.Missing, name, $"The receipt printer \"{name}\" isn't installed on this PC."),
+                SpoolerState.NotFound => new PrinterCheck(PrinterState.NotFound, name, $"The receipt printer \"{name}\" isn't installed on this PC."),
                 SpoolerState.Offline => new PrinterCheck(PrinterState.Offline, name, $"The receipt printer \"{name}\" is offline. Check that it is on and connected."),
                 SpoolerState.Problem => new PrinterCheck(PrinterState.Problem, name, $"The receipt printer \"{name}\" needs attention: {status.Detail}."),
                 _ => new PrinterCheck(PrinterState.Ready, name, $"Receipts print on \"{name}\".")

@@ -76,7 +76,7 @@ public sealed class ReceiptPrinterSetup : IReceiptPrinterSetup
             counter?.Name ?? $"Counter {_counterId}",
             string.IsNullOrWhiteSpace(counter?.ReceiptPrinter) ? null : counter.ReceiptPrinter,
             counter?.PaperMm ?? 80,
-            counter?.ReceiptPrintMethod ?? ReceiptPrintMethod.RawBytes);
+            counter?.ReceiptPrintMethod ?? ReceiptPrintMethod.EscPos);
     }
 
     public async Task SaveAsync(
@@ -133,7 +133,7 @@ public sealed class ReceiptPrinterSetup : IReceiptPrinterSetup
 
         try
         {
-            if (method == ReceiptPrintMethod.PrinterDriver)
+            if (method == ReceiptPrintMethod.WindowsDriver)
             {
                 (_driver ?? throw new InvalidOperationException("driver printing isn't available here"))
                     .Print(printerName, "POS test receipt", EscPos.TestLines(lines, till.CounterName, printerName, DateTimeOffset.Now, paperMm, logo), paperMm);

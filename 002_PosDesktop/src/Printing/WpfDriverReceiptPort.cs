@@ -128,7 +128,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
         double height = Math.Ceiling(top + lines.Sum(line =>
             line.Kind switch
             {
-                ReceiptLineKind.Heading => 2 * lineHeight,
+                ReceiptLineKind.Title => 2 * lineHeight,
                 ReceiptLineKind.Barcode => lineHeight + barCap + lineHeight + lineHeight / 2,
                 ReceiptLineKind.Logo => line.Logo is { } l ? l.Height * DipPerDot + margin : lineHeight,
                 _ => lineHeight,
@@ -144,7 +144,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
             {
                 switch (line.Kind)
                 {
-                    case ReceiptLineKind.Heading:
+                    case ReceiptLineKind.Title:
                         // Headings are trimmed, bold, double size and centred, and they advance
                         // two lines.
                         var heading = Text(EscPos.Printable(line.Text.Trim()), charFace, fontSize * 2);
@@ -187,7 +187,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
                 // the default single line in both places.
                 y += line.Kind switch
                 {
-                    ReceiptLineKind.Heading => 2 * lineHeight,
+                    ReceiptLineKind.Title => 2 * lineHeight,
                     ReceiptLineKind.Barcode => lineHeight + barCap + lineHeight + lineHeight / 2,
                     ReceiptLineKind.Logo when line.Logo is { } l => l.Height * DipPerDot + margin,
                     _ => lineHeight,

@@ -71,16 +71,16 @@ public partial class ProductFormView
             ProductField.Cost => CostBox,
             ProductField.OpeningStock => OpeningStockBox,
             ProductField.GenericName => GenericNameBox,
-            ProductField.Rack => RackBox,
+            ProductField.RackLocation => RackBox,
             // Without strips and without a leading box count the per-strip count
             // comes first; otherwise the strip count does.
-            ProductField.Strips => DataContext is ProductFormViewModel { HasStrips: false, BoxCountInFirst: false } ? PerStripBox : StripsBox,
-            ProductField.StripCount => PerStripBox,
-            ProductField.BoxCount => BoxPriceBox,
-            ProductField.BoxPrice => BoxPriceBox,
-            ProductField.TabletPrice => TabletPriceBox,
-            ProductField.PerStrip => PerStripBox,
-            ProductField.ProductBarcode => BarcodeBox,
+            ProductField.PackPerBox => DataContext is ProductFormViewModel { HasStrips: false, BoxCountInFirst: false } ? PerStripBox : StripsBox,
+            ProductField.PackPerStrip => PerStripBox,
+            ProductField.PackPerBox => BoxPriceBox,
+            ProductField.PackBoxPrice => BoxPriceBox,
+            ProductField.PackTabletPrice => TabletPriceBox,
+            ProductField.PackPerStrip => PerStripBox,
+            ProductField.Barcode => BarcodeBox,
             _ => LowStockBox,
         }), System.Windows.Threading.DispatcherPriority.Input);
 

@@ -66,16 +66,16 @@ public partial class SupplierFormView : UserControl
         Control target = field switch
         {
             SupplierField.Name => NameBox,
-            SupplierField.Contact => ContactBox,
+            SupplierField.ContactPerson => ContactBox,
             SupplierField.Mobile => MobileBox,
             SupplierField.OtherPhone => OtherPhoneBox,
             SupplierField.Email => EmailBox,
             SupplierField.Address => AddressBox,
             SupplierField.City => CityBox,
-            SupplierField.NTN => NtnBox,
-            SupplierField.STRN => StrnBox,
-            SupplierField.Payable => CashChoice,
-            SupplierField.OpeningPayableDays => CreditDaysBox,
+            SupplierField.Ntn => NtnBox,
+            SupplierField.Strn => StrnBox,
+            SupplierField.Terms => CashChoice,
+            SupplierField.CreditDays => CreditDaysBox,
             _ => NotesBox,
         };
         FocusField(target);

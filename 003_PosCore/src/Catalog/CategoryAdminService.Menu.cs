@@ -91,9 +91,9 @@ public sealed partial class CategoryAdminService
             await using var uow = data.Create();
 
             // Exclude this row from the duplicate check — "Beer" edited to "beer" is not a
-            // collision with itself (CategoryRules.Validate's `ownId`).
+            // collision with itself (CategoryRules.Validate's `renamingId`).
             var existing = await uow.Categories.ListAsync(ct);
-            var refusal = CategoryRules.Validate(name, existing, ownId: id);
+            var refusal = CategoryRules.Validate(name, existing, renamingId: id);
             if (refusal is not null) return new CategoryResult.Invalid(refusal);
 
             // Validation runs before this lookup, so a name refusal is reported even when the row

@@ -177,7 +177,7 @@ public sealed class ProductService : IProductCatalog
             }
             return new SaveProductResult.Saved(product);
         }
-        catch (DataConflictException e) when (e.Conflict == DataConflict.UniqueViolation && valid.Barcode is not null)
+        catch (DataConflictException e) when (e.Conflict == DataConflict.DuplicateBarcode && valid.Barcode is not null)
         {
             // Two admins saving the same barcode at once: the index, not the duplicate
             // check above, is what stops them. The check names the owner; a race names
@@ -206,7 +206,7 @@ public sealed class ProductService : IProductCatalog
         foreach (var pack in valid.Packs?.Levels ?? [])
         {
             if (pack.Barcode is { } barcode)
-                yield return (pack.Name == "Strip" ? ProductField.StripBarcode : ProductField.PackBarcode, barcode);
+                yield return (pack.Name == "Strip" ? ProductField.PackStripBarcode : ProductField.PackBoxBarcode, barcode);
         }
     }
 

@@ -3,14 +3,6 @@
  */
 namespace Pos.Core.Inventory;
 
-public enum ExpiryState
-{
-    Fine,
-    Soon,
-    Expired,
-    SoldOut,
-}
-
 public sealed record ExpiryRow(
     ExpiryProduct Product,
     ExpiryBatch Batch,

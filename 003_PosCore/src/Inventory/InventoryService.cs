@@ -47,7 +47,7 @@ public sealed class InventoryService : IInventory
         // The parse result is not checked, so this step relies on the validation above having
         // accepted QuantityText.
         AdjustmentRules.TryParseQuantity(draft.QuantityText, out var quantity);
-        var kind = draft.Direction is StockDirection.Add ? MovementKind.Add : MovementKind.Remove;
+        var kind = draft.Direction is Direction.In ? MovementKind.In : MovementKind.Out;
         // A blank or whitespace-only note is stored as null, and any other note has its
         // surrounding spaces removed.
         var note = string.IsNullOrWhiteSpace(draft.Note) ? null : draft.Note.Trim();

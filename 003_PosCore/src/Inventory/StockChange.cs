@@ -8,6 +8,6 @@ namespace Pos.Core.Inventory;
 /// </summary>
 public sealed record StockChange(
     int ProductId, decimal Delta, MovementKind Kind,
-    string Reason, string Note, long? SaleId, string UserName, int CounterId,
+    string? Reason, string? Note, long? SaleId, string UserName, int CounterId,
     long? GoodsReceiptId = null,
     long? SupplierReturnId = null);

@@ -16,7 +16,7 @@ public class StockMovement
 
     public decimal Delta { get; set; }
 
-    public string Reason { get; set; } = null!;
+    public string? Reason { get; set; }
 
     public string? Note { get; set; }
 

@@ -8,6 +8,6 @@ namespace Pos.Core.Licensing;
 public sealed record StoredLicence(
     SignedLicence Licence,
     string DeviceToken,
-    string OwnerEmail,
-    DateTime? LastSeenUtc,
-    DateTime? LastCheckInUtc);
+    string OwnerEmail = "",
+    DateTime? LastSeenUtc = null,
+    DateTime? LastCheckInUtc = null);

@@ -118,8 +118,8 @@ public sealed class SaleService : IBilling
 			decimal exchangeAmount = draft.Exchange?.Amount ?? 0m;
 			var errors = BillingRules.Validate(
 				billTotal, draft.Lines.Count > 0,
-				draft.DiscountText, draft.CashText, cashRequired: true,
-				exchangeAmount: exchangeAmount,
+				draft.DiscountText, draft.CashText,
+				credit: exchangeAmount,
 				payments: draft.Payments);
 			// Field errors are returned before the cashier check, so a cashier who is not signed
 			// in still sees every field problem first.

@@ -228,11 +228,12 @@ public static class EscPos
     /// symbol or a code switch calls for it. A literal brace doubles, per the format.</summary>
     public static byte[] Code128Data(string value)
     {
-        // The loop treats the first symbol as the start symbol and never sends the last one.
+        // The loop treats the first symbol as the start symbol and never sends the last two: the
+        // printer adds the check symbol and the stop itself.
         var symbols = Code128.Symbols(value);
         var data = new List<byte>();
         var current = 'B';
-        for (var i = 0; i < symbols.Count - 1; i++)
+        for (var i = 0; i < symbols.Count - 2; i++)
         {
             var symbol = symbols[i];
             if (i == 0)

@@ -9,13 +9,6 @@ using Pos.Core.Billing;
 
 namespace Pos.Core.Sales;
 
-/// <summary>
-/// What the printer says about its own readiness. <c>Ready</c> = paper in,
-/// lid closed, no fault. <c>Detail</c> is the reason, shown to the cashier
-/// when a sale is blocked on it.
-/// </summary>
-public sealed record PrinterCheck(bool Ready, string? Detail);
-
 /// <summary>Whatever goes wrong getting a receipt onto the roll: no printer
 /// configured or found, a bad COM port, a print that wouldn't start.</summary>
 public sealed class ReceiptPrinterException(string message, Exception? inner = null)

@@ -9,7 +9,7 @@ public interface ISalesHistory
 {
     /// <summary>The sales in the chosen range; <paramref name="day"/> and <paramref name="to"/> bound a chosen
     /// period, and <paramref name="billSearch"/> narrows by bill number.</summary>
-    Task<IReadOnlyList<SaleSummary>> ListAsync(SalesRange range, DateOnly? day, string? billSearch, CancellationToken ct = default, DateOnly? to = null);
+    Task<IReadOnlyList<SaleSummary>> ListAsync(SalesRange range, DateOnly? day, string? billSearch = null, CancellationToken ct = default, DateOnly? to = null);
     /// <summary>The period's figures — the numbers that go with the list.</summary>
     Task<SalesTotals> TotalsAsync(SalesRange range, DateOnly? day, DateOnly? to, CancellationToken ct = default);
     /// <summary>

@@ -4,7 +4,7 @@
 namespace Pos.Core.Sales;
 
 /// <summary>The printer's current answer; <see cref="Message"/> is shown as-is.</summary>
-public sealed record PrinterCheck(PrinterState State, string PrinterName, string Message)
+public sealed record PrinterCheck(PrinterState State, string? PrinterName, string Message)
 {
     public bool IsReady => State == PrinterState.Ready;
 }

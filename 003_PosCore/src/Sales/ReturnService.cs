@@ -30,9 +30,9 @@ public sealed class ReturnService : IReturns
         => store.LoadAsync(saleId, ct);
 
     /// <summary>
-    /// RefundAsync relies on a null Return always coming with a non-null error message.
+    /// RefundAsync relies on a null priced return always coming with a non-null problem.
     /// </summary>
-    public (NewReturn? Return, string? ErrorMessage) Preview(ReturnContext context,
+    public (NewReturn? priced, string? problem) Preview(ReturnContext context,
                                                               ReturnRequest request)
         => ReturnRules.Price(context, request, session.CashierName, counter.CounterId, clock.Now);
 

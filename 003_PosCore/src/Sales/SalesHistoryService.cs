@@ -40,7 +40,7 @@ public sealed class SalesHistoryService : ISalesHistory
     /// Precedence is fixed: a return term beats a bill term, and either beats the date window; day
     /// and to only matter when neither search is present.
     /// </summary>
-    public Task<IReadOnlyList<SaleSummary>> ListAsync(SalesRange range, DateOnly? day, string? billSearch, CancellationToken ct = default, DateOnly? to = default)
+    public Task<IReadOnlyList<SaleSummary>> ListAsync(SalesRange range, DateOnly? day, string? billSearch = null, CancellationToken ct = default, DateOnly? to = default)
     {
         // A receipt number is matched on its own, across every day: a return hands one back,
         // and the shop is looking for it whichever day the sale was made.

@@ -22,5 +22,5 @@ public sealed record ReturnListItem(
     /// <summary>
     /// Only Draft and Sent count as open.
     /// </summary>
-    public bool IsOpen => Status is SupplierReturnStatus.Draft or SupplierReturnStatus.Sent;
+    public bool IsOpen => Status is SupplierReturnStatus.Draft or SupplierReturnStatus.HandedOver;
 }

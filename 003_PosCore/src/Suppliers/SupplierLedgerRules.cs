@@ -7,7 +7,6 @@
  * PrintText then only format that statement.
  */
 using Pos.Core.Billing;
-using Pos.Core.Purchasing;
 
 namespace Pos.Core.Suppliers;
 

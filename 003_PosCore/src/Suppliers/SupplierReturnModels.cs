@@ -9,7 +9,7 @@ public class SupplierReturn
 {
 	public long Id { get; set; }
 	public Guid ClientKey { get; set; }
-	public string ReturnNo { get; set; } = null!;
+	public string? ReturnNo { get; set; }
 	public int SupplierId { get; set; }
 	public SupplierReturnStatus Status { get; set; }
 	public SupplierDecision Decision { get; set; }

@@ -90,7 +90,7 @@ public sealed class SupplierReturnService : ISupplierReturns
             .Select(SupplierListItem.From)
             .ToList();
 
-    public Task<(int Bill, IReadOnlyList<ReturnableLine> Lines)?> ReturnableAsync(long receiptId, CancellationToken ct = default)
+    public Task<(int SupplierId, IReadOnlyList<ReturnableLine> Lines)?> ReturnableAsync(long receiptId, CancellationToken ct = default)
         => _store.ReturnableAsync(receiptId, ct);
 
     public Task<IReadOnlyDictionary<int, decimal>> LastCostsAsync(

@@ -927,7 +927,7 @@ public sealed partial class BillingViewModel
         {
             // Both callers pass CanReturn first, so _history is set; only a sale whose BillNo
             // equals the number counts.
-            return (await _history!.ListAsync(SalesRange.FromId, null, billNo)).Any(s => s.BillNo == billNo);
+            return (await _history!.ListAsync(SalesRange.All, null, billNo)).Any(s => s.BillNo == billNo);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -1227,7 +1227,7 @@ public sealed partial class BillingViewModel
         // The same rules the service applies, checked here first so the
         // boxes can show their reasons before anything is sent.
         var errors = BillingRules.Validate(_bill.Subtotal, !_bill.IsEmpty, DiscountText, CashText,
-            orderable: true, credit: Credit, payments: payments);
+            credit: Credit, payments: payments);
 
         // A local failure stops here before IsCompleting is set and without calling the service.
         if (ShowErrors(errors))
@@ -1296,8 +1296,8 @@ public sealed partial class BillingViewModel
     {
         // Every field's error is replaced, so a field absent from the map is cleared.
         DiscountError = errors.GetValueOrDefault(BillingField.Discount);
-        CashError     = errors.GetValueOrDefault(BillingField.CashReceived);
-        PaymentError  = errors.GetValueOrDefault(BillingField.Payments); // may be null — clears a fixed row
+        CashError     = errors.GetValueOrDefault(BillingField.Cash);
+        PaymentError  = errors.GetValueOrDefault(BillingField.Payment); // may be null — clears a fixed row
 
         // The bill-wide message is only set here, never cleared.
         if (errors.TryGetValue(BillingField.Bill, out var orderWide))
@@ -1313,7 +1313,7 @@ public sealed partial class BillingViewModel
         // otherwise the focus falls to the cash box.
         FocusRequested?.Invoke(errors.ContainsKey(BillingField.Bill) ? BillingFocus.Search
             : errors.ContainsKey(BillingField.Discount) ? BillingFocus.Discount
-            : errors.ContainsKey(BillingField.Payments) && FocusPayment is not null ? BillingFocus.Payment
+            : errors.ContainsKey(BillingField.Payment) && FocusPayment is not null ? BillingFocus.Payment
             : BillingFocus.Cash);
         return true;
     }

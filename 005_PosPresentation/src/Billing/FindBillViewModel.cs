@@ -123,7 +123,7 @@ public sealed partial class FindBillViewModel : ObservableObject
             _lastTerm = term;
             // A blank search is passed on as null rather than as an empty string.
             var summaries = await _history.ListAsync(
-                SalesRange.AllTime, null, term.Length > 0 ? term : null);
+                SalesRange.All, null, term.Length > 0 ? term : null);
 
             // Only the first ResultLimit summaries become rows. A bill with nothing refunded gets
             // a null returned text, which makes HasReturns false.

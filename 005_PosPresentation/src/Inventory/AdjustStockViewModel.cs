@@ -72,7 +72,7 @@ public sealed partial class AdjustStockViewModel : ObservableObject
 
     /// <summary>"From a supplier?…" — shown only when the suppliers module is usable.</summary>
     public string? SupplierHint =>
-        SuppliersAvailable && Direction == Direction.Increase
+        SuppliersAvailable && Direction == Direction.In
             ? "From a supplier? Use Receive goods in Suppliers, so the delivery is "
               + "recorded with its invoice."
             : null;
@@ -81,8 +81,8 @@ public sealed partial class AdjustStockViewModel : ObservableObject
 
     public IReadOnlyList<DirectionOption> Directions { get; } =
     [
-        new(Direction.Increase, "Stock in", "Add to stock"),
-        new(Direction.Decrease, "Stock out", "Remove from stock"),
+        new(Direction.In, "Stock in", "Add to stock"),
+        new(Direction.Out, "Stock out", "Remove from stock"),
     ];
 
     /// <summary>
@@ -182,8 +182,8 @@ public sealed partial class AdjustStockViewModel : ObservableObject
     /// </summary>
     public string ReadoutMessage => ReadoutState switch
     {
-        ReadoutState.Invalid => "Enter a valid quantity first",
-        ReadoutState.WouldGoNegative => "Not possible: stock can't go below 0",
+        ReadoutState.InvalidQuantity => "Enter a valid quantity first",
+        ReadoutState.BelowZero => "Not possible: stock can't go below 0",
         ReadoutState.Empty => "Enter a quantity to see the result",
         _ => string.Empty,
     };

@@ -332,8 +332,8 @@ public sealed partial class InventoryViewModel : ObservableObject, IModule, ISca
         IEnumerable<MovementItem> q = _history;
         q = HistoryFilter switch
         {
-            HistoryFilter.Sales => q.Where(m => m.Kind is MovementKind.Sale or MovementKind.SaleReturn),
-            HistoryFilter.Adjustments => q.Where(m => m.Kind is MovementKind.StockIn or MovementKind.StockOut),
+            HistoryFilter.Sales => q.Where(m => m.Kind is MovementKind.Sale or MovementKind.Return),
+            HistoryFilter.Adjustments => q.Where(m => m.Kind is MovementKind.In or MovementKind.Out),
             _ => q,
         };
         // A leading '#' is dropped, so "#1042" matches a bill number containing "1042".
@@ -350,10 +350,10 @@ public sealed partial class InventoryViewModel : ObservableObject, IModule, ISca
             m.Id, WhenText(m.AtUtc, now), m.ProductName,
             m.Kind, m.Kind switch
             {
-                MovementKind.StockIn => "Stock in",
-                MovementKind.StockOut => "Stock out",
+                MovementKind.In => "Stock in",
+                MovementKind.Out => "Stock out",
                 MovementKind.Purchase => m.Delta > 0 ? "Received" : "Receipt reversed",
-                MovementKind.SaleReturn => "Return",
+                MovementKind.Return => "Return",
                 _ => "Sale",
             },
             (m.Delta > 0 ? "+" : "−") + ProductRules.FormatAmount(Math.Abs(m.Delta)), m.Delta > 0,

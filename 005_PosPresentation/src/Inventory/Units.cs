@@ -11,7 +11,7 @@ public static class Units
         ProductUnit.Piece => "piece",
         ProductUnit.Pack => "pack",
         ProductUnit.Dozen => "dozen",
-        ProductUnit.Kilogram => "kg",
+        ProductUnit.Kg => "kg",
         _ => "litre",
     };
 
@@ -21,7 +21,7 @@ public static class Units
         ProductUnit.Piece => "pieces",
         ProductUnit.Pack => "packs",
         ProductUnit.Dozen => "dozen",
-        ProductUnit.Kilogram => "kg",
+        ProductUnit.Kg => "kg",
         _ => "litres",
     };
 }

@@ -217,7 +217,7 @@ public sealed partial class LabelPrintQueue : ObservableObject
                 }
 
                 // Any other outcome loops on to the next batch of the same job.
-                if (step.Outcome == LabelStepOutcome.Completed)
+                if (step.Outcome == LabelStepOutcome.Done)
                 {
                     await EndAsync(job, cancelled: false);
                 }

@@ -861,7 +861,7 @@ public sealed partial class ProductFormViewModel : ObservableObject
 
         // The packs layout: Core's error goes on the strips box while strips apply; otherwise the
         // box that holds the per-box count asks for it.
-        var layoutError = errors.GetValueOrDefault(ProductField.Packs);
+        var layoutError = errors.GetValueOrDefault(ProductField.PackPerBox);
         // The layout error is reworded whenever it goes on a box that holds the per-box count.
         // With 30 and 1 typed, the reworded text goes on the strips box. With 1 and 30, it goes on
         // the per-strip box. With strips, Core's own text stays on the strips box, and the
@@ -869,12 +869,12 @@ public sealed partial class ProductFormViewModel : ObservableObject
         var boxesHint = layoutError == null ? null : "Enter how many " + SmallestPlural + " the box holds: 2 to 1,000";
         StripsError = HasStrips ? layoutError : (BoxCountInFirst ? boxesHint : null);
         PerStripError = HasStrips
-            ? (errors.ContainsKey(ProductField.PerStrip) ? "Enter how many " + SmallestPlural + " a strip holds: 2 to 1,000" : null)
+            ? (errors.ContainsKey(ProductField.PackPerStrip) ? "Enter how many " + SmallestPlural + " a strip holds: 2 to 1,000" : null)
             : (BoxCountInFirst ? null : boxesHint);
-        BoxPriceError = errors.GetValueOrDefault(ProductField.BoxPrice);
-        TabletPriceError = errors.GetValueOrDefault(ProductField.TabletPrice);
-        BoxBarcodeError = errors.GetValueOrDefault(ProductField.BoxBarcode);
-        StripBarcodeError = errors.GetValueOrDefault(ProductField.StripBarcode);
+        BoxPriceError = errors.GetValueOrDefault(ProductField.PackBoxPrice);
+        TabletPriceError = errors.GetValueOrDefault(ProductField.PackTabletPrice);
+        BoxBarcodeError = errors.GetValueOrDefault(ProductField.PackBoxBarcode);
+        StripBarcodeError = errors.GetValueOrDefault(ProductField.PackStripBarcode);
 
         // A problem the user cannot have seen (on the other tab) must not sit unreported: switch
         // to whichever tab holds the first problem, and put the cursor there.
@@ -884,7 +884,7 @@ public sealed partial class ProductFormViewModel : ObservableObject
             // gets the tab switch and the focus.
             var first = errors.Keys.Min();
             // Fields from Packs on live on the Units tab, the box barcode excepted.
-            IsUnitsTab = first >= ProductField.Packs && first != ProductField.BoxBarcode;
+            IsUnitsTab = first >= ProductField.PackPerBox && first != ProductField.PackBoxBarcode;
             FocusRequested?.Invoke(first);
         }
     }

@@ -97,9 +97,9 @@ public sealed partial class PeriodFilter : ObservableObject
     public string Name => Range switch
     {
         SalesRange.Yesterday => "Yesterday",
-        SalesRange.Week      => "Last 7 days",
+        SalesRange.Last7Days      => "Last 7 days",
         SalesRange.Day       => From is not null ? ChosenText : "Today",
-        SalesRange.Month     => "Last 30 days",
+        SalesRange.Last30Days     => "Last 30 days",
         SalesRange.All       => "All dates",
         _                    => "Today",
     };
@@ -108,14 +108,14 @@ public sealed partial class PeriodFilter : ObservableObject
     public string Words => Range switch
     {
         SalesRange.Yesterday => "yesterday",
-        SalesRange.Week      => "in the last 7 days",
+        SalesRange.Last7Days      => "in the last 7 days",
         SalesRange.Day       => From is not null && Days.Item1 == Days.Item2
             ? "on " + Days.Item1.ToString("ddd d MMM", Display)
             : From is not null
                 ? "from " + Days.Item1.ToString("d MMM", Display)
                 + " to " + Days.Item2.ToString("d MMM", Display)
                 : "today",
-        SalesRange.Month     => "in the last 30 days",
+        SalesRange.Last30Days     => "in the last 30 days",
         SalesRange.All       => "on any date",
         _                    => "today",
     };

@@ -88,7 +88,7 @@ public sealed partial class ReturnItemsViewModel : ObservableObject
         : "Bill total Rs " + Money.Format(Context.Sale.Total) + (Context.Sale.Discount > 0 ? " (after a Rs " + Money.Format(Context.Sale.Discount) + " discount)" : string.Empty);
 
     public string? DiscountNote => Context.Sale.Discount > 0
-        ? Context.Mode == RefundDiscountMode.KeepDiscount
+        ? Context.Mode == RefundDiscountMode.Full
             ? "This bill had a discount: items refund their full price (Settings → POS preferences)."
             : "This bill had a discount: each item refunds its price less its share of the discount (Settings → POS preferences)."
         : null;

@@ -116,10 +116,10 @@ public sealed partial class BackupsViewModel(IDailyBackups backups) : Observable
             var outcome = await _backups.RunIfDueAsync(force: true);
             Status = outcome.State switch
             {
-                BackupState.Uploaded => "Backed up at " + DateTime.Now.ToString("h:mm tt", Display) + ".",
+                BackupState.UpToDate => "Backed up at " + DateTime.Now.ToString("h:mm tt", Display) + ".",
                 BackupState.Busy => "Another counter is backing up right now. Try again in a minute.",
                 BackupState.Offline => "No internet: the backup will be sent when this PC connects.",
-                BackupState.NotEntitled => "Cloud backup isn't switched on for this shop. Contact us to turn it on.",
+                BackupState.NotIncluded => "Cloud backup isn't switched on for this shop. Contact us to turn it on.",
                 _ => outcome.Message ?? "The backup couldn't be sent. Try again in a few minutes.",
             };
         }

@@ -100,8 +100,8 @@ public sealed partial class PreferencesViewModel : SettingsFormViewModel
         // RefundDiscountMode.
         RefundModes = new List<SelectOption>
         {
-            new((int)Pos.Core.Sales.RefundDiscountMode.DeductDiscount, "Item price less its share of the discount"),
-            new((int)Pos.Core.Sales.RefundDiscountMode.FullItemPrice, "Full item price"),
+            new((int)Pos.Core.Sales.RefundDiscountMode.Share, "Item price less its share of the discount"),
+            new((int)Pos.Core.Sales.RefundDiscountMode.Full, "Full item price"),
         };
         ReturnDayOptions = Pos.Core.Sales.ReturnWindows.StoreOptions
             .Select(o => new SelectOption(o.Days, o.Label)).ToList();

@@ -77,9 +77,9 @@ public static class ReceiptPreview
             // becomes an empty spacer rather than showing its dashes.
             capped.Add(line.Kind switch
             {
-                ReceiptLineKind.Centered => new PreviewLine(line.Text.Trim(), string.Empty, Bold: true,
+                ReceiptLineKind.Title => new PreviewLine(line.Text.Trim(), string.Empty, Bold: true,
                     Centered: true, Muted: false, Spacer: false, Divider: true, PlainText: null),
-                ReceiptLineKind.FreeformRow => new PreviewLine(line.Text, string.Empty, Bold: true,
+                ReceiptLineKind.Barcode => new PreviewLine(line.Text, string.Empty, Bold: true,
                     Centered: false, Muted: false, Spacer: false, Divider: false, PlainText: line.Text),
                 ReceiptLineKind.Logo => new PreviewLine(string.Empty, string.Empty, Bold: true,
                     Centered: false, Muted: false, Spacer: false, Divider: false, PlainText: null, Logo: line.Logo),

@@ -129,7 +129,7 @@ public sealed partial class ReceiptPrinterViewModel : ObservableObject, ISetting
             {
                 // The placeholder lets Reset find the saved name, so the selection is not blank.
                 // It is listed as not accepting jobs.
-                printers.Insert(0, new PrinterOption(current, string.Empty, PrinterState.NotAccepting));
+                printers.Insert(0, new PrinterOption(current, string.Empty, PrinterState.Offline));
             }
 
             Printers = printers;

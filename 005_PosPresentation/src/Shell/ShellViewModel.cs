@@ -217,7 +217,7 @@ public sealed partial class ShellViewModel : ObservableObject
             ShowBackup(outcome);
             // The daily full backup is tried only when the main backup is up to date or another PC
             // holds the lock, and never during onboarding.
-            if (_daily is not null && !IsOnboarding && outcome.State is BackupState.UpToDate or BackupState.LockedByAnotherPc)
+            if (_daily is not null && !IsOnboarding && outcome.State is BackupState.UpToDate or BackupState.Busy)
             {
                 var daily = await _daily.RunIfDueAsync();
                 // A failed daily upload replaces the row with its message. When files were sent,
@@ -242,7 +242,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Any earlier Backup row is removed and the new one is appended at the end, so the printer
         // stays first and the scanner second.
         var kept = Devices.Where(d => d.Name != "Backup").ToList();
-        if (outcome.State == BackupState.NoConfig)
+        if (outcome.State == BackupState.NotIncluded)
         {
             Devices = kept; // no panel row when the shop has no cloud at all
             return;
@@ -254,7 +254,7 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             BackupState.UpToDate => new DeviceStatus("Backup", DeviceState.Ready,
                 $"All records are backed up to the cloud (last at {last}).{(_daily?.LastUploadUtc is { } d ? " Full backup of the shop at " + d.ToLocalTime().ToString("h:mm tt", DisplayCulture) + "." : string.Empty)}", null),
-            BackupState.LockedByAnotherPc => new DeviceStatus("Backup", DeviceState.Ready, "Another PC of the shop is backing up.", null),
+            BackupState.Busy => new DeviceStatus("Backup", DeviceState.Ready, "Another PC of the shop is backing up.", null),
             BackupState.Offline => new DeviceStatus("Backup", DeviceState.Problem, "No internet: changes are kept on this PC and backed up when it connects." + (last is null ? string.Empty : " Last backup at " + last + "."), null),
             _ => new DeviceStatus("Backup", DeviceState.Problem, outcome.Message ?? "The backup will try again in a few minutes.", null)
         };
@@ -654,8 +654,8 @@ public sealed partial class ShellViewModel : ObservableObject
             // problem.
             var state = check.State switch
             {
-                PrinterState.NotSet => DeviceState.NotConfigured,
-                PrinterState.Idle => DeviceState.Ready,
+                PrinterState.NotSetUp => DeviceState.NotConfigured,
+                PrinterState.Ready => DeviceState.Ready,
                 _ => DeviceState.Problem
             };
             var devices = new List<DeviceStatus> { new("Printer", state, check.Message, null) };

@@ -218,7 +218,7 @@ public sealed partial class ReceiveGoodsViewModel : ObservableObject
             // The product may no longer be in the catalog; the line then falls back to the saved
             // name, a tablet unit, no barcode and no expiry tracking.
             var p = vm._products.FirstOrDefault(p => p.Id == l.ProductId);
-            var line = vm.NewLine(l.ProductId, l.NameSnapshot, p?.Unit ?? ProductUnit.Tablet, p?.Barcode, p?.TrackExpiry ?? false);
+            var line = vm.NewLine(l.ProductId, l.NameSnapshot, p?.Unit ?? ProductUnit.Piece, p?.Barcode, p?.TrackExpiry ?? false);
             line.Packs = p?.Packs;
             line.SellingPrice = p?.Price;
             line.QtyText = l.Qty.ToString(Display);
@@ -267,7 +267,7 @@ public sealed partial class ReceiveGoodsViewModel : ObservableObject
         foreach (var l in ret.Return.Lines.OrderBy(l => l.LineNo))
         {
             var p = vm._products.FirstOrDefault(p => p.Id == l.ProductId);
-            var line = vm.NewLine(l.ProductId, l.NameSnapshot, p?.Unit ?? ProductUnit.Tablet, p?.Barcode, p?.TrackExpiry ?? false);
+            var line = vm.NewLine(l.ProductId, l.NameSnapshot, p?.Unit ?? ProductUnit.Piece, p?.Barcode, p?.TrackExpiry ?? false);
             line.Packs = p?.Packs;
             line.SellingPrice = p?.Price;
             line.QtyText = l.Qty.ToString(Display);

@@ -182,7 +182,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
                 {
                     SupplierDecision.Credit => "Credit agreed",
                     SupplierDecision.Refund => "Refunded",
-                    SupplierDecision.Replace => "Replacement agreed",
+                    SupplierDecision.Replacement => "Replacement agreed",
                     _ => r.Outcome == RejectedOutcome.BackOnSale
                         ? "Rejected by the supplier; put back on sale"
                         : "Rejected by the supplier; written off",
@@ -216,19 +216,19 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
     /// Every action gate also requires WhyReadOnly to be null, so a single read-only reason from
     /// the service turns all of them off. Hand-over needs a requested return with no decision yet.
     /// </summary>
-    public bool CanHandOver => Status == SupplierReturnStatus.Requested
-        && Detail.Return.Decision == SupplierDecision.None
+    public bool CanHandOver => Status == SupplierReturnStatus.Held
+        && Detail.Return.Decision == SupplierDecision.Pending
         && _returns.WhyReadOnly is null;
 
-    public bool CanDecide => Status == SupplierReturnStatus.Collected
-        && Detail.Return.Decision == SupplierDecision.None
+    public bool CanDecide => Status == SupplierReturnStatus.HandedOver
+        && Detail.Return.Decision == SupplierDecision.Pending
         && _returns.WhyReadOnly is null;
 
     /// <summary>
     /// Rejection is open both before and after hand-over, as long as no decision has been recorded.
     /// </summary>
-    public bool CanReject => Status is SupplierReturnStatus.Requested or SupplierReturnStatus.Collected
-        && Detail.Return.Decision == SupplierDecision.None
+    public bool CanReject => Status is SupplierReturnStatus.Held or SupplierReturnStatus.HandedOver
+        && Detail.Return.Decision == SupplierDecision.Pending
         && _returns.WhyReadOnly is null;
 
     /// <summary>
@@ -240,8 +240,8 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
     /// <summary>
     /// A replacement needs a Replace decision while the status is still Requested or Collected.
     /// </summary>
-    public bool CanReceiveReplacement => Status is SupplierReturnStatus.Requested or SupplierReturnStatus.Collected
-        && Detail.Return.Decision == SupplierDecision.Replace
+    public bool CanReceiveReplacement => Status is SupplierReturnStatus.Held or SupplierReturnStatus.HandedOver
+        && Detail.Return.Decision == SupplierDecision.Replacement
         && _returns.WhyReadOnly is null;
 
     /// <summary>
@@ -263,7 +263,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
     /// A one-step return credited at once can be reversed (SUPPLIER RETURNS s7.2).
     /// </summary>
     public bool CanReverse => IsOneStep
-        && Status == SupplierReturnStatus.Claimed
+        && Status == SupplierReturnStatus.Closed
         && Detail.Return.Decision == SupplierDecision.Credit
         && _returns.WhyReadOnly is null;
 

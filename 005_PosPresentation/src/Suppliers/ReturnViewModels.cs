@@ -32,8 +32,8 @@ public sealed record ReasonOption(ReturnReason Value, string Label)
     /// </summary>
     public static readonly IReadOnlyList<ReasonOption> Short = new ReadOnlyCollection<ReasonOption>([..All
             .Where(o => o.Value is
-                ReturnReason.DamagedOnArrival or ReturnReason.WrongQuality or
-                ReturnReason.PastExpiry or ReturnReason.Other)]);
+                ReturnReason.Damaged or ReturnReason.WrongItem or
+                ReturnReason.Expired or ReturnReason.Other)]);
 
     public override string ToString()
     {

@@ -105,8 +105,8 @@ public sealed partial class StatementViewModel : ObservableObject
         var issues = new Dictionary<PaymentField, string>();
         // Both dates are parsed before either is checked, so one message can cover both being
         // missing.
-        var from = SupplierLedgerRules.ParseDate(FromText, DateOnly.MaxValue, issues, PaymentField.Asked);
-        var to = SupplierLedgerRules.ParseDate(ToText, DateOnly.MaxValue, issues, PaymentField.Paid);
+        var from = SupplierLedgerRules.ParseDate(FromText, DateOnly.MaxValue, issues, PaymentField.Date);
+        var to = SupplierLedgerRules.ParseDate(ToText, DateOnly.MaxValue, issues, PaymentField.Date);
 
         //A reversed range is a mistake, not a range with no rows; it says so rather than showing
         //an empty page the shopkeeper would read as there having been no purchases.

@@ -1,5 +1,5 @@
 /*
- * Up adds two business-profile columns to the single-row store table, and Down drops them so the
+ * Up adds five business-profile columns to the single-row store table, and Down drops them so the
  * migration can be reversed.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -31,6 +31,31 @@ namespace Pos.Infrastructure.Persistence.Migrations
                 maxLength: 30,
                 nullable: false,
                 defaultValue: "general");
+
+            // Nullable: a store without a footer line or a logo keeps null.
+            migrationBuilder.AddColumn<string>(
+                name: "receipt_footer",
+                table: "store",
+                type: "character varying(200)",
+                maxLength: 200,
+                nullable: true);
+
+            migrationBuilder.AddColumn<byte[]>(
+                name: "receipt_logo",
+                table: "store",
+                type: "bytea",
+                nullable: true);
+
+            // The default fills the existing row with false; it is dropped right after, because
+            // the model declares no default and the app always sends the value.
+            migrationBuilder.AddColumn<bool>(
+                name: "scan_sound",
+                table: "store",
+                type: "boolean",
+                nullable: false,
+                defaultValue: false);
+
+            migrationBuilder.Sql("alter table store alter column scan_sound drop default;");
         }
 
         /// <inheritdoc />
@@ -43,6 +68,18 @@ namespace Pos.Infrastructure.Persistence.Migrations
 
             migrationBuilder.DropColumn(
                 name: "business_type",
+                table: "store");
+
+            migrationBuilder.DropColumn(
+                name: "receipt_footer",
+                table: "store");
+
+            migrationBuilder.DropColumn(
+                name: "receipt_logo",
+                table: "store");
+
+            migrationBuilder.DropColumn(
+                name: "scan_sound",
                 table: "store");
         }
     }

@@ -11,8 +11,6 @@ using Pos.Infrastructure.Persistence;
 
 namespace Pos.Infrastructure.Persistence.Migrations
 {
-    [DbContext(typeof(PosDbContext))]
-    [Migration("20261114143328_SupplierLedger")]
     public partial class SupplierLedger : Migration
     {
         /// <inheritdoc />
