@@ -88,7 +88,7 @@ public sealed class CloudRestore
         long restored = 0;
         // Paging cursor: the first request sends 0 and each later one sends the previous page's
         // NextAfter. The loop ends on the first page whose NextAfter is null.
-        long? after = 0;
+        long after = 0;
         while (true)
         {
             var result = await _cloud.SnapshotAsync(_licence.DeviceId, deviceToken, after, ct);

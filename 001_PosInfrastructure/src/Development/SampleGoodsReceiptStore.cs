@@ -169,7 +169,7 @@ public sealed class SampleGoodsReceiptStore : IGoodsReceiptStore
         => Task.FromResult<IReadOnlyDictionary<int, decimal?>>(
             productIds.ToDictionary(id => id, id => DevelopmentSeed.Products[id - 1].Cost));
 
-    public async Task<(string ReceiptNo, DateTime PostedAtUtc)?> FindInvoiceAsync(int supplierId,
+    public async Task<(string Number, DateTime Received)?> FindInvoiceAsync(int supplierId,
         string invoiceNo, Guid exceptKey, CancellationToken ct = default)
     {
         await Task.CompletedTask;

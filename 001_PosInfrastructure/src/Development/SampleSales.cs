@@ -381,17 +381,17 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
                 // matched by line id rather than product, so two lines of the same product stay
                 // apart.
                 var raised = mine.SelectMany(r => r.Lines).Where(x => x.SaleLineId == l.Id).Sum(x => x.Qty);
-                return new ReturnableLine(l.Id, l.ProductId, l.NameSnapshot, l.UnitPrice, l.Qty,
+                return new Pos.Core.Sales.ReturnableLine(l.Id, l.ProductId, l.NameSnapshot, l.UnitPrice, l.Qty,
                     raised, l.Amount, category, categoryId ?? DefaultReturnDays, l.PackText,
                     l.PackText is null ? null : PackSizes.Plural(_catalog.SmallestUnitOf(l.ProductId)));
             }).ToList();
 
             // Each past return is counted the same way as in ListAsync: loose lines by quantity
-            // and pack lines as one.
+            // and pack lines, known by the sold line they refund, as one.
             var history = mine.Select(r => new ReturnSummary(
-                r.ReturnNo, r.CreatedAtUtc,
-                r.Lines.Sum(l => l.PackText is null ? l.Qty : 1),
-                r.RefundTotal, r.Cashier)).ToList();
+                r.Id, r.ReturnNo, r.CreatedAtUtc,
+                r.Lines.Sum(l => sale.Lines.FirstOrDefault(s => s.Id == l.SaleLineId)?.PackText is null ? l.Qty : 1),
+                r.RefundTotal, r.Cashier, r.ExchangeSaleId != null)).ToList();
 
             return Task.FromResult(new ReturnContext(
                 new SaleDetail(sale, CounterName),

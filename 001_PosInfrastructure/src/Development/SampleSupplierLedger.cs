@@ -83,7 +83,7 @@ public sealed class SampleSupplierLedger : ISupplierLedgerStore
                 // true for any row that another row names as its target.
                 return new LedgerLine(r.E, target.ReceiptNumber, target.Ref, target.ReturnRef,
                     r.E.ReversesEntryId is null ? null : target.E.Kind,
-                    Reversed: reversed.Contains(r.E.Id));
+                    IsReversed: reversed.Contains(r.E.Id));
             })
             .ToList());
     }

@@ -146,18 +146,18 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
     {
         var r = _returns.FirstOrDefault(x => x.Id == id);
         // The counter label is the same for every return here.
-        return r is null ? null : new ReturnDetail(r, await SupplierName(r.SupplierId), "Counter 02");
+        return r is null ? null : new ReturnDetail(r, await SupplierName(r.SupplierId), "Counter 02", null);
     }
 
     /// <summary>
     /// The receipt id is not used: every receipt gives supplier 1 with the same two lines, named
-    /// from seed products at the index one less than their product ids.
+    /// from seed products at the index one less than their product ids, with no batch or expiry.
     /// </summary>
     public Task<(int SupplierId, IReadOnlyList<ReturnableLine> Lines)?> ReturnableAsync(long receiptId, CancellationToken ct = default)
         => Task.FromResult<(int, IReadOnlyList<ReturnableLine>)?>((1,
             [
-                new ReturnableLine(11, 5, DevelopmentSeed.Products[4].Name, 102, (decimal)8292 / 100),
-                new ReturnableLine(12, 4, DevelopmentSeed.Products[3].Name, 18, 170m),
+                new ReturnableLine(11, 5, DevelopmentSeed.Products[4].Name, 102, (decimal)8292 / 100, null!, null),
+                new ReturnableLine(12, 4, DevelopmentSeed.Products[3].Name, 18, 170m, null!, null),
             ]));
 
     public Task<IReadOnlyDictionary<int, decimal>> LastCostsAsync(int supplierId, IReadOnlyCollection<int> productIds, CancellationToken ct = default)

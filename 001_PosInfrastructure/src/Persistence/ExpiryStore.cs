@@ -1,6 +1,6 @@
 /*
- * Loads expiry data in two queries: every row of FefoBatches as product, expiry and remaining
- * quantity, then the products that track expiry or own a batch. It also loads the store's warning
+ * Loads expiry data in two queries: every row of FefoBatches (the dated lines of posted goods
+ * receipts), then the products that track expiry or own a batch. It also loads the store's warning
  * days. Each call builds and disposes its own context from the stored options.
  */
 using Microsoft.EntityFrameworkCore;
@@ -9,7 +9,7 @@ using Pos.Core.Inventory;
 namespace Pos.Infrastructure.Persistence;
 
 /// <summary>
-/// Reads expiry data by querying FefoBatch and Product separately and
+/// Reads expiry data by querying FefoBatches and Product separately and
 /// joining in memory.
 /// </summary>
 public sealed class ExpiryStore : IExpiryStore
@@ -26,10 +26,7 @@ public sealed class ExpiryStore : IExpiryStore
     {
         await using var db = new PosDbContext(_options);
 
-        var batches = await db.FefoBatches
-            .AsNoTracking()
-            .Select(b => new ExpiryBatch(b.ProductId, b.Expiry, b.Remaining))
-            .ToListAsync(ct);
+        var batches = await db.FefoBatches.ToListAsync(ct);
 
         // Batch product ids widen the product filter, so a product with batches still appears when
         // TrackExpiry is false.
@@ -48,9 +45,9 @@ public sealed class ExpiryStore : IExpiryStore
     {
         await using var db = new PosDbContext(_options);
         var days = await db.Store.AsNoTracking()
-            .Select(s => s.ExpiryWarnDays)
+            .Select(s => (int?)s.ExpiryWarnDays)
             .FirstOrDefaultAsync(ct);
-        // Null, from no store row or an unset value, falls back to 30; a stored 14 returns 14.
+        // Null, from no store row, falls back to 30; a stored 14 returns 14.
         return days ?? 30;
     }
 }

@@ -104,7 +104,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
                        .ToDictionaryAsync(p => p.Id, p => p.Cost, ct);
     }
 
-    public async Task<(string ReceiptNo, DateTime At)?> FindInvoiceAsync(int supplierId, string invoiceNo, Guid exceptKey,
+    public async Task<(string Number, DateTime Received)?> FindInvoiceAsync(int supplierId, string invoiceNo, Guid exceptKey,
                                                                          CancellationToken ct = default)
     {
         await using var db = new PosDbContext(options);
@@ -188,11 +188,11 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         {
             var change = new Pos.Core.Inventory.StockChange(line.ProductId, line.StockQty,
                     Pos.Core.Inventory.MovementKind.In, Received, note,
-                    CreatedBy: saved.PostedBy, CounterId: saved.CounterId,
-                    ReferenceId: saved.Id);
+                    SaleId: null, UserName: saved.PostedBy, CounterId: saved.CounterId,
+                    GoodsReceiptId: saved.Id);
             // Any result other than Applied refuses the whole post, and the undisposed transaction
             // discards the earlier lines' stock.
-            if (await StockLedger.ApplyInTransactionAsync(db, change, forceIn: true, ct) is not StockChangeResult.Applied)
+            if (await StockLedger.ApplyInTransactionAsync(db, change, allowBelowZero: true, ct) is not StockChangeResult.Applied)
                 return new ReceiptOutcome.Refused($"{line.NameSnapshot} no longer exists. Remove it and save again.");
         }
 
@@ -308,11 +308,11 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         {
             var change = new Pos.Core.Inventory.StockChange(line.ProductId, -line.StockQty, Pos.Core.Inventory.MovementKind.In,
                     ReversedReason, note,
-                    CreatedBy: user, CounterId: counterId,
-                    ReferenceId: receipt.Id);
-            // With forceIn false the ledger can refuse a removal; results not matched below count
+                    SaleId: null, UserName: user, CounterId: counterId,
+                    GoodsReceiptId: receipt.Id);
+            // With allowBelowZero false the ledger can refuse a removal; results not matched below count
             // as applied.
-            switch (await StockLedger.ApplyInTransactionAsync(db, change, forceIn: false, ct))
+            switch (await StockLedger.ApplyInTransactionAsync(db, change, allowBelowZero: false, ct))
             {
                 case Pos.Core.Inventory.StockChangeResult.WouldGoBelowZero w:
                     // Rolling back undoes the removals already made for earlier lines, so a

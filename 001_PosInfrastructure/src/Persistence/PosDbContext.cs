@@ -96,6 +96,19 @@ public sealed class PosDbContext(DbContextOptions<PosDbContext> options) : DbCon
 
     public DbSet<GoodsReceiptLine> GoodsReceiptLines => Set<GoodsReceiptLine>();
 
+    /// <summary>
+    /// The batches the expiry report lays stock over: every line of a posted goods receipt that
+    /// carries an expiry date and added stock, with its receipt number, supplier and posting time.
+    /// A query over the tables above, not a table of its own; reversed receipts and drafts drop out.
+    /// </summary>
+    public IQueryable<ExpiryBatch> FefoBatches =>
+        from l in GoodsReceiptLines.AsNoTracking()
+        join r in GoodsReceipts on l.ReceiptId equals r.Id
+        join s in Suppliers on r.SupplierId equals s.Id
+        where r.Status == ReceiptStatus.Posted && l.ExpiryDate != null && l.StockQty > 0
+        select new ExpiryBatch(l.Id, l.ProductId, l.BatchNo!, l.ExpiryDate!.Value, l.StockQty,
+            r.ReceiptNo!, s.Name, r.PostedAtUtc!.Value, r.SupplierId);
+
     public DbSet<SupplierProduct> SupplierProducts => Set<SupplierProduct>();
 
     public DbSet<SupplierReturn> SupplierReturns => Set<SupplierReturn>();

@@ -120,9 +120,9 @@ public sealed class SalesStore : ISalesStore
         foreach (var line in sale.Lines)
         {
             var change = new StockChange(
-                ProductId: line.ProductId, QtyDelta: -line.Qty,
-                Kind: MovementKind.Sale, SaleId: header.Id,
-                Cashier: sale.Cashier, CounterId: sale.CounterId);
+                ProductId: line.ProductId, Delta: -line.Qty,
+                Kind: MovementKind.Sale, Reason: null, Note: null, SaleId: header.Id,
+                UserName: sale.Cashier, CounterId: sale.CounterId);
             // Any result other than Applied throws before the commit. The whole sale is then
             // undone, including the claimed bill number.
             var result = await StockLedger.ApplyInTransactionAsync(db, change, true, ct);

@@ -38,7 +38,7 @@ public static class SessionLoader
             new CashierSession(
                 store?.Name ?? "Store not set up",
                 counter?.Name ?? $"Counter {counterId} (not set up)",
-                SampleData: store?.IsSampleData ?? false),
+                isSampleData: store?.IsSampleData ?? false),
             store?.PrintReceiptByDefault ?? true);
     }
 }

@@ -7,6 +7,7 @@
  * recent movements back with product names.
  */
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Pos.Core.Inventory;
 
 namespace Pos.Infrastructure.Persistence;
@@ -114,12 +115,16 @@ public sealed class StockLedger(DbContextOptions<PosDbContext> options) : IStock
         // The 5000-row limit is applied before the join. Movements with no matching product row
         // drop out of the inner join, so fewer rows can come back.
         var rows = await db.StockMovements.AsNoTracking()
-            .Where(m => m.OccurredUtc >= sinceUtc)
-            .OrderByDescending(m => m.OccurredUtc).Take(HistoryLimit)
-            .Join(db.Products.AsNoTracking(), m => m.ProductId, p => p.Id, (m, p) => new { m, p.Name })
+            .Where(m => m.CreatedAtUtc >= sinceUtc)
+            .OrderByDescending(m => m.CreatedAtUtc).Take(HistoryLimit)
+            .Join(db.Products.AsNoTracking(), m => m.ProductId, p => p.Id, (m, p) => new
+            {
+                m, p.Name, p.Unit, Counter = m.Counter.Name,
+                BillNo = db.Sales.Where(s => s.Id == m.SaleId).Select(s => s.BillNo).FirstOrDefault()
+            })
             .ToListAsync(ct);
-        return rows.Select(x => new MovementItem(x.m.OccurredUtc, x.Name,
-            x.m.Kind, x.m.Delta, x.m.QtyBefore, x.m.QtyAfter, x.m.Note)).ToList();
+        return rows.Select(x => new MovementItem(x.m.Id, x.m.CreatedAtUtc, x.m.ProductId, x.Name, x.Unit,
+            x.m.Kind, x.m.Delta, x.m.Reason, x.m.Note, x.BillNo, x.m.QtyAfter, x.m.UserName, x.Counter)).ToList();
     }
 
     private static void Add(System.Data.Common.DbCommand command, string name, object value)

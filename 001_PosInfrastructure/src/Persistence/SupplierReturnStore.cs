@@ -81,7 +81,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         // Only an active receipt that names this return in ReplacesReturnId counts, so a receipt
         // that was later voided no longer shows against the return.
         var receipt = await db.GoodsReceipts.AsNoTracking()
-            .Where(g => g.ReplacesReturnId == id && g.Status == GoodsReceiptStatus.Active)
+            .Where(g => g.ReplacesReturnId == id && g.Status == ReceiptStatus.Posted)
             .Select(g => g.ReceiptNo).FirstOrDefaultAsync(ct);
         return new ReturnDetail(r, supplier, counter ?? string.Empty, receipt);
     }
@@ -97,7 +97,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         await using var db = new PosDbContext(options);
         var receipt = await db.GoodsReceipts.AsNoTracking()
             .Include(g => g.Lines.OrderBy(l => l.LineNo))
-            .FirstOrDefaultAsync(g => g.Id == receiptId && g.Status == GoodsReceiptStatus.Active, ct);
+            .FirstOrDefaultAsync(g => g.Id == receiptId && g.Status == ReceiptStatus.Posted, ct);
         if (receipt is null) return null;
 
         // Passing null leaves no return out of the count, because nothing is being replaced here.
@@ -296,7 +296,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         {
             var change = new StockChange(line.ProductId, -line.Qty, MovementKind.ToSupplier,
                 SetAside, SupplierReturnRules.MovementNote(saved.ReturnNo, supplierName, line),
-                UserName: saved.SetAsideBy, CounterId: saved.CounterId, SupplierReturnId: saved.Id);
+                SaleId: null, UserName: saved.SetAsideBy, CounterId: saved.CounterId, SupplierReturnId: saved.Id);
             // Setting aside must not drive stock negative. Only the two refusals below stop the
             // save; any other result lets the loop continue.
             switch (await StockLedger.ApplyInTransactionAsync(db, change, false, ct))
@@ -559,9 +559,9 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         foreach (var line in r.Lines.OrderBy(l => l.LineNo))
         {
             var change = new StockChange(line.ProductId, line.Qty, MovementKind.ToSupplier,
-                BackInStock, $"{r.ReturnNo}: {why}", UserName: user, CounterId: counterId,
+                BackInStock, $"{r.ReturnNo}: {why}", SaleId: null, UserName: user, CounterId: counterId,
                 SupplierReturnId: r.Id);
-            if (await StockLedger.ApplyInTransactionAsync(db, change, allowNegative: true, ct)
+            if (await StockLedger.ApplyInTransactionAsync(db, change, allowBelowZero: true, ct)
                 is not StockChangeResult.Applied)
                 return $"{line.NameSnapshot} no longer exists. Nothing changed.";
         }

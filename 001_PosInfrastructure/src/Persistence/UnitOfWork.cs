@@ -148,5 +148,5 @@ internal sealed class StockRepository : IStockRepository
     /// </summary>
     public Task<StockChangeResult> ApplyAsync(StockChange change,
         CancellationToken ct = default) =>
-        StockLedger.ApplyInTransactionAsync(_db, change, reverse: false, ct);
+        StockLedger.ApplyInTransactionAsync(_db, change, allowBelowZero: false, ct);
 }

@@ -172,9 +172,9 @@ public sealed class CounterReceiptPrinter : IReceiptPrinter
         var db = new PosDbContext(_options);
         try
         {
-            // Projecting the nullable ReceiptBorders means both a missing store row and an unset
-            // value fall back to true (borders on).
-            return await db.Store.AsNoTracking().Select(s => s.ReceiptBorders).FirstOrDefaultAsync(ct) ?? true;
+            // Projecting ReceiptBorders as nullable means a missing store row falls back to true
+            // (borders on).
+            return await db.Store.AsNoTracking().Select(s => (bool?)s.ReceiptBorders).FirstOrDefaultAsync(ct) ?? true;
         }
         finally
         {

@@ -27,11 +27,11 @@ public partial class StartupProblemWindow : Window
         // Any outcome not listed gets the generic heading.
         Heading.Text = L.T(result.Outcome switch
         {
-            StartupOutcome.NotSetUp => "This counter isn't set up",
-            StartupOutcome.NoConnection => "Can't reach the store database",
-            StartupOutcome.AppTooOld => "Update POS Desktop on this counter",
-            StartupOutcome.NoUpgradePassword => "Database update stopped",
-            StartupOutcome.MigrationBusy => "Another counter is updating",
+            StartupOutcome.NotConfigured => "This counter isn't set up",
+            StartupOutcome.CannotConnect => "Can't reach the store database",
+            StartupOutcome.NewerSchema => "Update POS Desktop on this counter",
+            StartupOutcome.BackupFailed => "Database update stopped",
+            StartupOutcome.LockTimeout => "Another counter is updating",
             StartupOutcome.MigrationFailed => "Database update failed",
             _ => "POS Desktop can't start",
         });
@@ -48,8 +48,8 @@ public partial class StartupProblemWindow : Window
 
         // The three outcomes that can succeed on a later attempt show Try again; the rest only
         // close.
-        bool retry = result.Outcome is StartupOutcome.NoConnection
-            or StartupOutcome.NoUpgradePassword or StartupOutcome.MigrationBusy;
+        bool retry = result.Outcome is StartupOutcome.CannotConnect
+            or StartupOutcome.BackupFailed or StartupOutcome.LockTimeout;
         RetryButton.Visibility = retry ? Visibility.Visible : Visibility.Collapsed;
         // The XAML makes RetryButton the default, so when it is hidden Enter is moved to Close.
         if (!retry) CloseButton.IsDefault = true;
