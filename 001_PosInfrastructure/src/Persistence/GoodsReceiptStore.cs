@@ -187,7 +187,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         foreach (var line in saved.Lines.Where(l => l.StockQty > 0))
         {
             var change = new Pos.Core.Inventory.StockChange(line.ProductId, line.StockQty,
-                    Pos.Core.Inventory.MovementKind.In, Received, note,
+                    Pos.Core.Inventory.MovementKind.Purchase, Received, note,
                     SaleId: null, UserName: saved.PostedBy, CounterId: saved.CounterId,
                     GoodsReceiptId: saved.Id);
             // Any result other than Applied refuses the whole post, and the undisposed transaction
@@ -303,10 +303,11 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         var note = $"{receipt.ReceiptNo} reversed: {reason}";
         if (note.Length > 250) note = note[..250];
         // The same lines that added stock are taken out again in line order, as negative
-        // quantities of the In kind.
+        // quantities of the Purchase kind, which ck_stock_movements_receipt_link requires of a
+        // movement that names its receipt.
         foreach (var line in receipt.Lines.Where(l => l.StockQty > 0).OrderBy(l => l.LineNo))
         {
-            var change = new Pos.Core.Inventory.StockChange(line.ProductId, -line.StockQty, Pos.Core.Inventory.MovementKind.In,
+            var change = new Pos.Core.Inventory.StockChange(line.ProductId, -line.StockQty, Pos.Core.Inventory.MovementKind.Purchase,
                     ReversedReason, note,
                     SaleId: null, UserName: user, CounterId: counterId,
                     GoodsReceiptId: receipt.Id);
