@@ -65,7 +65,7 @@ public partial class SignInView : UserControl
             if (e.NewValue is true && _vm != null)
                 Dispatcher.BeginInvoke(new Action(() =>
                     OnFocusRequested(_vm.IsAdding ? SignInFocus.NewName
-                        : _vm.SelectedCashier is null ? SignInFocus.PinList : SignInFocus.Pin)),
+                        : _vm.SelectedCashier is null ? SignInFocus.Cashiers : SignInFocus.Pin)),
                     DispatcherPriority.Input);
         };
     }
@@ -94,7 +94,7 @@ public partial class SignInView : UserControl
             case SignInFocus.ConfirmPin:
                 ConfirmPinBox.Focus();
                 break;
-            case SignInFocus.PinList:
+            case SignInFocus.Cashiers:
                 // A null focus target (nothing rendered) would throw.
                 IInputElement next = CashierList.ItemContainerGenerator
                     .ContainerFromIndex(System.Math.Max(CashierList.SelectedIndex, 0))

@@ -5,8 +5,3 @@ public enum InventoryTab { StockLevels, History, Expiry }
 
 /// <summary>Which movements the history lists.</summary>
 public enum HistoryFilter { All, Sales, Adjustments }
-
-/// <summary>
-/// Which products the expiry view lists.
-/// </summary>
-public enum ExpiryFilter { Expired, Soon, All }

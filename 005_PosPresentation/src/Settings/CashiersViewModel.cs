@@ -17,18 +17,6 @@ using Pos.Presentation.Shell;
 namespace Pos.Presentation.Settings;
 
 /// <summary>
-/// What the Cashiers & PIN pane is doing right now. The list is always on
-/// screen; adding a cashier and changing somebody's PIN are the two windows
-/// that open over it.
-/// </summary>
-public enum CashierDialog
-{
-    None,
-    Add,
-    ChangePin,
-}
-
-/// <summary>
 /// Cashiers & PIN: who works the store and the PIN each one signs in with.
 /// They sign in with their name and that PIN, on every counter.
 /// </summary>

@@ -1,6 +1,6 @@
 /*
- * Defines the Save/Discard contract the settings screen calls, and an abstract view model that
- * implements it once for every section. SaveChangesAsync runs through the generated SaveCommand,
+ * Defines an abstract view model that implements the Save/Discard contract the settings screen
+ * calls (ISettingsSection) once for every section. SaveChangesAsync runs through the generated SaveCommand,
  * so IsBusy disables saving while SaveCoreAsync runs, and any exception becomes the SaveFailed
  * message. Subclasses call Changed from their setters, call Saved after a successful write, and
  * restore values in Reset. IsDirty notifications come only from these helpers.
@@ -11,16 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Pos.Presentation.Settings;
-
-/// <summary>
-/// The Save / Discard shape the settings screen expects of a section.
-/// </summary>
-public interface ISettingsSection
-{
-    bool IsDirty { get; }
-    Task<bool> SaveChangesAsync();
-    void DiscardChanges();
-}
 
 /// <summary>
 /// The shared shape of every editable settings section: the dirty flag, the busy-gated save command,

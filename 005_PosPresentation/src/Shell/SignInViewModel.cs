@@ -29,11 +29,6 @@ public enum SignInFocus
     ConfirmPin
 }
 
-/// <summary>What one cell of the PIN display shows.</summary>
-/// <param name="Filled">Whether the cell holds a typed digit.</param>
-/// <param name="Digit">The typed digit when the PIN is shown, otherwise null (the cell renders as a dot).</param>
-public sealed record PinCell(bool Filled, string? Digit);
-
 /// <summary>
 /// The identity gate's VM. Loads the store's cashiers, accepts a 4-digit PIN from the numeric pad or
 /// the keyboard, and offers an inline add-a-cashier form for first-run setup. PIN verification and

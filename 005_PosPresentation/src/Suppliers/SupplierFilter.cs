@@ -1,20 +1,10 @@
 /*
- * Defines the supplier filter kinds and a chip record that pairs one kind with its label and
- * count.
+ * Defines the chip record that pairs one supplier filter kind (SupplierFilter.2.cs) with its
+ * label and count.
  */
 using System.Globalization;
 
 namespace Pos.Presentation.Suppliers;
-
-public enum SupplierFilter
-{
-    Incomplete,
-    Primary,
-    Mismatch,
-    NoPrimary,
-    StockZero,
-    StockRed,
-}
 
 public sealed record SupplierFilterChip(SupplierFilter Filter, string Label, int Count)
 {
