@@ -471,7 +471,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 inventory.ReceiveGoodsRequested += async () =>
                 {
                     Navigate(ModuleId.Suppliers);
-                    await suppliers.StartReceivingAsync();
+                    await suppliers.StartReceivingAsync(supplierId: null);
                 };
                 // Expiring stock can be returned to its supplier from the inventory screen.
                 if (suppliers.HasReturns)
