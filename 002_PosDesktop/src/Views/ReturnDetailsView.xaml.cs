@@ -32,9 +32,9 @@ public partial class ReturnDetailsView : UserControl
 
         Control? target = _vm.Step switch
         {
-            ReturnStep.Confirm => CollectedBox,
-            ReturnStep.Refund => AmountBox,
-            ReturnStep.Rejected => CancelBox,
+            ReturnStep.HandOver => CollectedBox,
+            ReturnStep.Decide => AmountBox,
+            ReturnStep.Reject => CancelBox,
             ReturnStep.Reverse => ReverseBox,
             _ => null,
         };

@@ -914,7 +914,7 @@ public sealed partial class BillingViewModel
     {
         // No sound while a dialog is open, and none when no feedback service was given.
         if (ScanSoundOn && !HasOpenDialog)
-            _scanFeedback?.Play(added ? ScanSound.Added : ScanSound.Unknown);
+            _scanFeedback?.Play(added ? ScanSound.Added : ScanSound.NotAdded);
     }
 
     /// <summary>
