@@ -632,6 +632,9 @@ public sealed partial class ProductFormViewModel : ObservableObject
     /// </summary>
     public decimal? StockLevel { get; }
 
+    /// <summary>True when the form edits a stored product; false when it adds one.</summary>
+    public bool IsEdit => _id is not null;
+
     public bool ShowOpeningStock => !IsEdit;
 
     /// <summary>Worked out as the product is typed: "Adds 3 packs and 4 tablets as Opening stock."

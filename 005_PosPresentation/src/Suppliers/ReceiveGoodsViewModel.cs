@@ -180,6 +180,9 @@ public sealed partial class ReceiveGoodsViewModel : ObservableObject
     public string Title => _replacesReturnNo is { } no ? $"Receive replacement for {no}" :
         _draftId is not null ? "Receive goods · draft" : "Receive goods";
 
+    /// <summary>True when the screen was opened on a saved draft.</summary>
+    public bool IsDraft => _draftId is not null;
+
     /// <summary>A new, empty receipt — with the supplier already chosen when one is given and still active.</summary>
     public static async Task<ReceiveGoodsViewModel> StartAsync(IGoodsReceipts receipts, IProductCatalog catalog,
         DateOnly today, int? supplierId = null)

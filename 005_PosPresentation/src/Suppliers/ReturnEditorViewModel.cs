@@ -242,6 +242,9 @@ public sealed partial class ReturnEditorViewModel : ObservableObject
 
     public string Title => _draftId is null ? "Return to supplier" : "Return to supplier · draft";
 
+    /// <summary>True when the editor was opened on a saved draft.</summary>
+    public bool IsDraft => _draftId is not null;
+
     public bool HasLines => Lines.Count > 0;
     public bool HasMatches => Matches.Count > 0;
 
@@ -258,7 +261,7 @@ public sealed partial class ReturnEditorViewModel : ObservableObject
             // validated quantity, not the typed one, is what is summed.
             var pieces = Lines.Select(l =>
                 SupplierReturnRules.ValidateLine(l.Draft() with { Reason = ReturnReason.Other })
-                    .Value?.Qty ?? 0).Sum();
+                    .Line?.Qty ?? 0).Sum();
             // "tablets" only when every line's product has Packs; one line without it, or no lines
             // at all, gives "pcs".
             bool tablets = Lines.Count > 0
@@ -272,7 +275,7 @@ public sealed partial class ReturnEditorViewModel : ObservableObject
     public string ClaimText
         => "Rs " + Money.Format(Lines.Select(l =>
             SupplierReturnRules.ValidateLine(l.Draft() with { Reason = ReturnReason.Other })
-                .Value?.Amount ?? 0).Sum());
+                .Line?.Amount ?? 0).Sum());
 
     private async Task LoadAsync()
     {

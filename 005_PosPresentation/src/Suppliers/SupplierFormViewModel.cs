@@ -134,6 +134,9 @@ public sealed partial class SupplierFormViewModel : ObservableObject
 
     [ObservableProperty] private string? _openingError;
 
+    /// <summary>True when the form edits a stored supplier; false when it adds one.</summary>
+    public bool IsEdit => _id is not null;
+
     public string OpeningHint => IsEdit
         ? "Only if not entered before: what you owed before the app"
         : "What you already owe this supplier";
