@@ -175,7 +175,7 @@ public sealed partial class AdjustStockViewModel : ObservableObject
 
     public string ReadoutValue =>
         ProductRules.FormatAmount(
-            AdjustmentRules.Readout(QuantityText, Direction, StockNow).Result);
+            AdjustmentRules.Readout(QuantityText, Direction, StockNow).After);
 
     /// <summary>
     /// Any state not listed here, such as a usable result, shows no message.

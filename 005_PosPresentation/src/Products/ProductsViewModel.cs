@@ -310,7 +310,7 @@ public sealed partial class ProductsViewModel : ObservableObject, IModule, IScan
     private bool CanPrintLabels(ProductListItem? row) =>
         _labelSetup is not null && LabelQueue is not null &&
         !string.IsNullOrEmpty((row ?? SelectedRow)?.Barcode) && _licence.CanWrite &&
-        _licence.Has(FeatureKeys.Labels);
+        _licence.Has(Pos.Licensing.Features.Labels);
 
     /// <summary>
     /// The overlay is cleared before the job is enqueued, so the footer and the other panels are

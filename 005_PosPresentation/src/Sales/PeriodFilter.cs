@@ -167,11 +167,11 @@ public sealed partial class PeriodFilter : ObservableObject
                 return new CalendarDay(
                     Date: d,
                     Label: d.Day.ToString(Display),
-                    IsInMonth: d.Month == CalendarMonth.Month,
+                    InMonth: d.Month == CalendarMonth.Month,
                     IsToday: d == Today,
-                    IsPicked: chosen is { } s && (d == s.Item1 || d == s.Item2),
+                    IsSelected: chosen is { } s && (d == s.Item1 || d == s.Item2),
                     IsEnabled: d <= Today,
-                    IsInBetween: chosen is { } s2 && d > s2.Item1 && d < s2.Item2);
+                    InRange: chosen is { } s2 && d > s2.Item1 && d < s2.Item2);
             }).ToList();
         }
     }

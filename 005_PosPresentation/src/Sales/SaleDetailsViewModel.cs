@@ -18,6 +18,7 @@ using CommunityToolkit.Mvvm.Input;
 using Pos.Core.Abstractions;
 using Pos.Core.Billing;
 using Pos.Core.Sales;
+using Pos.Core.Suppliers;
 
 namespace Pos.Presentation.Sales;
 
@@ -128,7 +129,7 @@ public sealed partial class SaleDetailsViewModel : ObservableObject
         // Non-cash payments keep the order of their recorded line numbers, whatever order the
         // collection holds them in.
         OtherPayments = sale.Payments
-            .Where(p => p.Method != PaymentMode.Cash)
+            .Where(p => p.Method != PaymentMethod.Cash)
             .OrderBy(p => p.LineNo)
             .Select(p => new SaleDetailPayment(
                 PaymentModes.Name(p.Method),

@@ -338,12 +338,12 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
     /// <returns>The display row.</returns>
     private SaleRow ToRow(SaleSummary s) => new(
         Id: s.Id,
-        BillCode: "#" + s.BillNo,
+        BillText: "#" + s.BillNo,
         When: WhenText(s.AtUtc),
-        Items: s.Items.ToString("0.###", Display),
-        Total: Money.Format(s.Total),
-        Returned: s.Refunded > 0 ? "Returned · Rs " + Money.Format(s.Refunded) : null,
-        Mode: s.PaymentMode);
+        ItemsText: s.Items.ToString("0.###", Display),
+        TotalText: Money.Format(s.Total),
+        ReturnedText: s.Refunded > 0 ? "Returned · Rs " + Money.Format(s.Refunded) : null,
+        PaymentMode: s.PaymentMode);
 
     /// <summary>
     /// The Open button's CanExecute — the given row, or else the selected one.

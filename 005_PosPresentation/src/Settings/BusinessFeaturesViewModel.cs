@@ -64,7 +64,7 @@ public sealed partial class BusinessFeaturesViewModel : SettingsFormViewModel
         // The reload is skipped while IsDirty, so a type change never discards unsaved ticks. The
         // task is not awaited, and LoadAsync catches its own failures into LoadError.
         if (typeSync is not null)
-            typeSync.TypeChanged += _ => { if (!IsDirty) _ = LoadAsync(); };
+            typeSync.TypeChanged += code => { if (!IsDirty) _ = LoadAsync(); };
     }
 
     public ObservableCollection<BusinessFeatureRow> Features { get; } = new();

@@ -68,26 +68,26 @@ public static class ReceiptPreview
             {
                 // This is added before the separator itself, so the placeholder sits directly
                 // above it.
-                capped.Add(new PreviewLine("… 9 more items", string.Empty, Bold: false, Centered: false,
-                    Muted: true, Spacer: false, Divider: false, PlainText: null));
+                capped.Add(new PreviewLine("… 9 more items", string.Empty, Strong: false, Centered: false,
+                    Muted: true, Rule: false, Barcode: null));
             }
 
-            // Centered lines are trimmed and drawn bold with a divider. Freeform rows also carry
-            // their text as PlainText, and logo lines carry only the logo. An all-dash Text line
+            // Title lines are trimmed and drawn bold and centred with a rule. Barcode rows also carry
+            // their text as Barcode, and logo lines carry only the logo. An all-dash Text line
             // becomes an empty spacer rather than showing its dashes.
             capped.Add(line.Kind switch
             {
-                ReceiptLineKind.Title => new PreviewLine(line.Text.Trim(), string.Empty, Bold: true,
-                    Centered: true, Muted: false, Spacer: false, Divider: true, PlainText: null),
-                ReceiptLineKind.Barcode => new PreviewLine(line.Text, string.Empty, Bold: true,
-                    Centered: false, Muted: false, Spacer: false, Divider: false, PlainText: line.Text),
-                ReceiptLineKind.Logo => new PreviewLine(string.Empty, string.Empty, Bold: true,
-                    Centered: false, Muted: false, Spacer: false, Divider: false, PlainText: null, Logo: line.Logo),
+                ReceiptLineKind.Title => new PreviewLine(line.Text.Trim(), string.Empty, Strong: true,
+                    Centered: true, Muted: false, Rule: true, Barcode: null),
+                ReceiptLineKind.Barcode => new PreviewLine(line.Text, string.Empty, Strong: true,
+                    Centered: false, Muted: false, Rule: false, Barcode: line.Text),
+                ReceiptLineKind.Logo => new PreviewLine(string.Empty, string.Empty, Strong: true,
+                    Centered: false, Muted: false, Rule: false, Barcode: null, Logo: line.Logo),
                 _ => isItemsSeparator
-                    ? new PreviewLine(string.Empty, string.Empty, Bold: false, Centered: false,
-                        Muted: false, Spacer: true, Divider: false, PlainText: null)
-                    : new PreviewLine(line.Text, string.Empty, Bold: false, Centered: line.Bold, Muted: false,
-                        Spacer: false, Divider: false, PlainText: null),
+                    ? new PreviewLine(string.Empty, string.Empty, Strong: false, Centered: false,
+                        Muted: false, Rule: false, Barcode: null)
+                    : new PreviewLine(line.Text, string.Empty, Strong: false, Centered: line.Bold, Muted: false,
+                        Rule: false, Barcode: null),
             });
         }
         return capped;

@@ -633,10 +633,10 @@ public sealed partial class SuppliersViewModel : ObservableObject, IModule, IDia
         var profile = _businessProfiles is null ? null : await _businessProfiles.GetAsync();
         var ed = await ProductFormViewModel.ForAddAsync(
             _catalog,
-            packQuantities: profile?.IsOn("pack_sizes") == true,
-            coverageIsGeneric: profile?.IsOn("generic_rack") == true,
-            categories: _categoryAdmin ?? _catalog as ICategoryAdmin,
-            racks: _rackAdmin ?? _catalog as IRackAdmin);
+            packsAllowed: profile?.IsOn("pack_sizes") == true,
+            genericAllowed: profile?.IsOn("generic_rack") == true,
+            categoryAdmin: _categoryAdmin ?? _catalog as ICategoryAdmin,
+            rackAdmin: _rackAdmin ?? _catalog as IRackAdmin);
 
         // Prefill what the editor already knows.
         if (!string.IsNullOrWhiteSpace(barcode)) ed.UseScannedBarcode(barcode);
