@@ -184,18 +184,19 @@ public static class ReturnRules
 
     /// <summary>
     /// Absorbs per-line rounding into the last line so the stored total is
-    /// exactly what was handed back — no quiet pennies.
+    /// exactly what was handed back — no quiet pennies. A cut larger than the
+    /// last line carries on into the lines before it, none going below zero.
     /// </summary>
     private static List<NewReturnLine> Settle(List<NewReturnLine> lines, decimal total)
     {
         // lines is never empty here, because an empty choice was refused earlier.
         var diff = total - lines.Sum(l => l.Amount);
-        if (diff == 0m)
+        for (var i = lines.Count - 1; i >= 0 && diff != 0m; i--)
         {
-            return lines;
+            var amount = Math.Max(0m, lines[i].Amount + diff);
+            diff -= amount - lines[i].Amount;
+            lines[i] = lines[i] with { Amount = amount };
         }
-        var last = lines[^1];
-        lines[^1] = last with { Amount = Math.Max(0m, last.Amount + diff) };
         return lines;
     }
 
