@@ -69,13 +69,13 @@ public class ReturnRulesTests
     }
 
     [Fact]
-    public void Whole_bill_lands_exactly_on_the_total()
+    public void Whole_bill_in_full_mode_is_pinned_to_what_was_paid()
     {
-        var (ret, _) = Price(Bill(soldUtc: new DateTime(2026, 3, 2, 20, 0, 0, DateTimeKind.Utc)),
+        var (ret, _) = Price(Bill(RefundDiscountMode.Full, soldUtc: new DateTime(2026, 3, 2, 20, 0, 0, DateTimeKind.Utc)),
             new ReturnRequestLine(1, 3m), new ReturnRequestLine(2, 1m));
 
         Assert.Equal(900m, ret!.Total);
-        Assert.Equal(ret.Total, ret.Lines.Sum(l => l.Amount));
+        Assert.Equal([300m, 600m], ret.Lines.Select(l => l.Amount));
     }
 
     [Theory]
