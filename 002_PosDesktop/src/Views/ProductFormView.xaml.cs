@@ -76,11 +76,8 @@ public partial class ProductFormView
             // comes first; otherwise the strip count does.
             ProductField.PackPerBox => DataContext is ProductFormViewModel { HasStrips: false, BoxCountInFirst: false } ? PerStripBox : StripsBox,
             ProductField.PackPerStrip => PerStripBox,
-            ProductField.PackPerBox => BoxPriceBox,
             ProductField.PackBoxPrice => BoxPriceBox,
             ProductField.PackTabletPrice => TabletPriceBox,
-            ProductField.PackPerStrip => PerStripBox,
-            ProductField.Barcode => BarcodeBox,
             _ => LowStockBox,
         }), System.Windows.Threading.DispatcherPriority.Input);
 
