@@ -65,9 +65,11 @@ public sealed class TestShop : IAsyncDisposable
     /// <summary>
     /// A migrated shop with counter 1 and its receipt and label printers set; licensed with the
     /// given features (all of them by default), or unlicensed when <paramref name="features"/> is
-    /// null and <paramref name="licensed"/> false.
+    /// null and <paramref name="licensed"/> false. A given <paramref name="licence"/> is used
+    /// instead, so a second shop can stand for the same PC (device) on another database.
     /// </summary>
-    public static async Task<TestShop> CreateAsync(bool licensed = true, IReadOnlyList<string>? features = null)
+    public static async Task<TestShop> CreateAsync(bool licensed = true, IReadOnlyList<string>? features = null,
+        LicenceGuard? licence = null)
     {
         var database = await TestDatabase.CreateAsync();
         var options = PosDb.Options(database.ConnectionString);
@@ -82,7 +84,7 @@ public sealed class TestShop : IAsyncDisposable
             await db.SaveChangesAsync();
         }
         var startup = await SessionLoader.LoadAsync(options, 1);
-        var licence = TestLicence.Guard(licensed ? features ?? Features.All.Select(f => f.Code).ToList() : null);
+        licence ??= TestLicence.Guard(licensed ? features ?? Features.All.Select(f => f.Code).ToList() : null);
         var printer = new TestPrinter();
         var services = BuildServices(database.ConnectionString, startup, licence, printer);
         return new TestShop(database, services, startup, licence, printer);
