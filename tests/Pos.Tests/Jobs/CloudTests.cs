@@ -107,8 +107,8 @@ public class CloudTests
         Assert.Null(backups.Problem);
 
         await using var other = await TestShop.CreateAsync(licence: shop.Licence);
-        var daily = new DailyBackups(other.ConnectionString, HttpCloudClient.Create(), other.Licence, null,
-            Directory.CreateTempSubdirectory("pos-app-").FullName);
+        var appFolder = Directory.CreateTempSubdirectory("pos-app-");
+        var daily = new DailyBackups(other.ConnectionString, HttpCloudClient.Create(), other.Licence, null, appFolder.FullName);
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             daily.RestoreAsync(today.AddDays(-1), keepSafetyCopy: false));
         Assert.Contains("There is no backup for", missing.Message);
@@ -119,6 +119,7 @@ public class CloudTests
         Assert.Equal("The shop's records are restored.", steps[^1]);
         await using var restored = other.Db();
         Assert.Equal("Tea 100g", (await restored.Products.SingleAsync()).Name);
+        appFolder.Delete(recursive: true);
     }
 
     /// <summary>The latest code the stand-in would have e-mailed to this address.</summary>
