@@ -65,9 +65,11 @@ public sealed class TestShop : IAsyncDisposable
     /// <summary>
     /// A migrated shop with counter 1 and its receipt and label printers set; licensed with the
     /// given features (all of them by default), or unlicensed when <paramref name="features"/> is
-    /// null and <paramref name="licensed"/> false.
+    /// null and <paramref name="licensed"/> false. The shop reads the time from
+    /// <paramref name="clock"/> when one is given, else from the system clock.
     /// </summary>
-    public static async Task<TestShop> CreateAsync(bool licensed = true, IReadOnlyList<string>? features = null)
+    public static async Task<TestShop> CreateAsync(bool licensed = true, IReadOnlyList<string>? features = null,
+        IClock? clock = null)
     {
         var database = await TestDatabase.CreateAsync();
         var options = PosDb.Options(database.ConnectionString);
@@ -84,18 +86,18 @@ public sealed class TestShop : IAsyncDisposable
         var startup = await SessionLoader.LoadAsync(options, 1);
         var licence = TestLicence.Guard(licensed ? features ?? Features.All.Select(f => f.Code).ToList() : null);
         var printer = new TestPrinter();
-        var services = BuildServices(database.ConnectionString, startup, licence, printer);
+        var services = BuildServices(database.ConnectionString, startup, licence, printer, clock ?? new SystemClock());
         return new TestShop(database, services, startup, licence, printer);
     }
 
     /// <summary>App.BuildServices, registration for registration, with the test's ports.</summary>
     private static ServiceProvider BuildServices(string connectionString, StartupSession startup,
-        LicenceGuard licence, TestPrinter printer)
+        LicenceGuard licence, TestPrinter printer, IClock clock)
     {
         var services = new ServiceCollection();
         services.AddSingleton(licence);
         services.AddSingleton<ILicenceGate>(licence);
-        services.AddSingleton<IClock, SystemClock>();
+        services.AddSingleton(clock);
         services.AddSingleton(startup.Session);
         services.AddSingleton<ISessionContext>(startup.Session);
 
@@ -222,7 +224,10 @@ public sealed class TestPrinter : IRawPrinterPort, IDriverReceiptPort
     public List<(string Printer, string Document, byte[] Data)> Sent { get; } = [];
     public List<(string Printer, string Document, IReadOnlyList<ReceiptLine> Lines)> Drawn { get; } = [];
 
-    public SpoolerStatus Status(string printerName) => new(SpoolerState.Ready);
+    /// <summary>What every printer answers when asked for its status; Ready unless a test says otherwise.</summary>
+    public SpoolerState State { get; set; } = SpoolerState.Ready;
+
+    public SpoolerStatus Status(string printerName) => new(State);
 
     public IReadOnlyList<SpoolerPrinter> List() =>
     [
@@ -239,6 +244,12 @@ public sealed class TestPrinter : IRawPrinterPort, IDriverReceiptPort
     public string TextSentTo(string printerName) => string.Concat(Sent
         .Where(s => s.Printer == printerName)
         .Select(s => System.Text.Encoding.Latin1.GetString(s.Data)));
+}
+
+/// <summary>A clock a test sets and moves on.</summary>
+public sealed class TestClock(DateTimeOffset now) : IClock
+{
+    public DateTimeOffset Now { get; set; } = now;
 }
 
 /// <summary>Licences signed with a key pair made here, never the program's own key.</summary>
