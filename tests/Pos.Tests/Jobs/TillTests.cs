@@ -11,7 +11,10 @@ using Xunit;
 
 namespace Pos.Tests.Jobs;
 
-/// <summary>The till's jobs: sign-in, calculator, lookup, billing, returns at the till and sales.</summary>
+/// <summary>The till's jobs: sign-in, calculator, lookup, billing, returns at the till and sales. Runs
+/// alone: the sign-in test switches the program-wide language to Urdu and back.</summary>
+[CollectionDefinition(nameof(TillTests), DisableParallelization = true)]
+[Collection(nameof(TillTests))]
 public class TillTests
 {
     private const string Milk = "4006381333931", Tea = "5901234123457", StoreName = "Corner Mart";
