@@ -51,6 +51,105 @@ public class SupplierTests
         Assert.Equal(("Lahore", 30, "Ayesha Khan"), (stored.City, stored.CreditDays, stored.UpdatedBy));
     }
 
+    [Fact]
+    public async Task Goods_received_with_two_lines_post_then_reverse_and_a_draft_saves_and_deletes()
+    {
+        await using var shop = await TestShop.CreateAsync();
+        var (vm, supplier, tablets, soap) = await StockedShopAsync(shop);
+
+        await vm.ReceiveFromCommand.ExecuteAsync(vm.Rows.Single());
+        var editor = vm.Editor!;
+        await editor.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(GoodsReceiptRules.NoLines, editor.LinesError);
+        await FillReceiptAsync(vm, editor);
+        await editor.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.Editor is null && vm.Receipts!.SelectedRow is not null);
+
+        var row = vm.Receipts!.SelectedRow!;
+        Assert.Equal((ReceiptStatus.Posted, "600", "INV-1"), (row.Status, row.Total, row.Invoice));
+        Assert.Equal((10m, 5m), await StockAsync(shop, tablets, soap));
+        Assert.Equal(600m, await BalanceAsync(vm, supplier));
+
+        await vm.OpenReceiptCommand.ExecuteAsync(row);
+        var details = vm.Details!;
+        Assert.Equal("Batch B7 · expires 31 Dec 2030", details.Lines.Single(l => l.Name == "Panadol").Expiry);
+        details.StartReverseCommand.Execute(null);
+        await details.ConfirmReverseCommand.ExecuteAsync(null);
+        Assert.Equal(GoodsReceiptRules.ReasonRequired, details.ReverseError);
+        details.ReasonText = "Wrong delivery";
+        await details.ConfirmReverseCommand.ExecuteAsync(null);
+        await Until(() => vm.Details is null && vm.Receipts.SelectedRow?.Status == ReceiptStatus.Reversed);
+        Assert.Equal((0m, 0m), await StockAsync(shop, tablets, soap));
+        Assert.Equal(0m, await BalanceAsync(vm, supplier));
+
+        await vm.ReceiveFromCommand.ExecuteAsync(vm.Rows.Single());
+        await FillReceiptAsync(vm, vm.Editor!);
+        await vm.Editor!.SaveDraftCommand.ExecuteAsync(null);
+        await Until(() => vm.Editor is null && vm.Receipts.SelectedRow?.Status == ReceiptStatus.Draft);
+        await vm.OpenReceiptCommand.ExecuteAsync(vm.Receipts.SelectedRow);
+        Assert.True(vm.Editor!.IsDraft);
+        Assert.Equal(2, vm.Editor.Lines.Count);
+        await vm.Editor.DeleteDraftCommand.ExecuteAsync(null);
+        await Until(() => vm.Editor is null && vm.Receipts.Rows.Count == 1);
+        Assert.Equal((0m, 0m), await StockAsync(shop, tablets, soap));
+    }
+
+    private const string SoapBarcode = "5012345678900";
+
+    /// <summary>
+    /// An owner signed in, one supplier added through the form, and two products: Panadol, which
+    /// keeps expiry dates, and soap with a barcode.
+    /// </summary>
+    private static async Task<(SuppliersViewModel Vm, int Supplier, int Tablets, int Soap)> StockedShopAsync(TestShop shop)
+    {
+        await shop.SignInOwnerAsync();
+        var category = (CategoryResult.Saved)await shop.Get<ICategoryAdmin>().AddAsync("Medicines");
+        var catalog = shop.Get<IProductCatalog>();
+        async Task<int> Product(string name, string? barcode, bool expiry) =>
+            ((SaveProductResult.Saved)await catalog.SaveAsync(new ProductDraft
+            {
+                Name = name, Barcode = barcode, CategoryId = category.Category.Id, PriceText = "80", TrackExpiry = expiry,
+            }, null)).Product.Id;
+        var tablets = await Product("Panadol", null, true);
+        var soap = await Product("Soap", SoapBarcode, false);
+
+        var vm = shop.Module<SuppliersViewModel>();
+        await vm.ActivateAsync();
+        vm.AddCommand.Execute(null);
+        vm.Form!.Name = "Star Traders";
+        await vm.Form.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.Form is null && vm.Rows.Count == 1);
+        return (vm, vm.Rows[0].Id, tablets, soap);
+    }
+
+    /// <summary>Ten Panadol at 50 found by search with batch and expiry, five soap at 20 scanned: Rs 600.</summary>
+    private static async Task FillReceiptAsync(SuppliersViewModel vm, ReceiveGoodsViewModel editor)
+    {
+        editor.InvoiceNo = "INV-1";
+        editor.SearchText = "pana";
+        await editor.AddMatchCommand.ExecuteAsync(null);
+        var tablets = editor.Lines.Single();
+        (tablets.QtyText, tablets.CostText, tablets.ExpiryText, tablets.BatchText) = ("10", "50", "31/12/2030", "B7");
+        vm.OnScanned(SoapBarcode);
+        await Until(() => editor.Lines.Count == 2);
+        (editor.Lines[1].QtyText, editor.Lines[1].CostText) = ("5", "20");
+        Assert.Equal("Rs 600", editor.TotalText);
+    }
+
+    private static async Task<(decimal, decimal)> StockAsync(TestShop shop, int first, int second)
+    {
+        var products = await shop.Get<IProductCatalog>().ListAsync();
+        return (products.Single(p => p.Id == first).StockQty, products.Single(p => p.Id == second).StockQty);
+    }
+
+    /// <summary>What the money owed page says the shop owes the supplier.</summary>
+    private static async Task<decimal> BalanceAsync(SuppliersViewModel vm, int supplier)
+    {
+        vm.MoneyOwed!.ChooseFilterCommand.Execute(AccountFilter.All);
+        await vm.MoneyOwed.ReloadAsync();
+        return vm.MoneyOwed.Rows.Single(r => r.SupplierId == supplier).Account.Balance;
+    }
+
     /// <summary>Waits for what an async-void Closed handler finishes after the command returned.</summary>
     private static async Task Until(Func<bool> done)
     {
