@@ -94,6 +94,69 @@ public class SupplierTests
         Assert.Equal((0m, 0m), await StockAsync(shop, tablets, soap));
     }
 
+    [Fact]
+    public async Task Supplier_return_from_a_receipt_credits_then_reverses_and_a_set_aside_one_is_handed_over_decided_and_printed()
+    {
+        await using var shop = await TestShop.CreateAsync();
+        var (vm, supplier, tablets, soap) = await StockedShopAsync(shop);
+        await PostReceiptAsync(vm);
+
+        var editor = await ReturnFromReceiptAsync(vm);
+        Assert.Equal(2, editor.Lines.Count);
+        (editor.Lines[0].QtyText, editor.Lines[0].Reason) = ("11", ReasonOption.All.Single(r => r.Value == ReturnReason.Damaged));
+        await editor.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("Only 10 of Panadol from that delivery can still go back. Nothing was saved.", editor.FormError);
+        editor.Lines[0].QtyText = "4";
+        await editor.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.ReturnEditor is null && vm.ReturnsList!.SelectedRow is not null);
+        Assert.Equal(("Returned", "200"), (vm.ReturnsList!.SelectedRow!.StatusText, vm.ReturnsList.SelectedRow.Claim));
+        Assert.Equal((6m, 5m), await StockAsync(shop, tablets, soap));
+        Assert.Equal(400m, await BalanceAsync(vm, supplier));
+
+        var details = await OpenReturnAsync(vm, vm.ReturnsList.SelectedRow);
+        Assert.True(details.CanReverse);
+        details.OpenCommand.Execute(ReturnStep.Reverse);
+        details.NoteText = "Counted wrong";
+        await details.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("Reversed", details.StatusText);
+        details.CloseCommand.Execute(null);
+        Assert.Equal((10m, 5m), await StockAsync(shop, tablets, soap));
+        Assert.Equal(600m, await BalanceAsync(vm, supplier));
+
+        // The editor offers only "return now"; setting aside is the service's, from the editor's line.
+        editor = await ReturnFromReceiptAsync(vm);
+        (editor.Lines[1].QtyText, editor.Lines[1].Reason) = ("2", ReasonOption.All.Single(r => r.Value == ReturnReason.WrongItem));
+        var held = await shop.Get<ISupplierReturns>().SetAsideAsync(new ReturnDraft
+        {
+            ClientKey = Guid.NewGuid(), SupplierId = editor.SupplierId, Lines = [editor.Lines[1].Draft()],
+        });
+        editor.CloseCommand.Execute(null);
+        editor.DiscardCommand.Execute(null);
+        await Until(() => vm.ReturnEditor is null);
+        Assert.Equal((10m, 3m), await StockAsync(shop, tablets, soap));
+
+        await vm.ReturnsList.ReloadAsync(((SupplierReturnResult.Saved)held).Return.Id);
+        details = await OpenReturnAsync(vm, vm.ReturnsList.SelectedRow!);
+        details.OpenCommand.Execute(ReturnStep.HandOver);
+        await details.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(SupplierReturnRules.CollectedByRequired, details.StepError);
+        details.CollectedBy = "Imran";
+        await details.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(("With supplier", null), (details.StatusText, details.PrintProblem));
+        var note = shop.Printer.Sent.Single();
+        Assert.Equal((TestShop.ReceiptPrinterName, "Supplier return " + details.Detail.Return.ReturnNo), (note.Printer, note.Document));
+        Assert.Contains("Imran", shop.Printer.TextSentTo(TestShop.ReceiptPrinterName));
+
+        details.OpenCommand.Execute(ReturnStep.Decide);
+        Assert.Equal("40", details.AmountText);
+        await details.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(("Returned", "Credit agreed Rs 40"), (details.StatusText, details.AgreedText));
+        Assert.Equal(560m, await BalanceAsync(vm, supplier));
+        await details.PrintCommand.ExecuteAsync(null);
+        Assert.Null(details.PrintProblem);
+        Assert.Equal(2, shop.Printer.Sent.Count(d => d.Document == note.Document));
+    }
+
     private const string SoapBarcode = "5012345678900";
 
     /// <summary>
@@ -134,6 +197,31 @@ public class SupplierTests
         await Until(() => editor.Lines.Count == 2);
         (editor.Lines[1].QtyText, editor.Lines[1].CostText) = ("5", "20");
         Assert.Equal("Rs 600", editor.TotalText);
+    }
+
+    /// <summary>Posts <see cref="FillReceiptAsync"/>'s receipt from the suppliers list.</summary>
+    private static async Task PostReceiptAsync(SuppliersViewModel vm)
+    {
+        await vm.ReceiveFromCommand.ExecuteAsync(vm.Rows.Single());
+        await FillReceiptAsync(vm, vm.Editor!);
+        await vm.Editor!.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.Editor is null && vm.Receipts!.SelectedRow is not null);
+    }
+
+    /// <summary>"Return items" on the posted receipt's details.</summary>
+    private static async Task<ReturnEditorViewModel> ReturnFromReceiptAsync(SuppliersViewModel vm)
+    {
+        vm.ShowPageCommand.Execute(SuppliersPage.Receipts);
+        await vm.OpenReceiptCommand.ExecuteAsync(vm.Receipts!.Rows.Single(r => r.Status == ReceiptStatus.Posted));
+        vm.Details!.ReturnItemsCommand.Execute(null);
+        await Until(() => vm.ReturnEditor is not null);
+        return vm.ReturnEditor!;
+    }
+
+    private static async Task<ReturnDetailsViewModel> OpenReturnAsync(SuppliersViewModel vm, ReturnRow row)
+    {
+        await vm.OpenReturnCommand.ExecuteAsync(row);
+        return vm.ReturnDetails!;
     }
 
     private static async Task<(decimal, decimal)> StockAsync(TestShop shop, int first, int second)
