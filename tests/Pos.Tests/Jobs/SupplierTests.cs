@@ -157,6 +157,57 @@ public class SupplierTests
         Assert.Equal(2, shop.Printer.Sent.Count(d => d.Document == note.Document));
     }
 
+    [Fact]
+    public async Task Money_owed_paid_down_and_the_statement_lists_prints_exports_and_reverses()
+    {
+        await using var shop = await TestShop.CreateAsync();
+        var (vm, supplier, _, _) = await StockedShopAsync(shop);
+        await PostReceiptAsync(vm);
+        var editor = await ReturnFromReceiptAsync(vm);
+        editor.Lines[0].QtyText = "4";
+        await editor.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.ReturnEditor is null);
+
+        vm.ShowPageCommand.Execute(SuppliersPage.MoneyOwed);
+        await vm.MoneyOwed!.ReloadAsync();
+        var row = vm.MoneyOwed.Rows.Single();
+        Assert.Equal("Rs 400", row.Balance);
+        vm.RecordPaymentCommand.Execute(row);
+        var payment = vm.Payment!;
+        payment.AmountText = "abc";
+        await payment.SaveCommand.ExecuteAsync(null);
+        Assert.NotNull(payment.AmountError);
+        (payment.AmountText, payment.Method, payment.Reference) = ("150", payment.Methods[0], "CHQ-9");
+        await payment.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.Payment is null && vm.MoneyOwed.Rows.Single().Balance == "Rs 250");
+
+        await vm.OpenStatementCommand.ExecuteAsync(vm.MoneyOwed.Rows.Single());
+        var statement = vm.StatementView!;
+        Assert.Equal([("Bill G01-000001 · invoice INV-1", "600", ""), ("Credit on return SR01-000001", "", "200"), ("Payment · Cash · ref CHQ-9", "", "150")],
+            statement.Rows.Select(r => (r.Text, r.Charge, r.Paid)));
+        Assert.Equal("Rs 250", statement.Closing);
+        await statement.PrintCommand.ExecuteAsync(null);
+        Assert.Equal("Sent to the receipt printer.", statement.Message);
+        Assert.Equal("Statement S-0001", shop.Printer.Sent.Last().Document);
+        string? csv = null;
+        statement.ExportRequested += (_, text) => csv = text;
+        statement.ExportCommand.Execute(null);
+        var csvRows = csv!.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries)[2..^1];
+        Assert.Equal(["\"Bill G01-000001 · invoice INV-1\",600.00,,600.00", "\"Credit on return SR01-000001\",,200.00,400.00",
+            "\"Payment · Cash · ref CHQ-9\",,150.00,250.00"], csvRows.Select(l => l[(l.IndexOf(',') + 1)..]));
+        Assert.EndsWith(",250.00", csv.TrimEnd());
+
+        var paid = statement.Rows.Single(r => r.CanReverse);
+        statement.StartReverseCommand.Execute(paid);
+        statement.Reason = "Cheque bounced";
+        await statement.ConfirmReverseCommand.ExecuteAsync(null);
+        Assert.Equal("Rs 400", statement.Closing);
+        Assert.True(statement.Rows.Single(r => r.Id == paid.Id).IsReversed);
+        statement.CloseCommand.Execute(null);
+        await Until(() => vm.StatementView is null && vm.MoneyOwed.Rows.Single().Balance == "Rs 400");
+        Assert.Equal(400m, await BalanceAsync(vm, supplier));
+    }
+
     private const string SoapBarcode = "5012345678900";
 
     /// <summary>
