@@ -135,8 +135,9 @@ public class SupplierTests
         await Until(() => vm.ReturnEditor is null);
         Assert.Equal((10m, 3m), await StockAsync(shop, tablets, soap));
 
-        await vm.ReturnsList.ReloadAsync(((SupplierReturnResult.Saved)held).Return.Id);
-        details = await OpenReturnAsync(vm, vm.ReturnsList.SelectedRow!);
+        var heldId = ((SupplierReturnResult.Saved)held).Return.Id;
+        await vm.ReturnsList.ReloadAsync(heldId);
+        details = await OpenReturnAsync(vm, vm.ReturnsList.Rows.Single(r => r.Id == heldId));
         details.OpenCommand.Execute(ReturnStep.HandOver);
         await details.ConfirmCommand.ExecuteAsync(null);
         Assert.Equal(SupplierReturnRules.CollectedByRequired, details.StepError);
