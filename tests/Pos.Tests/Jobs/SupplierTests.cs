@@ -69,6 +69,8 @@ public class SupplierTests
         Assert.Equal((ReceiptStatus.Posted, "600", "INV-1"), (row.Status, row.Total, row.Invoice));
         Assert.Equal((10m, 5m), await StockAsync(shop, tablets, soap));
         Assert.Equal(600m, await BalanceAsync(vm, supplier));
+        var catalog = shop.Get<IProductCatalog>();
+        Assert.Equal((50m, 20m), ((await catalog.GetAsync(tablets))!.Cost, (await catalog.GetAsync(soap))!.Cost));
 
         await vm.OpenReceiptCommand.ExecuteAsync(row);
         var details = vm.Details!;
@@ -177,7 +179,7 @@ public class SupplierTests
         var payment = vm.Payment!;
         payment.AmountText = "abc";
         await payment.SaveCommand.ExecuteAsync(null);
-        Assert.NotNull(payment.AmountError);
+        Assert.Equal((SupplierLedgerRules.AmountInvalid, SupplierLedgerRules.MethodRequired), (payment.AmountError, payment.MethodError));
         (payment.AmountText, payment.Method, payment.Reference) = ("150", payment.Methods[0], "CHQ-9");
         await payment.SaveCommand.ExecuteAsync(null);
         await Until(() => vm.Payment is null && vm.MoneyOwed.Rows.Single().Balance == "Rs 250");
