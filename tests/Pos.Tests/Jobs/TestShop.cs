@@ -72,6 +72,9 @@ public sealed class TestShop : IAsyncDisposable
     public static async Task<TestShop> CreateAsync(bool licensed = true, IReadOnlyList<string>? features = null,
         LicenceGuard? licence = null, IClock? clock = null)
     {
+        // The cloud calls go to the stand-in run-tests.sh starts, never to the shipped address.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("POS_CLOUD_URL")))
+            throw new InvalidOperationException("POS_CLOUD_URL is not set: run the tests through run-tests.sh.");
         var database = await TestDatabase.CreateAsync();
         var options = PosDb.Options(database.ConnectionString);
         await using (var db = new PosDbContext(options))
