@@ -186,8 +186,8 @@ public sealed class PosDbContext(DbContextOptions<PosDbContext> options) : DbCon
             // reject 0 anyway.
             e.Property(x => x.ExpiryWarnDays).HasDefaultValue(30);
             // LowerEnum is the converter defined at the bottom of this class. It writes
-            // ToString().ToLowerInvariant(), so RefundDiscountMode.Share is stored as "pro". It
-            // reads back with Enum.Parse ignoring case, which means "PRO" in the column still
+            // ToString().ToLowerInvariant(), so RefundDiscountMode.Share is stored as "share". It
+            // reads back with Enum.Parse ignoring case, which means "SHARE" in the column still
             // loads.
             e.Property(x => x.RefundDiscountMode).HasConversion(LowerEnum<RefundDiscountMode>())
                 .HasMaxLength(8).HasDefaultValue(RefundDiscountMode.Share);

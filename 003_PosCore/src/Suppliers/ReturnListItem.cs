@@ -20,7 +20,7 @@ public sealed record ReturnListItem(
     public string StatusText => SupplierReturnRules.StatusText(
         new SupplierReturn { Status = Status, Decision = Decision, Outcome = Outcome, CreatedBy = By });
     /// <summary>
-    /// Only Draft and Sent count as open.
+    /// Only Draft and HandedOver (sent to the supplier) count as open.
     /// </summary>
     public bool IsOpen => Status is SupplierReturnStatus.Draft or SupplierReturnStatus.HandedOver;
 }
