@@ -93,6 +93,8 @@ public class TillTests
         {
             await shell.ToggleLanguageCommand.ExecuteAsync(null);
             Assert.True(L.IsUrdu);
+            Assert.Equal("اکثر بکنے والی", shop.Module<BillingViewModel>().Chips[0].Label);
+            Assert.Equal("5 میں سے 2", L.T("2 of 5"));
             await using (var db = shop.Db())
                 Assert.Equal(UiLanguage.Urdu, (await db.Cashiers.SingleAsync()).Language);
         }
