@@ -1,14 +1,50 @@
 /*
  * The products list; everything shown comes from bindings to ProductsViewModel.
+ * Between Loaded and Unloaded the window's PreviewKeyDown is hooked, so F2 (search) and Ctrl+N
+ * (add product) work wherever focus sits; Enter on the list edits the selected row.
  */
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using Pos.Presentation.Products;
 
 namespace Pos.Desktop.Views;
 
 public partial class ProductsView : UserControl
 {
+    /// <summary>The window whose PreviewKeyDown was hooked, so Unloaded detaches from that one.</summary>
+    private Window? _window;
+
     public ProductsView()
     {
         InitializeComponent();
+        Loaded += (_, _) =>
+        {
+            _window = Window.GetWindow(this);
+            if (_window is not null) _window.PreviewKeyDown += OnWindowKeyDown;
+        };
+        Unloaded += (_, _) =>
+        {
+            if (_window is not null) _window.PreviewKeyDown -= OnWindowKeyDown;
+            _window = null;
+        };
+    }
+
+    private void OnWindowKeyDown(object sender, KeyEventArgs e)
+    {
+        // The form and the label editor own the keyboard while open, as does the lookup.
+        if (DataContext is not ProductsViewModel vm || vm.HasOpenDialog || !IsVisible || e.Handled
+            || MainWindow.LookupOpenOver(this)) return;
+        if (e.Key == Key.F2 && Keyboard.Modifiers == ModifierKeys.None)
+        {
+            SearchBox.Focus();
+            SearchBox.SelectAll();
+        }
+        else if (e.Key == Key.N && Keyboard.Modifiers == ModifierKeys.Control)
+        {
+            if (vm.AddCommand.CanExecute(null)) vm.AddCommand.Execute(null);
+        }
+        else return;
+        e.Handled = true;
     }
 }
