@@ -2,7 +2,9 @@
  * Everything shown comes from bindings to ReceiveGoodsViewModel; the code here only routes its keys.
  * Ctrl+Enter saves the receipt, Ctrl+S saves a draft and F2 puts the cursor in the search box, all
  * seen before the focused control; Esc closes on the way back up, after an open drop-down closed.
+ * The cursor starts in the search box and moves where the view model asks, after layout.
  */
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Pos.Presentation.Suppliers;
@@ -11,10 +13,25 @@ namespace Pos.Desktop.Views;
 
 public partial class ReceiveGoodsView : UserControl
 {
+    private ReceiveGoodsViewModel? _vm;
+
     public ReceiveGoodsView()
     {
         InitializeComponent();
         PreviewKeyDown += OnPreviewKeyDown;
+        DataContextChanged += (_, _) =>
+        {
+            if (_vm is not null)
+            {
+                _vm.FocusSearchRequested -= FocusSearch;
+                _vm.FocusLineRequested -= OnFocusLine;
+            }
+            _vm = DataContext as ReceiveGoodsViewModel;
+            if (_vm is null) return;
+            _vm.FocusSearchRequested += FocusSearch;
+            _vm.FocusLineRequested += OnFocusLine;
+            FocusSearch();
+        };
         KeyDown += (_, e) =>
         {
             // Close answers an open discard prompt first.
@@ -36,10 +53,28 @@ public partial class ReceiveGoodsView : UserControl
         // F2 does nothing while the discard prompt is open.
         else if (e.Key == Key.F2 && !vm.IsDiscardPromptOpen)
         {
-            SearchBox.Focus();
-            SearchBox.SelectAll();
+            FocusSearch();
         }
         else return;
         e.Handled = true;
     }
+
+    private void FocusSearch() => Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
+    {
+        SearchBox.Focus();
+        SearchBox.SelectAll();
+    });
+
+    private void OnFocusLine(ReceiptLineViewModel line) => Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
+    {
+        // Layout first, so a line that was only just added has a container.
+        LinesList.UpdateLayout();
+        if (LinesList.ItemContainerGenerator.ContainerFromItem(line) is FrameworkElement container
+            && ReturnEditorView.Find(container) is { } qty)
+        {
+            qty.BringIntoView();
+            qty.Focus();
+            qty.SelectAll();
+        }
+    });
 }

@@ -152,7 +152,7 @@ public partial class ReturnEditorView : UserControl
     /// Searches the visual tree depth first and returns the first TextBox named QtyBox, or null if
     /// there is none.
     /// </summary>
-    private static TextBox? Find(DependencyObject root)
+    internal static TextBox? Find(DependencyObject root)
     {
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
         {
