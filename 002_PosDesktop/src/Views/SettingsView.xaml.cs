@@ -1,8 +1,13 @@
 /*
  * The settings screen: the rail of sections on the left and the chosen section on the right.
- * Everything shown comes from bindings to SettingsViewModel and its section view models.
+ * Everything shown comes from bindings to SettingsViewModel and its section view models. The code
+ * here does the view-side step of picking a logo file.
  */
+using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
+using Pos.Desktop.Printing;
+using Pos.Presentation.Settings;
 
 namespace Pos.Desktop.Views;
 
@@ -11,5 +16,14 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
+    }
+
+    /// <summary>"Choose logo…": a picture file becomes the receipt logo, or the reason it can't.</summary>
+    private void OnChooseLogo(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Filter = "Pictures (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp" };
+        if (DataContext is not SettingsViewModel { StoreInfo: { } store } || dialog.ShowDialog(Window.GetWindow(this)) != true) return;
+        var (logo, error) = LogoImages.FromFile(dialog.FileName);
+        store.SetLogo(logo, error);
     }
 }
