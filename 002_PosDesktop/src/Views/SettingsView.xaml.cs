@@ -1,12 +1,13 @@
 /*
  * The settings screen: the rail of sections on the left and the chosen section on the right.
  * Everything shown comes from bindings to SettingsViewModel and its section view models. The code
- * here does the view-side step of picking a logo file and hands a category's return-window pick
- * to its view model.
+ * here does the view-side step of picking a logo file, hands a category's return-window pick to
+ * its view model, and routes the section's keys.
  */
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using Microsoft.Win32;
 using Pos.Desktop.Printing;
 using Pos.Presentation.Settings;
@@ -18,6 +19,33 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
+        PreviewKeyDown += OnPreviewKeyDown;
+    }
+
+    /// <summary>The keys the section's shortcut card lists. None act while a dialog is open, and
+    /// the list keys wait while a row is being renamed.</summary>
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (DataContext is not SettingsViewModel vm || vm.HasOpenDialog) return;
+        // Alt+arrow arrives as a system key.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        var mods = Keyboard.Modifiers;
+        ICommand? rename = null, add = null, delete = null;
+        if (vm.IsCategories && vm.Categories is { IsRenaming: false } c)
+            (rename, add, delete) = (c.RenameSelectedCommand, c.OpenAddCommand, c.AskDeleteCommand);
+        else if (vm.IsRacks && vm.Racks is { IsRenaming: false } r)
+            (rename, add, delete) = (r.RenameSelectedCommand, r.OpenAddCommand, r.AskDeleteCommand);
+        else if (vm.IsCashiers) add = vm.Cashiers!.OpenAddCommand;
+
+        if (mods == ModifierKeys.Control && key == Key.S && vm.CurrentForm is { } form) _ = form.SaveChangesAsync();
+        else if (mods == ModifierKeys.Control && key == Key.Tab && vm.IsPreferences) vm.Preferences!.MoveTab(1);
+        else if (mods == ModifierKeys.Control && key == Key.N && add is not null) add.Execute(null);
+        else if (mods == ModifierKeys.None && key == Key.F2 && rename?.CanExecute(null) == true) rename.Execute(null);
+        else if (mods == ModifierKeys.None && key == Key.Delete && delete is not null) delete.Execute(null);
+        else if (mods == ModifierKeys.Alt && key is Key.Up or Key.Down && vm.IsCategories && !vm.Categories!.IsRenaming)
+            _ = vm.Categories!.MoveSelectedAsync(key == Key.Up ? -1 : 1);
+        else return;
+        e.Handled = true;
     }
 
     /// <summary>"Choose logo…": a picture file becomes the receipt logo, or the reason it can't.</summary>
