@@ -702,7 +702,7 @@ public partial class App : Application
         }
     }
 
-    private static void RestartApp()
+    internal static void RestartApp()
     {
         // ProcessPath may be null, and then the app only shuts down without relaunching.
         var exe = Environment.ProcessPath;

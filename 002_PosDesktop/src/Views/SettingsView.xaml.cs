@@ -1,8 +1,8 @@
 /*
  * The settings screen: the rail of sections on the left and the chosen section on the right.
  * Everything shown comes from bindings to SettingsViewModel and its section view models. The code
- * here does the view-side step of picking a logo file, hands a category's return-window pick to
- * its view model, and routes the section's keys.
+ * here does the view-side steps (picking a logo file, restoring a day's backup and restarting),
+ * hands a category's return-window pick to its view model, and routes the section's keys.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -11,6 +11,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Pos.Desktop.Printing;
 using Pos.Presentation.Settings;
+using Pos.Presentation.Shell;
 
 namespace Pos.Desktop.Views;
 
@@ -65,5 +66,33 @@ public partial class SettingsView : UserControl
             || option == row.ReturnDays || DataContext is not SettingsViewModel { Categories: { } categories }) return;
         await categories.SetReturnDaysAsync(row, option);
         box.SetCurrentValue(Selector.SelectedItemProperty, row.ReturnDays);
+    }
+
+    /// <summary>Restores the row's day over this shop's records once the owner agrees, keeping a
+    /// safety copy first, then restarts as onboarding's restore does.</summary>
+    private async void OnRestoreClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: BackupDayRow row }
+            || DataContext is not SettingsViewModel { Backups: { IsBusy: false } backups }
+            || Window.GetWindow(this) is not { DataContext: ShellViewModel { DailyBackups: { } daily } } window) return;
+        if (MessageBox.Show(window,
+                $"Bring the shop back to the backup of {row.DayText}, taken at {row.TakenText}?\n\n"
+                + "Everything recorded since then is replaced. A copy of the records as they are now is kept first, "
+                + "and POS Desktop restarts when the restore is done.",
+                "POS Desktop", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+        backups.IsBusy = true;
+        backups.Problem = null;
+        try
+        {
+            await daily.RestoreAsync(row.Choice.Day, keepSafetyCopy: true, new Progress<string>(text => backups.Status = text));
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            backups.Status = null;
+            backups.Problem = "The restore didn't finish. Nothing was changed. Check the internet connection, then try again.";
+            backups.IsBusy = false;
+            return;
+        }
+        App.RestartApp();
     }
 }
