@@ -354,6 +354,7 @@ public sealed partial class InventoryViewModel : ObservableObject, IModule, ISca
                 MovementKind.Out => "Stock out",
                 MovementKind.Purchase => m.Delta > 0 ? "Received" : "Receipt reversed",
                 MovementKind.Return => "Return",
+                MovementKind.ToSupplier => "Return to supplier",
                 _ => "Sale",
             },
             (m.Delta > 0 ? "+" : "−") + ProductRules.FormatAmount(Math.Abs(m.Delta)), m.Delta > 0,

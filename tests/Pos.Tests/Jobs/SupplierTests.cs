@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Pos.Core.Catalog;
 using Pos.Core.Suppliers;
+using Pos.Presentation.Inventory;
 using Pos.Presentation.Suppliers;
 using Xunit;
 
@@ -114,6 +115,9 @@ public class SupplierTests
         Assert.Equal(("Returned", "200"), (vm.ReturnsList!.SelectedRow!.StatusText, vm.ReturnsList.SelectedRow.Claim));
         Assert.Equal((6m, 5m), await StockAsync(shop, tablets, soap));
         Assert.Equal(400m, await BalanceAsync(vm, supplier));
+        var inventory = shop.Module<InventoryViewModel>();
+        await inventory.ActivateAsync();
+        Assert.Contains(("Return to supplier", "−4"), inventory.HistoryRows.Select(r => (r.MovementLabel, r.Quantity)));
 
         var details = await OpenReturnAsync(vm, vm.ReturnsList.SelectedRow);
         Assert.True(details.CanReverse);
