@@ -309,6 +309,17 @@ public partial class BillingView : UserControl
         }
     }
 
+    /// <summary>Find bill: Enter searches, or opens the highlighted bill once that search has run;
+    /// the arrows move the highlight while the cursor stays in the box.</summary>
+    private void OnFindBillKeyDown(object sender, KeyEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: FindBillViewModel find }) return;
+        if (e.Key == Key.Enter) _ = find.EnterAsync();
+        else if (e.Key is Key.Up or Key.Down) find.MoveSelection(e.Key == Key.Up ? -1 : 1);
+        else return;
+        e.Handled = true;
+    }
+
     /// <summary>Put the cursor where a task is waiting (and select, so typing replaces).</summary>
     public void Focus(BillingFocus target)
     {
