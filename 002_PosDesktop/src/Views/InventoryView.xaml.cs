@@ -1,14 +1,43 @@
 /*
  * The inventory screen; everything shown comes from bindings to InventoryViewModel.
+ * Enter on the stock list adjusts the selected row through a KeyBinding. F2 puts the cursor in the
+ * open tab's search box wherever focus is, so the window's PreviewKeyDown is hooked between Loaded
+ * and Unloaded.
  */
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using Pos.Presentation.Inventory;
 
 namespace Pos.Desktop.Views;
 
 public partial class InventoryView : UserControl
 {
+    private Window? _window;
+
     public InventoryView()
     {
         InitializeComponent();
+        Loaded += (_, _) =>
+        {
+            _window = Window.GetWindow(this);
+            if (_window is not null) _window.PreviewKeyDown += OnWindowKeyDown;
+        };
+        Unloaded += (_, _) =>
+        {
+            if (_window is not null) _window.PreviewKeyDown -= OnWindowKeyDown;
+            _window = null;
+        };
+    }
+
+    /// <summary>F2 is Search on every tab; it waits while the adjust dialog or the lookup is open.</summary>
+    private void OnWindowKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.F2 || e.Handled || !IsVisible || DataContext is not InventoryViewModel { IsDialogOpen: false } vm
+            || MainWindow.LookupOpenOver(this)) return;
+        var box = vm.IsHistory ? HistorySearch : vm.IsExpiry ? ExpirySearch : StockSearch;
+        box.Focus();
+        box.SelectAll();
+        e.Handled = true;
     }
 }
