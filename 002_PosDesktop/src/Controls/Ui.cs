@@ -3,7 +3,8 @@
  * and templates read for size, colour role, icons, prefix and suffix text, and an add button. Only
  * ClosesPicker has behaviour of its own, hooking a Click handler when it is set to true.
  * ScannerInputRouter reads KeepsScan to decide whether a focused box keeps a scanned code. The
- * other properties only store values, using the defaults given at registration.
+ * other properties only store values, using the defaults given at registration. HookWindowKeys
+ * hands a view the window's keys while the view is loaded.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -181,4 +182,21 @@ public static class Ui
 	public static ForcedState GetState(DependencyObject o) => (ForcedState)o.GetValue(StateProperty);
 
 	public static void SetState(DependencyObject o, ForcedState v) => o.SetValue(StateProperty, v);
+
+	/// <summary>Hooks the window's PreviewKeyDown while the view is loaded, so the view's keys work
+	/// wherever focus sits; Unloaded detaches from the same window.</summary>
+	public static void HookWindowKeys(FrameworkElement view, KeyEventHandler handler)
+	{
+		Window? window = null;
+		view.Loaded += (_, _) =>
+		{
+			window = Window.GetWindow(view);
+			if (window is not null) window.PreviewKeyDown += handler;
+		};
+		view.Unloaded += (_, _) =>
+		{
+			if (window is not null) window.PreviewKeyDown -= handler;
+			window = null;
+		};
+	}
 }

@@ -7,27 +7,17 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Pos.Desktop.Controls;
 using Pos.Presentation.Inventory;
 
 namespace Pos.Desktop.Views;
 
 public partial class InventoryView : UserControl
 {
-    private Window? _window;
-
     public InventoryView()
     {
         InitializeComponent();
-        Loaded += (_, _) =>
-        {
-            _window = Window.GetWindow(this);
-            if (_window is not null) _window.PreviewKeyDown += OnWindowKeyDown;
-        };
-        Unloaded += (_, _) =>
-        {
-            if (_window is not null) _window.PreviewKeyDown -= OnWindowKeyDown;
-            _window = null;
-        };
+        Ui.HookWindowKeys(this, OnWindowKeyDown);
     }
 
     /// <summary>F2 is Search on every tab; it waits while the adjust dialog or the lookup is open.</summary>

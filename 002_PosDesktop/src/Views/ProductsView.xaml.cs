@@ -6,28 +6,17 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Pos.Desktop.Controls;
 using Pos.Presentation.Products;
 
 namespace Pos.Desktop.Views;
 
 public partial class ProductsView : UserControl
 {
-    /// <summary>The window whose PreviewKeyDown was hooked, so Unloaded detaches from that one.</summary>
-    private Window? _window;
-
     public ProductsView()
     {
         InitializeComponent();
-        Loaded += (_, _) =>
-        {
-            _window = Window.GetWindow(this);
-            if (_window is not null) _window.PreviewKeyDown += OnWindowKeyDown;
-        };
-        Unloaded += (_, _) =>
-        {
-            if (_window is not null) _window.PreviewKeyDown -= OnWindowKeyDown;
-            _window = null;
-        };
+        Ui.HookWindowKeys(this, OnWindowKeyDown);
     }
 
     private void OnWindowKeyDown(object sender, KeyEventArgs e)
