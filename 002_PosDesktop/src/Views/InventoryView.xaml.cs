@@ -4,7 +4,6 @@
  * open tab's search box wherever focus is, so the window's PreviewKeyDown is hooked between Loaded
  * and Unloaded.
  */
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Pos.Desktop.Controls;

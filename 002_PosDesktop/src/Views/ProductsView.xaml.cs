@@ -3,7 +3,6 @@
  * Between Loaded and Unloaded the window's PreviewKeyDown is hooked, so F2 (search) and Ctrl+N
  * (add product) work wherever focus sits; Enter on the list edits the selected row.
  */
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Pos.Desktop.Controls;
