@@ -320,6 +320,14 @@ public partial class BillingView : UserControl
         e.Handled = true;
     }
 
+    /// <summary>Find bill opens with the cursor in its box, so the bill number and its keys go there
+    /// rather than to the product search behind it.</summary>
+    private void OnFindBillBoxLoaded(object sender, RoutedEventArgs e)
+    {
+        var box = (TextBox)sender;
+        Dispatcher.BeginInvoke(() => box.Focus(), System.Windows.Threading.DispatcherPriority.Input);
+    }
+
     /// <summary>Put the cursor where a task is waiting (and select, so typing replaces).</summary>
     public void Focus(BillingFocus target)
     {
