@@ -2,7 +2,7 @@
  * The inventory screen; everything shown comes from bindings to InventoryViewModel.
  * Enter on the stock list adjusts the selected row through a KeyBinding. F2 puts the cursor in the
  * open tab's search box wherever focus is, so the window's PreviewKeyDown is hooked between Loaded
- * and Unloaded.
+ * and Unloaded. ↓ in a search box moves into its tab's list.
  */
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -29,4 +29,8 @@ public partial class InventoryView : UserControl
         box.SelectAll();
         e.Handled = true;
     }
+
+    /// <summary>↓ in a tab's search box moves into that tab's list, as in Suppliers.</summary>
+    private void OnSearchKeyDown(object sender, KeyEventArgs e) =>
+        SuppliersView.MoveIntoRows(sender == HistorySearch ? HistoryRows : sender == ExpirySearch ? ExpiryRows : StockRows, e);
 }

@@ -1,7 +1,8 @@
 /*
  * The products list; everything shown comes from bindings to ProductsViewModel.
  * Between Loaded and Unloaded the window's PreviewKeyDown is hooked, so F2 (search) and Ctrl+N
- * (add product) work wherever focus sits; Enter on the list edits the selected row.
+ * (add product) work wherever focus sits; Enter on the list or in the search box edits the selected
+ * row, and ↓ in the search box moves into the list.
  */
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -35,4 +36,7 @@ public partial class ProductsView : UserControl
         else return;
         e.Handled = true;
     }
+
+    /// <summary>↓ in the search box moves into the list, as in Suppliers.</summary>
+    private void OnSearchKeyDown(object sender, KeyEventArgs e) => SuppliersView.MoveIntoRows(Rows, e);
 }

@@ -5,6 +5,7 @@
  * window. The view model's page flags (money, returns, receipts, otherwise suppliers) decide which
  * list, search box and command each handler uses. When the view model reports a page or dialog
  * change and no dialog is open, focus goes back to the selected row or to that page's search box.
+ * Enter on a list opens its selected row.
  */
 using System;
 using System.Windows;
@@ -173,7 +174,17 @@ namespace Pos.Desktop.Views
                 _vm.OpenReturnCommand.Execute(row);
         }
 
-        private static void MoveIntoRows(ListBox rows, KeyEventArgs e)
+        /// <summary>Enter on a list opens its selected row, as a double-click opens the clicked one.</summary>
+        private void OnRowsKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || _vm is null) return;
+            ICommand command = sender == ReceiptRows ? _vm.OpenReceiptCommand : sender == ReturnRows ? _vm.OpenReturnCommand
+                : sender == MoneyRows ? _vm.OpenStatementCommand : _vm.EditCommand;
+            if (command.CanExecute(null)) command.Execute(null);
+            e.Handled = true;
+        }
+
+        internal static void MoveIntoRows(ListBox rows, KeyEventArgs e)
         {
             if (e.Key == Key.Down && rows.Items.Count > 0)
             {
