@@ -2,13 +2,22 @@
  * The settings screen: the rail of sections on the left and the chosen section on the right.
  * Everything shown comes from bindings to SettingsViewModel and its section view models. The code
  * here does the view-side steps (picking a logo file, restoring a day's backup and restarting),
- * hands a category's return-window pick to its view model, and routes the section's keys.
+ * hands a category's return-window pick to its view model, and routes the section's keys. The
+ * keys are taken from the window while the view is loaded (Ui.HookWindowKeys), so they work
+ * wherever focus sits; Esc there answers the unsaved-changes prompt (Stay) or a delete question
+ * (Keep it). The add strips, the lists (for the row being renamed) and the cashier box answer
+ * their own Enter and Esc in the XAML. A section's list takes the cursor when the section opens,
+ * and the cursor goes to the box a section asks for (FocusEditRequested, the cashiers'
+ * DialogOpened).
  */
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
 using Microsoft.Win32;
+using Pos.Desktop.Controls;
 using Pos.Desktop.Printing;
 using Pos.Presentation.Settings;
 using Pos.Presentation.Shell;
@@ -20,14 +29,83 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
-        PreviewKeyDown += OnPreviewKeyDown;
+        Ui.HookWindowKeys(this, OnWindowKeyDown);
+        // The sections are built with the view model, so their requests are followed with it.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.OldValue is SettingsViewModel old)
+            {
+                if (old.Categories is { } c) c.FocusEditRequested -= FocusCategoryBox;
+                if (old.Racks is { } r) r.FocusEditRequested -= FocusRackBox;
+                if (old.Cashiers is { } k) k.DialogOpened -= FocusCashierBox;
+            }
+            if (e.NewValue is SettingsViewModel vm)
+            {
+                if (vm.Categories is { } c) c.FocusEditRequested += FocusCategoryBox;
+                if (vm.Racks is { } r) r.FocusEditRequested += FocusRackBox;
+                if (vm.Cashiers is { } k) k.DialogOpened += FocusCashierBox;
+            }
+        };
     }
 
-    /// <summary>The keys the section's shortcut card lists. None act while a dialog is open, and
-    /// the list keys wait while a row is being renamed.</summary>
-    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    // The add box or the renamed row's box, whichever is open; the cashier box's first field.
+    private void FocusCategoryBox() => FocusFirstBox(CategoriesPanel);
+    private void FocusRackBox() => FocusFirstBox(RacksPanel);
+    private void FocusCashierBox() => FocusFirstBox(CashiersPanel);
+
+    /// <summary>Puts the cursor in the first box showing in the section, once layout has caught up.</summary>
+    private void FocusFirstBox(FrameworkElement section) => Dispatcher.BeginInvoke(() =>
     {
-        if (DataContext is not SettingsViewModel vm || vm.HasOpenDialog) return;
+        section.UpdateLayout();
+        if (FirstBox(section) is { } box)
+        {
+            box.Focus();
+            box.SelectAll();
+        }
+    }, DispatcherPriority.Input);
+
+    private static TextBox? FirstBox(DependencyObject parent)
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            // Hidden parts (a closed strip, rows not being renamed) are skipped whole.
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is UIElement { IsVisible: true } && (child as TextBox ?? FirstBox(child)) is { } box) return box;
+        }
+        return null;
+    }
+
+    /// <summary>A section's list takes the cursor when the section opens, on its selected row when
+    /// that row is showing, so ↑ ↓ move the selection.</summary>
+    private void OnRowsShown(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (e.NewValue is not true || sender is not ListBox rows) return;
+        Dispatcher.BeginInvoke(() =>
+        {
+            var row = rows.SelectedItem is { } item ? rows.ItemContainerGenerator.ContainerFromItem(item) as ListBoxItem : null;
+            (row ?? (UIElement)rows).Focus();
+        }, DispatcherPriority.Input);
+    }
+
+    /// <summary>The keys the section's shortcut card lists, wherever focus sits in the window. Esc
+    /// answers an open prompt; nothing else acts while a dialog is open, the list keys wait while a
+    /// row is being renamed, and Del leaves a box being typed in alone.</summary>
+    private void OnWindowKeyDown(object sender, KeyEventArgs e)
+    {
+        // The lookup, the update prompt, the calculator and the sign-in page own the keys they
+        // let through.
+        if (DataContext is not SettingsViewModel vm || !IsVisible || e.Handled || MainWindow.LookupOpenOver(this)
+            || sender is Window { DataContext: ShellViewModel shell } && (!shell.IsSignedIn || shell.IsUpdatePromptVisible || shell.IsCalculatorOpen)) return;
+        ICommand? cancel = vm.IsUnsavedOpen ? vm.StayCommand
+            : vm.IsCategories && vm.Categories!.IsDeleteOpen ? vm.Categories.CancelDeleteCommand
+            : vm.IsRacks && vm.Racks!.IsDeleteOpen ? vm.Racks.CancelDeleteCommand : null;
+        if (e.Key == Key.Escape && cancel is not null)
+        {
+            cancel.Execute(null);
+            e.Handled = true;
+            return;
+        }
+        if (vm.HasOpenDialog) return;
         // Alt+arrow arrives as a system key.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var mods = Keyboard.Modifiers;
@@ -42,7 +120,7 @@ public partial class SettingsView : UserControl
         else if (mods == ModifierKeys.Control && key == Key.Tab && vm.IsPreferences) vm.Preferences!.MoveTab(1);
         else if (mods == ModifierKeys.Control && key == Key.N && add is not null) add.Execute(null);
         else if (mods == ModifierKeys.None && key == Key.F2 && rename?.CanExecute(null) == true) rename.Execute(null);
-        else if (mods == ModifierKeys.None && key == Key.Delete && delete is not null) delete.Execute(null);
+        else if (mods == ModifierKeys.None && key == Key.Delete && delete is not null && e.OriginalSource is not TextBoxBase) delete.Execute(null);
         else if (mods == ModifierKeys.Alt && key is Key.Up or Key.Down && vm.IsCategories && !vm.Categories!.IsRenaming)
             _ = vm.Categories!.MoveSelectedAsync(key == Key.Up ? -1 : 1);
         else return;
