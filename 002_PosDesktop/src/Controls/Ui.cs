@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using Pos.Presentation.Shell;
 
 namespace Pos.Desktop.Controls;
 
@@ -184,18 +185,25 @@ public static class Ui
 	public static void SetState(DependencyObject o, ForcedState v) => o.SetValue(StateProperty, v);
 
 	/// <summary>Hooks the window's PreviewKeyDown while the view is loaded, so the view's keys work
-	/// wherever focus sits; Unloaded detaches from the same window.</summary>
+	/// wherever focus sits; Unloaded detaches from the same window. The view stays shown under the
+	/// sign-in page, the update prompt and the calculator, which own the keys they let through, so
+	/// the view is not asked then.</summary>
 	public static void HookWindowKeys(FrameworkElement view, KeyEventHandler handler)
 	{
 		Window? window = null;
+		KeyEventHandler guarded = (sender, e) =>
+		{
+			if (window?.DataContext is not ShellViewModel shell
+				|| shell.IsSignedIn && !shell.IsUpdatePromptVisible && !shell.IsCalculatorOpen) handler(sender, e);
+		};
 		view.Loaded += (_, _) =>
 		{
 			window = Window.GetWindow(view);
-			if (window is not null) window.PreviewKeyDown += handler;
+			if (window is not null) window.PreviewKeyDown += guarded;
 		};
 		view.Unloaded += (_, _) =>
 		{
-			if (window is not null) window.PreviewKeyDown -= handler;
+			if (window is not null) window.PreviewKeyDown -= guarded;
 			window = null;
 		};
 	}

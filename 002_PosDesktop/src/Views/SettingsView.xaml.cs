@@ -92,10 +92,8 @@ public partial class SettingsView : UserControl
     /// row is being renamed, and Del leaves a box being typed in alone.</summary>
     private void OnWindowKeyDown(object sender, KeyEventArgs e)
     {
-        // The lookup, the update prompt, the calculator and the sign-in page own the keys they
-        // let through.
-        if (DataContext is not SettingsViewModel vm || !IsVisible || e.Handled || MainWindow.LookupOpenOver(this)
-            || sender is Window { DataContext: ShellViewModel shell } && (!shell.IsSignedIn || shell.IsUpdatePromptVisible || shell.IsCalculatorOpen)) return;
+        // The lookup owns the keys while it is open.
+        if (DataContext is not SettingsViewModel vm || !IsVisible || e.Handled || MainWindow.LookupOpenOver(this)) return;
         ICommand? cancel = vm.IsUnsavedOpen ? vm.StayCommand
             : vm.IsCategories && vm.Categories!.IsDeleteOpen ? vm.Categories.CancelDeleteCommand
             : vm.IsRacks && vm.Racks!.IsDeleteOpen ? vm.Racks.CancelDeleteCommand : null;
