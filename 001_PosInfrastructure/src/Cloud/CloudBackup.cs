@@ -92,13 +92,15 @@ public sealed class CloudBackup : ICloudBackup
                         sent, result.Error);
 
                 await using (var delete = new NpgsqlCommand(
-                    "delete from sync_outbox where id <= @upTo", connection))
+                    "delete from sync_outbox where id <= @upTo and id = any(@ids)", connection))
                 {
                     // Min keeps the delete within the ids this batch actually read. For example,
                     // with a batch of ids 1..500 and AcceptedUpTo 480, rows up to 480 are deleted
                     // and 481..500 remain to be resent.
                     delete.Parameters.AddWithValue("upTo",
                         Math.Min(result.Value.AcceptedUpTo, batch[^1].OutboxId));
+                    // Only ids this batch read are deleted, so rows committed later are kept.
+                    delete.Parameters.AddWithValue("ids", batch.ConvertAll(r => r.OutboxId).ToArray());
                     await delete.ExecuteNonQueryAsync(ct);
                 }
 
@@ -143,9 +145,9 @@ public sealed class CloudBackup : ICloudBackup
 
     private static async Task<List<SyncRecord>> NextBatchAsync(NpgsqlConnection connection, CancellationToken ct)
     {
-        // Ordering by id matches the "id <= upTo" delete in RunAsync, so deleting by an id ceiling
-        // removes exactly the rows already uploaded. The data column is cast to text so it can be
-        // parsed as JSON here.
+        // Ordering by id matches the "id <= upTo" delete in RunAsync, which is limited to the ids
+        // read here, so it removes exactly the rows already uploaded. The data column is cast to
+        // text so it can be parsed as JSON here.
         await using var cmd = new NpgsqlCommand(
             $"select id, entity, key, deleted, data::text, changed_at from sync_outbox order by id limit {BatchSize}",
             connection);
