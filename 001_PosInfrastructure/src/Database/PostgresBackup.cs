@@ -60,6 +60,8 @@ public static class PostgresBackup
         catch (OperationCanceledException)
         {
             process.Kill(entireProcessTree: true);
+            process.WaitForExit();
+            TryDelete(file);
             throw new InvalidOperationException("pg_dump did not finish within 10 minutes.");
         }
         var error = (await stderr).Trim();
