@@ -219,9 +219,24 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
             if (sale.Exchange is { } ret)
             {
                 // The exchange return is stamped with the new sale's id; if SaveLocked refuses it,
-                // the exception propagates, but the sale is already recorded and its stock already
-                // applied.
-                SaveLocked(ret, completed.Id);
+                // the sale, its stock and its numbers are taken back before the exception
+                // propagates.
+                try
+                {
+                    SaveLocked(ret, completed.Id);
+                }
+                catch
+                {
+                    _sales.Remove(completed);
+                    foreach (var (productId, qty, movementId) in applied)
+                    {
+                        _catalog.UndoSale(productId, qty, movementId);
+                    }
+                    _nextLineId -= completed.Lines.Count();
+                    _nextId--;
+                    _nextSeq--;
+                    throw;
+                }
             }
             return Task.FromResult(completed);
         }
