@@ -85,7 +85,6 @@ public sealed class StoreSetupStore(DbContextOptions<PosDbContext> options) : IS
         await using var db = new PosDbContext(options);
         var store = await db.Store.FirstOrDefaultAsync(ct);
         if (store is null) throw new InvalidOperationException("The store isn't set up in the database.");
-        store.Currency = "PKR";
         store.PrintReceiptByDefault = preferences.PrintReceiptAfterSale;
         store.ReceiptCopies = preferences.ReceiptCopies;
         store.AllowDiscount = preferences.AllowDiscount;
