@@ -412,6 +412,15 @@ public partial class App : Application
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
                 {
+                    // A shell window that was already made main is closed under explicit shutdown,
+                    // so closing it doesn't end the app; its splash has gone, so a new one is made.
+                    if (MainWindow is { } shown && shown != splash)
+                    {
+                        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                        shown.Close();
+                        MainWindow = null;
+                        splash = new SplashWindow();
+                    }
                     // The failed container is disposed and cleared, so the next attempt builds a
                     // fresh one and OnExit doesn't hold the failed one.
                     _services?.Dispose();
