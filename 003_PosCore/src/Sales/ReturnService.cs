@@ -91,7 +91,7 @@ public sealed class ReturnService : IReturns
                 // A failure to record the print time is swallowed so a receipt that did print is
                 // never reported as a problem.
                 try { await store.MarkReturnPrintedAsync(saved.Id, printedUtc, ct); }
-                catch (Exception ex) when (ex is not OperationCanceledException) { /* the stored column stays null */ }
+                catch (Exception) { /* the stored column stays null */ }
             }
             catch (ReceiptPrinterException ex)
             {
@@ -99,7 +99,7 @@ public sealed class ReturnService : IReturns
                 // the return is saved, and the result stays Saved.
                 receiptProblem = ex.Message + " The return is saved.";
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex)
             {
                 receiptProblem = "The return receipt didn't print: " + ex.Message + " The return is saved.";
             }
