@@ -51,7 +51,7 @@ public static class ReturnWindows
         NoLimit => true,
         NoReturns => false,
         SameDay => soldOn == today,
-        _ => today.DayNumber - soldOn.DayNumber <= days,
+        _ => today.DayNumber - soldOn.DayNumber < days,
     };
 
     /// <summary>A refusal that can go on a receipt: names the reason and what's allowed, not just

@@ -33,7 +33,8 @@ public class ReturnRulesTests
     [InlineData(ReturnWindows.NoReturns, 0, false)]
     [InlineData(ReturnWindows.SameDay, 0, true)]
     [InlineData(ReturnWindows.SameDay, 1, false)]
-    [InlineData(7, 7, true)]
+    [InlineData(7, 6, true)]
+    [InlineData(7, 7, false)]
     [InlineData(7, 8, false)]
     public void Window_counts_calendar_days(int days, int age, bool allowed) =>
         Assert.Equal(allowed, ReturnWindows.Allows(days, Monday, Monday.AddDays(age)));
