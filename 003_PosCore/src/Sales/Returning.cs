@@ -133,9 +133,10 @@ public static class ReturnRules
             }
             // Returnable already excludes earlier returns, so a fully returned line yields the
             // "all of it" message.
-            if (want.Qty > line.Returnable)
+            var picked = lines.Where(n => n.SaleLineId == line.SaleLineId).Sum(n => n.Qty);
+            if (want.Qty + picked > line.Returnable)
             {
-                return (null, TooMany(line.Name, line.Returnable));
+                return (null, TooMany(line.Name, line.Returnable - picked));
             }
             var problem = WindowProblem(line, context.Sale, now);
             if (problem is not null)

@@ -94,6 +94,10 @@ public class ReturnRulesTests
     }
 
     [Fact]
+    public void The_same_line_listed_twice_counts_once_against_what_is_left() =>
+        Assert.Equal("Pen: only 1 can be returned", Price(Bill(), new ReturnRequestLine(1, 2m), new ReturnRequestLine(1, 2m)).Problem);
+
+    [Fact]
     public void Reason_over_200_characters_and_a_past_window_are_refused()
     {
         var tooLong = ReturnRules.Price(Bill(), new ReturnRequest(9, [new(1, 1m)], new string('x', 201)), "Bilal", 2, Now);
