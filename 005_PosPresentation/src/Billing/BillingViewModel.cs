@@ -1153,6 +1153,8 @@ public sealed partial class BillingViewModel
 
     partial void OnExchangeChanged(ExchangeCredit? value) => NotifyTransactionState();
 
+    partial void OnProductFormChanged(ProductFormViewModel? value) => NotifyTransactionState();
+
     /// <summary>
     /// Tiles are a pane, not a transaction: bounded, and each one shows how
     /// many of it are already on the bill.
