@@ -121,9 +121,9 @@ public sealed partial class FindBillViewModel : ObservableObject
             // The term is recorded before the query so that EnterAsync can tell this text has
             // already been looked up.
             _lastTerm = term;
-            // A blank search is passed on as null rather than as an empty string.
+            // A blank search is passed on as null and lists today's bills; a term searches every day.
             var summaries = await _history.ListAsync(
-                SalesRange.All, null, term.Length > 0 ? term : null);
+                SalesRange.Today, null, term.Length > 0 ? term : null);
 
             // Only the first ResultLimit summaries become rows. A bill with nothing refunded gets
             // a null returned text, which makes HasReturns false.

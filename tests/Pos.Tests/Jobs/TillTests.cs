@@ -216,6 +216,16 @@ public class TillTests
             Assert.Equal(150m, (await db.Sales.SingleAsync(s => s.Id == exchange.ExchangeSaleId)).ReturnCredit);
         }
         Assert.Equal((19m, 9m), (await StockAsync(shop, Milk), await StockAsync(shop, Tea)));
+
+        // Two days on, a blank search lists no bill of today; the number still finds the first one.
+        await using (var db = shop.Db())
+            await db.Sales.ExecuteUpdateAsync(s => s.SetProperty(x => x.CreatedAtUtc, x => x.CreatedAtUtc.AddDays(-2)));
+        await billing.OpenReturnCommand.ExecuteAsync(null);
+        var find = billing.FindBill!;
+        Assert.Equal((0, "No bills today yet."), (find.Results.Count, find.Message));
+        find.SearchText = billNo;
+        await find.EnterAsync();
+        Assert.Equal("#" + billNo, Assert.Single(find.Results).BillText);
     }
 
     [Fact]
