@@ -100,7 +100,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
     }
 
     /// <summary>Whether the quantity may rise — only while the line is not blocked and has something left to return (1009).</summary>
-    private bool CanIncrease() => !IsBlocked && Qty < Line.Returnable;
+    private bool CanIncrease() => !IsBlocked && Qty + 1 <= Line.Returnable;
     private bool CanDecrease() => Qty > 0;
 
     [RelayCommand(CanExecute = nameof(CanIncrease))]
