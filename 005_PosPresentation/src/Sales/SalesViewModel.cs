@@ -78,6 +78,11 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
     private int _rangeCount;
 
     /// <summary>
+    /// Counts reload starts, so only the most recently started reload applies its results.
+    /// </summary>
+    private int _reloadGeneration;
+
+    /// <summary>
     /// Changing the selection re-evaluates CanView, so the Open command is enabled only when there
     /// is a row to open. ReloadAsync restores the selection by id, or clears it to null when that
     /// bill is no longer listed.
@@ -98,7 +103,7 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
     /// and scans are ignored. The panel's Closed event sets it back to null.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Shortcuts), nameof(IsDetailsOpen))]
+    [NotifyPropertyChangedFor(nameof(Shortcuts), nameof(IsDetailsOpen), nameof(HasOpenDialog))]
     private SaleDetailsViewModel? _details;
 
     /// <summary>
@@ -106,7 +111,7 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
     /// and Shortcuts shows the form's keys.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Shortcuts), nameof(IsReturnOpen))]
+    [NotifyPropertyChangedFor(nameof(Shortcuts), nameof(IsReturnOpen), nameof(HasOpenDialog))]
     private ReturnItemsViewModel? _returnDialog;
 
     /// <summary>
@@ -266,6 +271,7 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
     {
         // Clearing the error first means a successful reload also removes an error left by a
         // failed bill open or scan.
+        var generation = ++_reloadGeneration;
         LoadError = null;
         try
         {
@@ -276,6 +282,10 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
             var inRange = await _history.ListAsync(
                 Period.Range, Period.From, to: Period.To);
             var totals = await _history.TotalsAsync(Period.Range, Period.From, Period.To);
+            if (generation != _reloadGeneration)
+            {
+                return;
+            }
 
             // Counted from the whole period, not the search box.
             _rangeCount = totals.Bills;
@@ -304,6 +314,10 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
             var summaries = IsSearching
                 ? await _history.ListAsync(Period.Range, Period.From, SearchText, to: Period.To)
                 : inRange;
+            if (generation != _reloadGeneration)
+            {
+                return;
+            }
             // If the previously selected id is not among the new rows, FirstOrDefault returns null
             // and the selection clears. A reload with nothing selected stays unselected.
             Rows = summaries.Select(ToRow).ToList();
@@ -313,6 +327,11 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
         {
             // On failure the list empties, but the figures and mode rows keep whatever values they
             // last received.
+            if (generation != _reloadGeneration)
+            {
+                return;
+            }
+
             Rows = [];
             LoadError = "Sales couldn't be loaded. Check the connection to the store database.";
         }
