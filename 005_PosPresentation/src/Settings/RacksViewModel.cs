@@ -212,6 +212,7 @@ namespace Pos.Presentation.Settings
                 var selectedId = SelectedRow?.Id;
                 EditingRow = null;
                 IsAddOpen = false;
+                DeleteRow = null;
                 Rows.Clear();
                 foreach (var r in rows) Rows.Add(new RackRow(r));
 

@@ -180,6 +180,10 @@ public class SettingsTests
         Assert.Equal(["B-4"], (await shop.Get<IRackAdmin>().RacksAsync()).Select(r => r.Name));
 
         racks.AskDeleteCommand.Execute(row);
+        // A reload rebuilds the rows, so it closes the question it would leave on a stale row.
+        await racks.LoadAsync();
+        Assert.False(racks.IsDeleteOpen);
+        racks.AskDeleteCommand.Execute(row = racks.Rows.Single());
         await racks.ConfirmDeleteCommand.ExecuteAsync(null);
         Assert.Empty(racks.Rows);
         Assert.Empty(await shop.Get<IRackAdmin>().RacksAsync());
