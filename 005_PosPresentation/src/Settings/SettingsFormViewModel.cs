@@ -90,7 +90,15 @@ public abstract partial class SettingsFormViewModel : ObservableObject, ISetting
     /// </summary>
     public async Task<bool> SaveChangesAsync()
     {
-        await SaveCommand.ExecuteAsync(null);
+        if (SaveCommand.CanExecute(null))
+        {
+            await SaveCommand.ExecuteAsync(null);
+        }
+        else if (SaveCommand.ExecutionTask is { } running)
+        {
+            // A save is already running, so wait for it instead of starting a second one.
+            await running;
+        }
         // Success means the section ended clean with no error flag. A save that threw leaves
         // MessageIsError true, so false comes back even if IsDirty reads false.
         return !IsDirty && !MessageIsError;
