@@ -70,6 +70,7 @@ public sealed partial class GoodsReceivedViewModel : ObservableObject
 
     private readonly IGoodsReceipts receipts;
     private readonly ISupplierAccounts? _accounts;
+    private int _paidQuery;
 
     public GoodsReceivedViewModel(IGoodsReceipts receipts,
                                   ISupplierAccounts? accounts = null,
@@ -117,14 +118,18 @@ public sealed partial class GoodsReceivedViewModel : ObservableObject
     {
         // Without supplier accounts nothing is queried, and PaidText keeps its current value.
         if (_accounts is null) return;
+        // Only the latest query may write its result; an older one that finishes later is dropped.
+        var query = ++_paidQuery;
         try
         {
             var (from, to) = Period.Days;
             var pay = await _accounts.PaidAsync(from, to);
+            if (query != _paidQuery) return;
             PaidText = Money.Format(pay);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
+            if (query != _paidQuery) return;
             // A failed query shows a dash rather than a stale amount or a misleading zero.
             PaidText = "—";
         }
