@@ -201,7 +201,8 @@ public sealed partial class MoneyOwedViewModel : ObservableObject
         Chips = new[]
         {
             new AccountFilterChip(AccountFilter.Owed, "Owed", _all.Count(a => a.Balance > 0m)),
-            new AccountFilterChip(AccountFilter.All, "All", _all.Count)
+            new AccountFilterChip(AccountFilter.All, "All", _all.Count),
+            new AccountFilterChip(AccountFilter.Overdue, "Overdue", _all.Count(a => a.Overdue > 0m))
         };
 
         // Owed needs a balance above zero, so a supplier with a negative balance (one who owes the
