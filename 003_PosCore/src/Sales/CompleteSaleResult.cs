@@ -188,7 +188,7 @@ public sealed class SaleService : IBilling
 				// swallowed.
 				var printedAt = _clock.Now.UtcDateTime;
 				saved.ReceiptPrintedAtUtc = printedAt;
-				try { await _store.MarkReceiptPrintedAsync(saved.Id, printedAt, ct); } catch (Exception ex) when (ex is not OperationCanceledException) { }
+				try { await _store.MarkReceiptPrintedAsync(saved.Id, printedAt, ct); } catch (Exception) { }
 			}
 			catch (ReceiptPrinterException ex)
 			{
@@ -196,10 +196,10 @@ public sealed class SaleService : IBilling
 				// dressed up as a failed sale, never silent.
 				receiptProblem = ex.Message + " The sale is saved; reprint it from Sales.";
 			}
-			catch (Exception ex) when (ex is not OperationCanceledException)
+			catch (Exception ex)
 			{
 				// A non-printer exception gets a prefix, while a ReceiptPrinterException message
-				// is used as written; a cancellation still propagates although the sale is already
+				// is used as written; a cancellation is reported here too, as the sale is already
 				// saved.
 				receiptProblem = "The receipt didn't print: " + ex.Message + " The sale is saved; reprint it from Sales.";
 			}
