@@ -211,6 +211,7 @@ public sealed partial class CategoriesViewModel : ObservableObject, ISettingsSec
             var selectedId = SelectedRow?.Id;
             EditingRow = null;
             IsAddOpen = false;
+            DeleteRow = null;
             Rows.Clear();
             // Sorted by SortOrder, with Name breaking ties between equal SortOrder values.
             foreach (var category in categories.OrderBy(c => c.SortOrder).ThenBy(c => c.Name))
