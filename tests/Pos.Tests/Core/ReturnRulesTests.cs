@@ -33,7 +33,8 @@ public class ReturnRulesTests
     [InlineData(ReturnWindows.NoReturns, 0, false)]
     [InlineData(ReturnWindows.SameDay, 0, true)]
     [InlineData(ReturnWindows.SameDay, 1, false)]
-    [InlineData(7, 7, true)]
+    [InlineData(7, 6, true)]
+    [InlineData(7, 7, false)]
     [InlineData(7, 8, false)]
     public void Window_counts_calendar_days(int days, int age, bool allowed) =>
         Assert.Equal(allowed, ReturnWindows.Allows(days, Monday, Monday.AddDays(age)));
@@ -91,6 +92,10 @@ public class ReturnRulesTests
         Assert.Null(ret);
         Assert.Equal(expected, problem);
     }
+
+    [Fact]
+    public void The_same_line_listed_twice_counts_once_against_what_is_left() =>
+        Assert.Equal("Pen: only 1 can be returned", Price(Bill(), new ReturnRequestLine(1, 2m), new ReturnRequestLine(1, 2m)).Problem);
 
     [Fact]
     public void Reason_over_200_characters_and_a_past_window_are_refused()
