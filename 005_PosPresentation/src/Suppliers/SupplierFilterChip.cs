@@ -1,5 +1,5 @@
 /*
- * Defines the chip record that pairs one supplier filter kind (SupplierFilter.2.cs) with its
+ * Defines the chip record that pairs one supplier filter kind (SupplierFilter.cs) with its
  * label and count.
  */
 using System.Globalization;
@@ -8,6 +8,6 @@ namespace Pos.Presentation.Suppliers;
 
 public sealed record SupplierFilterChip(SupplierFilter Filter, string Label, int Count)
 {
-    /// <summary>"Label · Count" — untuk display inline berdampingan.</summary>
+    /// <summary>"Label · Count" — shown inline, side by side.</summary>
     public string Text => $"{Label} · {Count.ToString("N0", CultureInfo.InvariantCulture)}";
 }
