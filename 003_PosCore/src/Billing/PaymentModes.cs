@@ -7,7 +7,7 @@ using Pos.Core.Suppliers;
 
 namespace Pos.Core.Billing;
 
-/// <summary>How till payment shows and keeps the payment methods (issue #654). Cash is always taken; JazzCash,
+/// <summary>How till payment shows and keeps the payment methods. Cash is always taken; JazzCash,
 /// Easypaisa and Bank can each be turned on from Settings. Stored as comma-separated codes.</summary>
 public static class PaymentModes
 {

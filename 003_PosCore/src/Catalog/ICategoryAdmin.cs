@@ -5,7 +5,7 @@
  */
 namespace Pos.Core.Catalog;
 
-/// <summary>Reads and writes the business's master category list (#761, page one) — from the Items toolbar and
+/// <summary>Reads and writes the business's master category list — from the Items toolbar and
 /// the item form's advanced section. A remove that would strand an item is refused, and the item's own
 /// category menu refuses the same — one definition, never two.</summary>
 public interface ICategoryAdmin
@@ -27,7 +27,7 @@ public interface ICategoryAdmin
     /// </summary>
     Task<CategoryResult> DeleteAsync(int id, CancellationToken ct = default);
 
-    /// <summary>Set (or clear) one category's default return window, in days (issue #614). Null means no
+    /// <summary>Set (or clear) one category's default return window, in days. Null means no
     /// default — each item's own setting decides; a value must be zero or more.</summary>
     Task<CategoryResult> SetReturnDaysAsync(int id, int? days, CancellationToken ct = default);
 }

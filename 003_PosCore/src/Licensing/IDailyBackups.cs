@@ -5,8 +5,8 @@
  */
 namespace Pos.Core.Licensing;
 
-/// <summary>Once a local day, this PC uploads one compressed backup per tenant to the cloud (#512), so a restore
-/// can pick a single business. Login-time only, with a 24-hour throttle (issue #511).</summary>
+/// <summary>Once a local day, this PC uploads one compressed backup per tenant to the cloud, so a restore
+/// can pick a single business. Login-time only, with a 24-hour throttle.</summary>
 public interface IDailyBackups
 {
     /// <summary>

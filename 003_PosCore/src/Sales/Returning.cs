@@ -14,7 +14,7 @@ namespace Pos.Core.Sales;
 
 /// <summary>
 /// Pure-function return pricing. Nothing here touches the database or the
-/// clock: every input is passed in (DEC-010). An agreement, not a gauge —
+/// clock: every input is passed in. An agreement, not a gauge —
 /// if the issuing screen and the committing transaction could price a
 /// return differently, a cashier should never be trusted to notice.
 /// </summary>
