@@ -7,8 +7,8 @@ using System.Collections.Generic;
 namespace Pos.Core.Suppliers;
 
 /// <summary>
-/// Результат единой команды записи в журнал взаиморасчётов с поставщиком.
-/// Discriminated union: вызывающий код обязан обработать каждый вариант.
+/// The result of the single command that writes to the supplier settlement ledger.
+/// Discriminated union: the calling code must handle every case.
 /// </summary>
 public abstract record LedgerResult
 {
@@ -18,12 +18,12 @@ public abstract record LedgerResult
     /// </summary>
     private LedgerResult() { }
 
-    /// <summary>Операция проведена, получившаяся запись журнала.</summary>
+    /// <summary>The operation went through; the resulting ledger entry.</summary>
     public sealed record Saved(SupplierLedgerEntry Entry) : LedgerResult;
 
-    /// <summary>Входные данные отвергнуты правилом управления.</summary>
+    /// <summary>The input was rejected by a validation rule.</summary>
     public sealed record Invalid(IReadOnlyDictionary<PaymentField, string> Errors) : LedgerResult;
 
-    /// <summary>Операция отвергнута без проверки полей (ошибка провайдера и т.п.).</summary>
+    /// <summary>The operation was refused without checking the fields (a provider error and the like).</summary>
     public sealed record Refused(string Message) : LedgerResult;
 }
