@@ -45,8 +45,8 @@ public static class LabelRules
         var ox = (int)Math.Round(offsetXMm * 8);
         var oy = (int)Math.Round(offsetYMm * 8);
         return language == LabelLanguage.Zpl
-            ? Encoding.UTF8.GetBytes(ZplLabel.Build(label, (int)size.WidthMm, (int)size.HeightMm, copies, 8, ox, oy))
-            : Encoding.ASCII.GetBytes(TsplLabel.Build(label, (int)size.WidthMm, (int)size.HeightMm, copies, 8, ox, oy));
+            ? Encoding.UTF8.GetBytes(ZplLabel.Build(label, size.WidthMm, size.HeightMm, copies, 8, ox, oy))
+            : Encoding.ASCII.GetBytes(TsplLabel.Build(label, size.WidthMm, size.HeightMm, copies, 8, ox, oy));
     }
 }
 
@@ -57,7 +57,7 @@ public static class TestLabel
 
     /// <summary>The test label in TSPL, without offsets.</summary>
     public static string Tspl(string storeName, LabelSize size) =>
-        TsplLabel.Build(Sample(storeName), (int)size.WidthMm, (int)size.HeightMm, 1, 8, 0, 0);
+        TsplLabel.Build(Sample(storeName), size.WidthMm, size.HeightMm, 1, 8, 0, 0);
 
     /// <summary>What actually goes to the printer: same label, but in the language the printer
     /// speaks and with its offsets.</summary>

@@ -158,7 +158,7 @@ public static class GoodsReceiptRules
         // 12 plus 1 free gives 25, so 26 rejected fails.
         if (rejected is null) e[ReceiptLineField.Rejected] = BonusInvalid;
         else if (qty is not null && pack is not null && bonus is not null
-            && (long?)rejected > (long)qty * pack + bonus)
+            && rejected > (long)qty * pack + bonus)
             e[ReceiptLineField.Rejected] = RejectedTooMany;
         var code = OneLine(d.SupplierItemCode);
         if (code?.Length > MaxItemCode)
