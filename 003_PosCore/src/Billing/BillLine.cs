@@ -36,7 +36,7 @@ public sealed class BillLine
     public int Qty { get; internal set; } = 1;
 
     /// <summary>Enough room for a dozen boxes of 600 tablets at once. Loose products keep their 4-digit cap, since 99,999 of a non-pack item is unheard of on a till.</summary>
-    public int MaxQty => Packs is not null ? 99999 : 9999;
+    public int MaxQty => Packs is not null ? Bill.MaxTablets : Bill.MaxQuantity;
 
     /// <summary>"2 cartons · 3 strips", or null for a product without packs. The receipt prints this; <see cref="Qty"/> stays what was scanned so that the stock calculation stays exact.</summary>
     public string? PackText => Packs is { } packs ? PackSizes.Words(Qty, packs.Smallest.Name) : null;

@@ -27,7 +27,7 @@ public static class QuickCash
             // 10,000 notes repeat 10,000 and are skipped, so 20,000 fills the third slot.
             decimal next = (Math.Floor(total / note) + 1) * note;   // just past the bill — never the bill itself
             // Bills near the 9,999,999 ceiling can get fewer than three picks, or none.
-            if (!picks.Contains(next) && next <= 9_999_999) picks.Add(next);
+            if (!picks.Contains(next) && next <= Money.MaxAmount) picks.Add(next);
             if (picks.Count == Count) break;
         }
         return picks;

@@ -405,7 +405,7 @@ public static class ProductRules
         // Too many tablets in a box is named the same way as a count that is no
         // number at all, and the pack is not saved.
         if (stripsOk && perStrip is int strips && perBox is int boxes
-            && (long)strips * boxes > 10_000)
+            && (long)strips * boxes > PackSizes.MaxTablets)
         {
             // Caps tablets per box at 10,000. Example: 100 tablets a strip times 101 strips gives
             // 10,100, which is refused. The error goes on the box-count field, not on the strip
