@@ -148,7 +148,7 @@ public static class GoodsReceiptRules
         // A missing or unparsable cost is refused, as is one below zero or above 9,999,999. A cost
         // of zero is allowed.
         if (!ProductRules.TryParseAmount(d.CostText, 2, out var parsedCost) || parsedCost is null
-            || parsedCost < 0 || parsedCost > 9_999_999)
+            || parsedCost < 0 || parsedCost > ProductRules.MaxMoney)
             e[ReceiptLineField.Cost] = CostInvalid;
         else cost = parsedCost;
         var bonus = string.IsNullOrWhiteSpace(d.BonusText) ? 0 : Whole(d.BonusText, 0, MaxQty, true);

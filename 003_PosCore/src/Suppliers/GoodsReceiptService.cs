@@ -202,10 +202,10 @@ public sealed class GoodsReceiptService : IGoodsReceipts
         // whitespace. So "  broken   seal " becomes "broken seal". The 1–200 length is checked
         // after this collapsing.
         var trimmed = string.Join(' ', (reason ?? string.Empty).Split(default(char[]?), StringSplitOptions.RemoveEmptyEntries));
-        if (trimmed.Length is 0 or > 200)
+        if (trimmed.Length is 0 or > GoodsReceiptRules.MaxReason)
             return new ReceiptResult.Refused(trimmed.Length is 0
                 ? "Say why the receipt is being reversed"
-                : GoodsReceiptRules.TooLong(200));
+                : GoodsReceiptRules.TooLong(GoodsReceiptRules.MaxReason));
 
         var now = clock.Now.UtcDateTime;
         // The reason is stored with the cashier, the counter and the time. The audit summary

@@ -136,7 +136,7 @@ public static class SupplierLedgerRules
 		Dictionary<PaymentField, string> errors = [];
 		decimal? amount = null;
 		// The amount must parse to at most two decimals and be above zero and at most 9,999,999.
-		if (!Pos.Core.Catalog.ProductRules.TryParseAmount(d.AmountText, 2, out decimal? parsed) || parsed is null or <= 0 or > 9_999_999)
+		if (!Pos.Core.Catalog.ProductRules.TryParseAmount(d.AmountText, 2, out decimal? parsed) || parsed is null or <= 0 or > Money.MaxAmount)
 			errors[PaymentField.Amount] = AmountInvalid;
 		else
 			amount = parsed;

@@ -150,7 +150,7 @@ public static class SupplierReturnRules
         // A null result, such as from empty text, is an error like a bad parse; zero is accepted,
         // so an unpriced line still saves with amount 0.
         if (!ProductRules.TryParseAmount(d.ValueText, 2, out decimal? v)
-            || v is null or < 0m or > 9_999_999m)
+            || v is null or < 0m or > ProductRules.MaxMoney)
             errors[ReturnLineField.Value] = ValueInvalid;
         else
             value = v;

@@ -219,11 +219,11 @@ public sealed class SupplierReturnService : ISupplierReturns
         // OneLine collapses the whitespace, so a blank reason becomes null, and the 200-character
         // limit is counted after collapsing.
         var note = OneLine(reason);
-        if (note is null || note.Length > 200)
+        if (note is null || note.Length > SupplierReturnRules.MaxReason)
         {
             // The limit message is built by SupplierReturnRules.TooLong with the limit that was
             // broken.
-            return new SupplierReturnResult.Refused(note is null ? "Say why the return is reversed" : SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(note is null ? "Say why the return is reversed" : SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -263,9 +263,9 @@ public sealed class SupplierReturnService : ISupplierReturns
             return new SupplierReturnResult.Refused(collector is null ? "Enter who collected the goods" : SupplierReturnRules.TooLong(80));
         }
         // The collector may have up to 80 characters and the supplier's reference up to 60.
-        if (reference is { Length: > 60 })
+        if (reference is { Length: > SupplierReturnRules.MaxRef })
         {
-            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(60));
+            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(SupplierReturnRules.MaxRef));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -301,7 +301,7 @@ public sealed class SupplierReturnService : ISupplierReturns
         decimal? amount = null;
         if (decision != SupplierDecision.Replacement)
         {
-            if (!Catalog.ProductRules.TryParseAmount(amountText, 2, out var parsed) || parsed is null or <= 0 or > 9_999_999)
+            if (!Catalog.ProductRules.TryParseAmount(amountText, 2, out var parsed) || parsed is null or <= 0 or > Billing.Money.MaxAmount)
             {
                 return new SupplierReturnResult.Refused("Enter the amount in rupees");
             }
@@ -310,9 +310,9 @@ public sealed class SupplierReturnService : ISupplierReturns
         }
 
         var reason = OneLine(note);
-        if (reason is { Length: > 200 })
+        if (reason is { Length: > SupplierReturnRules.MaxReason })
         {
-            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -345,9 +345,9 @@ public sealed class SupplierReturnService : ISupplierReturns
         }
 
         var reason = OneLine(note);
-        if (reason is { Length: > 200 })
+        if (reason is { Length: > SupplierReturnRules.MaxReason })
         {
-            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -382,9 +382,9 @@ public sealed class SupplierReturnService : ISupplierReturns
         }
 
         var note = OneLine(reason);
-        if (note is null || note.Length > 200)
+        if (note is null || note.Length > SupplierReturnRules.MaxReason)
         {
-            return new SupplierReturnResult.Refused(note is null ? "Say why the return is cancelled" : SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(note is null ? "Say why the return is cancelled" : SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;

@@ -255,7 +255,7 @@ public static class SupplierRules
         // characters and passes, while "12-34" fails with only 4 digits.
         int digits = clean.Count(char.IsAsciiDigit);
         bool hasOnlyPhoneCharacters = clean.All(c => char.IsAsciiDigit(c) || c is ' ' or '(' or ')' or '+' or '-');
-        if (!hasOnlyPhoneCharacters || digits < 7 || digits > 15 || clean.Length > 20)
+        if (!hasOnlyPhoneCharacters || digits < 7 || digits > 15 || clean.Length > MaxPhone)
             errors[field] = PhoneInvalid;
         return clean;
     }
