@@ -7,6 +7,7 @@
  * supplies the next bill number and the recent top sellers for this counter.
  */
 using Pos.Core.Billing;
+using Pos.Core.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -182,7 +183,7 @@ public sealed class SaleService : IBilling
 			{
 				// The requested copies are held within 1 to 3, so 0 prints one copy and 5 prints
 				// three.
-				await _receipts.PrintAsync(saved, Math.Clamp(draft.ReceiptCopies, 1, 3), ct);
+				await _receipts.PrintAsync(saved, Math.Clamp(draft.ReceiptCopies, StoreRules.CopiesMin, StoreRules.CopiesMax), ct);
 				// The time is taken only after a successful print and set on the returned sale, so
 				// the result shows it even if saving the mark fails, because that failure is
 				// swallowed.

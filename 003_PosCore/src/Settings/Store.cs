@@ -37,7 +37,7 @@ public sealed record StoreInfo(
 public sealed record PosPreferences(
     bool PrintReceiptAfterSale, int ReceiptCopies, bool AllowDiscount,
     RefundDiscountMode RefundMode = RefundDiscountMode.Share,
-    int DefaultReturnDays = 7,
+    int DefaultReturnDays = ReturnWindows.DefaultDays,
     int ExpiryWarnDays = 30,
     bool ScanSound = true,
     string PaymentModes = "",

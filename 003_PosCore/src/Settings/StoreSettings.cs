@@ -36,7 +36,7 @@ public class StoreSettings
     /// <summary>The forms of business the owner has switched on, as a comma-separated list of keys.</summary>
     public string? BusinessFeatures { get; set; }
     public bool ReceiptBorders { get; set; } = true;          // ASCII rules around the receipt by default
-    public int DefaultReturnDays { get; set; } = 7;
+    public int DefaultReturnDays { get; set; } = ReturnWindows.DefaultDays;
     /// <summary>The default for how a refund treats a proportional discount — a store policy, overridable
     /// per return at the till.</summary>
     public RefundDiscountMode RefundDiscountMode { get; set; }
