@@ -131,8 +131,7 @@ public sealed class SaleService : IBilling
 			// The parse results are ignored because Validate has already accepted these same
 			// texts.
 			BillingRules.TryReadDiscount(draft.DiscountText, out var discount);
-			Money.TryParseRupees(draft.CashText, out var read);
-			decimal cash = read; // valid ⇒ parses
+			Money.TryParseRupees(draft.CashText, out decimal cash); // valid ⇒ parses
 			// For example, lines of 300 and 200 with a discount of 50 give a total of 450.
 			decimal total = billTotal - discount;
 			// The with expression copies the return and overwrites any cashier or counter it came

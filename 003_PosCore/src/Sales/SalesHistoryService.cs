@@ -59,16 +59,14 @@ public sealed class SalesHistoryService : ISalesHistory
             return _store.ListAsync(DateTime.MinValue, DateTime.MaxValue, term, Limit, ct, null);
         }
 
-        var now = _clock.Now;
         // The clock is read once here, so both bounds come from the same instant.
-        var (fromUtc, toUtc) = SalesRanges.Bounds(range, now, day, to);
+        var (fromUtc, toUtc) = SalesRanges.Bounds(range, _clock.Now, day, to);
         return _store.ListAsync(fromUtc, toUtc, null, Limit, ct, null);
     }
 
     public Task<SalesTotals> TotalsAsync(SalesRange range, DateOnly? day, DateOnly? to, CancellationToken ct = default)
     {
-        var now = _clock.Now;
-        var (fromUtc, toUtc) = SalesRanges.Bounds(range, now, day, to);
+        var (fromUtc, toUtc) = SalesRanges.Bounds(range, _clock.Now, day, to);
         // Totals take no search term, so they always follow the date window, even when the list is
         // showing a search.
         return _store.TotalsAsync(fromUtc, toUtc, ct);
