@@ -33,7 +33,7 @@ public static class ZplLabel
         var sb = new StringBuilder();
         void Line(string command) => sb.Append(command).Append('\n');
 
-        int X(int y) => Math.Clamp(y + offsetXDots, 0, width - 1);
+        int X(int x) => Math.Clamp(x + offsetXDots, 0, width - 1);
         int Y(int y) => Math.Clamp(y + offsetYDots, 0, height - 1);
 
         Line("^XA");

@@ -164,8 +164,8 @@ public sealed partial class TextTable
         // and the tail at least two; the longest tail is tried first.
         for (var cut = 1; cut < words.Length - 1; cut++)
         {
-            var attribute = PackWords(string.Join(" ", words[cut..]));
-            if (attribute is null)
+            var pairs = PackWords(string.Join(" ", words[cut..]));
+            if (pairs is null)
             {
                 continue;
             }
@@ -176,7 +176,7 @@ public sealed partial class TextTable
             var template = _templates.FirstOrDefault(t => t.English == head);
             // The word function ignores the captured text and returns the pairs already
             // translated; the pass is non-strict, so the separator rule does not apply.
-            if (template is not null && template.TryApply(english, _ => attribute, strict: false, out var composed))
+            if (template is not null && template.TryApply(english, _ => pairs, strict: false, out var composed))
             {
                 return composed;
             }
@@ -293,7 +293,7 @@ public sealed partial class TextTable
         {
             // The fixed text around the placeholders: '{0} day sales total' splits into '' and '
             // day sales total'.
-            var hyphens = Blank().Split(english);
+            var fixedParts = Blank().Split(english);
             // Placeholder indices in the order they appear in the English, which is also the order
             // of the regex groups.
             var order = Blank().Matches(english)
@@ -302,9 +302,9 @@ public sealed partial class TextTable
 
             // Each placeholder becomes a non-greedy group between the escaped fixed text.
             var body = new System.Text.StringBuilder("^");
-            for (var i = 0; i < hyphens.Length; i++)
+            for (var i = 0; i < fixedParts.Length; i++)
             {
-                body.Append(Regex.Escape(hyphens[i]));
+                body.Append(Regex.Escape(fixedParts[i]));
                 if (i < order.Length)
                 {
                     // Each group is lazy and needs at least one character, so with adjacent
@@ -317,7 +317,7 @@ public sealed partial class TextTable
             return new Template
             {
                 English = english,
-                FixedLength = hyphens.Sum(p => p.Length),
+                FixedLength = fixedParts.Sum(p => p.Length),
                 _match = new Regex(body.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant),
                 _translated = translated,
                 _order = order,
