@@ -101,9 +101,9 @@ public sealed class ProductService : IProductCatalog
             if (barcode == valid.Barcode)
                 return new SaveProductResult.Invalid(new Dictionary<ProductField, string> { [field] = ProductRules.AlreadyUsedBy(valid.Name) });
 
-            var pack = await uow.Products.FindByBarcodeAsync(barcode, ct);
-            if (pack is not null && pack.Id != id)
-                return new SaveProductResult.Invalid(new Dictionary<ProductField, string> { [field] = ProductRules.AlreadyUsedBy(pack.Name) });
+            var packOwner = await uow.Products.FindByBarcodeAsync(barcode, ct);
+            if (packOwner is not null && packOwner.Id != id)
+                return new SaveProductResult.Invalid(new Dictionary<ProductField, string> { [field] = ProductRules.AlreadyUsedBy(packOwner.Name) });
         }
 
         if (id is null)

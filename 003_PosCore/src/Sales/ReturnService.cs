@@ -57,14 +57,14 @@ public sealed class ReturnService : IReturns
 
         // Priced afresh rather than reusing an earlier preview, so the session and clock values at
         // save time are the ones used.
-        var (Return, errorMessage) = Preview(context, request);
-        if (Return is null)
+        var (priced, errorMessage) = Preview(context, request);
+        if (priced is null)
             return new ReturnResult.Invalid(errorMessage!);
 
         SaleReturn saved;
         try
         {
-            saved = await store.SaveAsync(Return, ct);
+            saved = await store.SaveAsync(priced, ct);
         }
         catch (ReturnRefusedException refused)
         {

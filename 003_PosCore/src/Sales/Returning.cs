@@ -172,7 +172,7 @@ public static class ReturnRules
         // Runs after the total is settled, so the lines absorb any cap or pin.
         lines = Settle(lines, total);
 
-        var issue = new NewReturn(
+        var priced = new NewReturn(
             context.Sale.Id,
             context.Sale.BillNo,
             counterId,
@@ -180,7 +180,7 @@ public static class ReturnRules
             reason,
             lines,
             total);
-        return (issue, null);
+        return (priced, null);
     }
 
     /// <summary>

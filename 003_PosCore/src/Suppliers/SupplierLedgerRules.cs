@@ -120,10 +120,10 @@ public static class SupplierLedgerRules
 		foreach (LedgerLine l in all.Where(l => l.Entry.EntryDate >= from && l.Entry.EntryDate <= to))
 		{
 			running += l.Entry.Amount;
-			bool opening = l.Entry.Kind is LedgerKind.Opening or LedgerKind.Payment && !l.IsReversed;
+			bool canReverse = l.Entry.Kind is LedgerKind.Opening or LedgerKind.Payment && !l.IsReversed;
 			// Positive amounts go in the bill column and negative ones in the paid column as a
 			// positive number. A zero amount leaves both empty.
-			rows.Add(new StatementRow(l.Entry.Id, l.Entry.EntryDate, Text(l), l.Entry.Amount > 0 ? l.Entry.Amount : null, l.Entry.Amount < 0 ? -l.Entry.Amount : null, running, opening, l.IsReversed));
+			rows.Add(new StatementRow(l.Entry.Id, l.Entry.EntryDate, Text(l), l.Entry.Amount > 0 ? l.Entry.Amount : null, l.Entry.Amount < 0 ? -l.Entry.Amount : null, running, canReverse, l.IsReversed));
 		}
 		return new Statement(s.Name, s.Code, from, to, brought, rows, running);
 	}

@@ -150,11 +150,11 @@ public sealed class SupplierReturnService : ISupplierReturns
         // Invariant culture fixes the separators whatever the counter's culture. For example, two
         // lines of qty 3 and 2 with a claim of 1500 read "Set aside for X: 2 items, 5 out of
         // stock, claim Rs 1,500.00".
-        var refused = await _store.SetAsideAsync(model, supplier!.Name, Audit("set aside",
+        var outcome = await _store.SetAsideAsync(model, supplier!.Name, Audit("set aside",
             string.Create(CultureInfo.InvariantCulture,
                 $"Set aside for {supplier.Name}: {model.Lines.Count} {(model.Lines.Count == 1 ? "item" : "items")}, {model.Lines.Sum(l => l.Qty):N0} out of stock, claim Rs {model.ClaimTotal:N2}"), now), ct);
 
-        return Map(refused);
+        return Map(outcome);
     }
 
     /// <summary>Take the stock and close the claim, printing the note that goes
@@ -190,20 +190,20 @@ public sealed class SupplierReturnService : ISupplierReturns
         model.SetAsideBy = _session.CashierName;
         model.SetAsideAtUtc = now;
 
-        var result = await _store.ReturnNowAsync(model, supplier!.Name, Audit("returned",
+        var outcome = await _store.ReturnNowAsync(model, supplier!.Name, Audit("returned",
             string.Create(CultureInfo.InvariantCulture,
                 $"Returned to {supplier.Name}: {model.Lines.Count} {(model.Lines.Count == 1 ? "item" : "items")}, {model.Lines.Sum(l => l.Qty):N0} out of stock, Rs {model.ClaimTotal:N2} off the balance"), now), ct);
 
-        var refused = Map(result);
+        var result = Map(outcome);
 
         // Printing happens only after the store has saved the return. A print failure goes into
         // LastPrintProblem while the result stays Saved.
-        if (printSlip && refused is SupplierReturnResult.Saved saved)
+        if (printSlip && result is SupplierReturnResult.Saved saved)
         {
             LastPrintProblem = await PrintNoteAsync(saved.Return.Id, ct);
         }
 
-        return refused;
+        return result;
     }
 
     /// <summary>Undo a closed return: back off the stock and out of the
