@@ -7,6 +7,7 @@
  * supplies the next bill number and the recent top sellers for this counter.
  */
 using Pos.Core.Billing;
+using Pos.Core.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -130,8 +131,7 @@ public sealed class SaleService : IBilling
 			// The parse results are ignored because Validate has already accepted these same
 			// texts.
 			BillingRules.TryReadDiscount(draft.DiscountText, out var discount);
-			Money.TryParseRupees(draft.CashText, out var read);
-			decimal cash = read; // valid ⇒ parses
+			Money.TryParseRupees(draft.CashText, out decimal cash); // valid ⇒ parses
 			// For example, lines of 300 and 200 with a discount of 50 give a total of 450.
 			decimal total = billTotal - discount;
 			// The with expression copies the return and overwrites any cashier or counter it came
@@ -182,7 +182,7 @@ public sealed class SaleService : IBilling
 			{
 				// The requested copies are held within 1 to 3, so 0 prints one copy and 5 prints
 				// three.
-				await _receipts.PrintAsync(saved, Math.Clamp(draft.ReceiptCopies, 1, 3), ct);
+				await _receipts.PrintAsync(saved, Math.Clamp(draft.ReceiptCopies, StoreRules.CopiesMin, StoreRules.CopiesMax), ct);
 				// The time is taken only after a successful print and set on the returned sale, so
 				// the result shows it even if saving the mark fails, because that failure is
 				// swallowed.

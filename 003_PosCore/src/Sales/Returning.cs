@@ -14,7 +14,7 @@ namespace Pos.Core.Sales;
 
 /// <summary>
 /// Pure-function return pricing. Nothing here touches the database or the
-/// clock: every input is passed in (DEC-010). An agreement, not a gauge —
+/// clock: every input is passed in. An agreement, not a gauge —
 /// if the issuing screen and the committing transaction could price a
 /// return differently, a cashier should never be trusted to notice.
 /// </summary>
@@ -172,7 +172,7 @@ public static class ReturnRules
         // Runs after the total is settled, so the lines absorb any cap or pin.
         lines = Settle(lines, total);
 
-        var issue = new NewReturn(
+        var priced = new NewReturn(
             context.Sale.Id,
             context.Sale.BillNo,
             counterId,
@@ -180,7 +180,7 @@ public static class ReturnRules
             reason,
             lines,
             total);
-        return (issue, null);
+        return (priced, null);
     }
 
     /// <summary>

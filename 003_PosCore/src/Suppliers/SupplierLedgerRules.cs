@@ -120,10 +120,10 @@ public static class SupplierLedgerRules
 		foreach (LedgerLine l in all.Where(l => l.Entry.EntryDate >= from && l.Entry.EntryDate <= to))
 		{
 			running += l.Entry.Amount;
-			bool opening = l.Entry.Kind is LedgerKind.Opening or LedgerKind.Payment && !l.IsReversed;
+			bool canReverse = l.Entry.Kind is LedgerKind.Opening or LedgerKind.Payment && !l.IsReversed;
 			// Positive amounts go in the bill column and negative ones in the paid column as a
 			// positive number. A zero amount leaves both empty.
-			rows.Add(new StatementRow(l.Entry.Id, l.Entry.EntryDate, Text(l), l.Entry.Amount > 0 ? l.Entry.Amount : null, l.Entry.Amount < 0 ? -l.Entry.Amount : null, running, opening, l.IsReversed));
+			rows.Add(new StatementRow(l.Entry.Id, l.Entry.EntryDate, Text(l), l.Entry.Amount > 0 ? l.Entry.Amount : null, l.Entry.Amount < 0 ? -l.Entry.Amount : null, running, canReverse, l.IsReversed));
 		}
 		return new Statement(s.Name, s.Code, from, to, brought, rows, running);
 	}
@@ -136,7 +136,7 @@ public static class SupplierLedgerRules
 		Dictionary<PaymentField, string> errors = [];
 		decimal? amount = null;
 		// The amount must parse to at most two decimals and be above zero and at most 9,999,999.
-		if (!Pos.Core.Catalog.ProductRules.TryParseAmount(d.AmountText, 2, out decimal? parsed) || parsed is null or <= 0 or > 9_999_999)
+		if (!Pos.Core.Catalog.ProductRules.TryParseAmount(d.AmountText, 2, out decimal? parsed) || parsed is null or <= 0 or > Money.MaxAmount)
 			errors[PaymentField.Amount] = AmountInvalid;
 		else
 			amount = parsed;

@@ -150,11 +150,11 @@ public sealed class SupplierReturnService : ISupplierReturns
         // Invariant culture fixes the separators whatever the counter's culture. For example, two
         // lines of qty 3 and 2 with a claim of 1500 read "Set aside for X: 2 items, 5 out of
         // stock, claim Rs 1,500.00".
-        var refused = await _store.SetAsideAsync(model, supplier!.Name, Audit("set aside",
+        var outcome = await _store.SetAsideAsync(model, supplier!.Name, Audit("set aside",
             string.Create(CultureInfo.InvariantCulture,
                 $"Set aside for {supplier.Name}: {model.Lines.Count} {(model.Lines.Count == 1 ? "item" : "items")}, {model.Lines.Sum(l => l.Qty):N0} out of stock, claim Rs {model.ClaimTotal:N2}"), now), ct);
 
-        return Map(refused);
+        return Map(outcome);
     }
 
     /// <summary>Take the stock and close the claim, printing the note that goes
@@ -190,20 +190,20 @@ public sealed class SupplierReturnService : ISupplierReturns
         model.SetAsideBy = _session.CashierName;
         model.SetAsideAtUtc = now;
 
-        var result = await _store.ReturnNowAsync(model, supplier!.Name, Audit("returned",
+        var outcome = await _store.ReturnNowAsync(model, supplier!.Name, Audit("returned",
             string.Create(CultureInfo.InvariantCulture,
                 $"Returned to {supplier.Name}: {model.Lines.Count} {(model.Lines.Count == 1 ? "item" : "items")}, {model.Lines.Sum(l => l.Qty):N0} out of stock, Rs {model.ClaimTotal:N2} off the balance"), now), ct);
 
-        var refused = Map(result);
+        var result = Map(outcome);
 
         // Printing happens only after the store has saved the return. A print failure goes into
         // LastPrintProblem while the result stays Saved.
-        if (printSlip && refused is SupplierReturnResult.Saved saved)
+        if (printSlip && result is SupplierReturnResult.Saved saved)
         {
             LastPrintProblem = await PrintNoteAsync(saved.Return.Id, ct);
         }
 
-        return refused;
+        return result;
     }
 
     /// <summary>Undo a closed return: back off the stock and out of the
@@ -219,11 +219,11 @@ public sealed class SupplierReturnService : ISupplierReturns
         // OneLine collapses the whitespace, so a blank reason becomes null, and the 200-character
         // limit is counted after collapsing.
         var note = OneLine(reason);
-        if (note is null || note.Length > 200)
+        if (note is null || note.Length > SupplierReturnRules.MaxReason)
         {
             // The limit message is built by SupplierReturnRules.TooLong with the limit that was
             // broken.
-            return new SupplierReturnResult.Refused(note is null ? "Say why the return is reversed" : SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(note is null ? "Say why the return is reversed" : SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -263,9 +263,9 @@ public sealed class SupplierReturnService : ISupplierReturns
             return new SupplierReturnResult.Refused(collector is null ? "Enter who collected the goods" : SupplierReturnRules.TooLong(80));
         }
         // The collector may have up to 80 characters and the supplier's reference up to 60.
-        if (reference is { Length: > 60 })
+        if (reference is { Length: > SupplierReturnRules.MaxRef })
         {
-            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(60));
+            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(SupplierReturnRules.MaxRef));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -301,7 +301,7 @@ public sealed class SupplierReturnService : ISupplierReturns
         decimal? amount = null;
         if (decision != SupplierDecision.Replacement)
         {
-            if (!Catalog.ProductRules.TryParseAmount(amountText, 2, out var parsed) || parsed is null or <= 0 or > 9_999_999)
+            if (!Catalog.ProductRules.TryParseAmount(amountText, 2, out var parsed) || parsed is null or <= 0 or > Billing.Money.MaxAmount)
             {
                 return new SupplierReturnResult.Refused("Enter the amount in rupees");
             }
@@ -310,9 +310,9 @@ public sealed class SupplierReturnService : ISupplierReturns
         }
 
         var reason = OneLine(note);
-        if (reason is { Length: > 200 })
+        if (reason is { Length: > SupplierReturnRules.MaxReason })
         {
-            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -345,9 +345,9 @@ public sealed class SupplierReturnService : ISupplierReturns
         }
 
         var reason = OneLine(note);
-        if (reason is { Length: > 200 })
+        if (reason is { Length: > SupplierReturnRules.MaxReason })
         {
-            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
@@ -382,9 +382,9 @@ public sealed class SupplierReturnService : ISupplierReturns
         }
 
         var note = OneLine(reason);
-        if (note is null || note.Length > 200)
+        if (note is null || note.Length > SupplierReturnRules.MaxReason)
         {
-            return new SupplierReturnResult.Refused(note is null ? "Say why the return is cancelled" : SupplierReturnRules.TooLong(200));
+            return new SupplierReturnResult.Refused(note is null ? "Say why the return is cancelled" : SupplierReturnRules.TooLong(SupplierReturnRules.MaxReason));
         }
 
         var now = _clock.Now.UtcDateTime;
