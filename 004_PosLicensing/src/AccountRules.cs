@@ -55,7 +55,7 @@ public static class AccountRules
         string.IsNullOrWhiteSpace(text) ? "Enter the " + what :
             text.Trim().Length > 80 ? "The " + what + " is too long (80 characters at most)" : null;
 
-    /// <summary>The password a new computer is signed in with (B16): six digits.</summary>
+    /// <summary>The password a new computer is signed in with: six digits.</summary>
     public static string? Code(string code) =>
         code is { Length: 6 } && code.All(char.IsAsciiDigit)
             ? null

@@ -18,7 +18,7 @@ namespace Pos.Licensing;
 /// The body of a licence, signed by the seller and checked here (licensing.md section 3).
 /// Everything the limits mean lives on the website: <see cref="Features"/> and
 /// <see cref="Limits"/> decide what is allowed, and the names here – "full", "trial",
-/// "support", "locked" – are what the screens say (D1).
+/// "support", "locked" – are what the screens say.
 /// </summary>
 public sealed record LicencePayload
 {
@@ -36,7 +36,7 @@ public sealed record LicencePayload
 
     /// <summary>
     /// The features this licence covers, as codes (licensing.md section 4), chosen on a
-    /// plan (E2, E4). Read them through <see cref="Has"/>; a feature the plan does not
+    /// plan. Read them through <see cref="Has"/>; a feature the plan does not
     /// include stays unavailable, though still viewable.
     /// </summary>
     public required IReadOnlyList<string> Features { get; init; }
@@ -67,7 +67,7 @@ public sealed record LicencePayload
     /// <summary>Printed on the admin screen so they know who to ask; optional.</summary>
     public string? SupportContact { get; init; }
 
-    /// <summary>The account's business profile (E2, B5/B10) – what they chose at the start.</summary>
+    /// <summary>The account's business profile – what they chose at the start.</summary>
     public string? BusinessType { get; init; }
 
     /// <summary>Asks about a feature by code (licensing.md section 4), trial or not.</summary>

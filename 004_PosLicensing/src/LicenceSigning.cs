@@ -12,7 +12,7 @@ namespace Pos.Licensing;
 
 /// <summary>
 /// Signs licence payloads with the seller's ECDSA P-256 key (licensing.md section 3).
-/// Only the install-time tool or the website issues licences; no shop keeps the key (D2).
+/// Only the install-time tool or the website issues licences; no shop keeps the key.
 /// </summary>
 public sealed class LicenceSigner : IDisposable
 {

@@ -10,7 +10,7 @@ namespace Pos.Licensing;
 /// </summary>
 public sealed record LicenceState(LicenceStatus Status, LicencePayload? Licence, string? Banner)
 {
-    /// <summary>Adding (B6) and editing stock (B9, B13) need a valid licence; selling and credit stay open.</summary>
+    /// <summary>Adding and editing stock need a valid licence; selling and credit stay open.</summary>
     public bool CanWrite => Status is LicenceStatus.Active or LicenceStatus.Warning;
 
     /// <summary>
