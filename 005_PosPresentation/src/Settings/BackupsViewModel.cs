@@ -22,7 +22,7 @@ public sealed record BackupDayRow(
     string FromText);
 
 /// <summary>
-/// The Backups page (#291) — the last week of the shop's cloud backups, one calendar day each.
+/// The Backups page — the last week of the shop's cloud backups, one calendar day each.
 /// The view model lists the days and takes a backup on demand; restoring a day is view-side.
 /// </summary>
 public sealed partial class BackupsViewModel(IDailyBackups backups) : ObservableObject

@@ -11,7 +11,7 @@ namespace Pos.Presentation.Settings;
 
 /// <summary>
 /// One optional module on Settings → Features: its face (from the feature registry — the only place the names live)
-/// and its on/off for this draft of changes (#150).
+/// and its on/off for this draft of changes.
 /// </summary>
 public sealed partial class BusinessFeatureRow(BusinessFeature feature, bool isUsual, bool isOn, Action changed) : ObservableObject
 {

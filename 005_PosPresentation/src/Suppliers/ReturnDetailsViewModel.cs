@@ -21,7 +21,7 @@ using Pos.Core.Suppliers;
 namespace Pos.Presentation.Suppliers;
 
 /// <summary>
-/// One return and its trail (SUPPLIER RETURNS s9.2). Hand-over, decision,
+/// One return and its trail. Hand-over, decision,
 /// rejection, cancel, reversal, replacement and printing are each gated by
 /// the rules here; the window merely obeys.
 ///
@@ -124,7 +124,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
             : null;
 
     /// <summary>
-    /// The dated trail, in order (SUPPLIER RETURNS s9.2): who did what, and when.
+    /// The dated trail, in order: who did what, and when.
     /// </summary>
     public IReadOnlyList<string> History
     {
@@ -148,8 +148,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
 
                 if (r.CancelledAtUtc is { } reversed)
                 {
-                    // The reversal, traceable like every other move
-                    // (SUPPLIER RETURNS s7.2).
+                    // The reversal, traceable like every other move.
                     history.Add($"Reversed by {r.CancelledBy} on {Local(reversed)}"
                                 + $": {r.CancelReason}. The goods came back into stock and the balance went back.");
                 }
@@ -192,7 +191,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
             }
             else if (r.DecisionNote is { } attempt)
             {
-                // A rejected claim that is being tried again (SUPPLIER RETURNS s5):
+                // A rejected claim that is being tried again:
                 // the rejection is remembered even before the second claim closes.
                 history.Add("Rejected once; trying again: " + attempt);
             }
@@ -251,8 +250,8 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
     public bool CanPrint => Detail.Return.ReturnNo is not null;
 
     /// <summary>
-    /// The return went back the moment the goods were set aside (SUPPLIER
-    /// RETURNS s10): there is no collection step between.
+    /// The return went back the moment the goods were set aside: there is
+    /// no collection step between.
     /// </summary>
     public bool IsOneStep => Detail.Return.CollectedBy is null
         && Detail.Return.HandedOverAtUtc is { } collected
@@ -260,7 +259,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
         && collected == claimed;
 
     /// <summary>
-    /// A one-step return credited at once can be reversed (SUPPLIER RETURNS s7.2).
+    /// A one-step return credited at once can be reversed.
     /// </summary>
     public bool CanReverse => IsOneStep
         && Status == SupplierReturnStatus.Closed
@@ -423,7 +422,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
 
     /// <summary>
     /// Closing first backs out of an open step, before it closes the window:
-    /// no one loses an open form to a stray click (INTERACTION SPEC s4.8).
+    /// no one loses an open form to a stray click.
     /// </summary>
     [RelayCommand]
     private void Close()
@@ -440,7 +439,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// When something happened to a return (SUPPLIER RETURNS s9.2): in this
+    /// When something happened to a return: in this
     /// venue's local time, so the trail is the one the users remember.
     /// </summary>
     private static string Local(DateTime utc)
