@@ -254,7 +254,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IModule, IScan
     public bool HasOpenDialog => IsUnsavedOpen
         || (Categories is { } c && (c.IsAddOpen || c.IsDeleteOpen))
         || (Racks is { } rk && (rk.IsAddOpen || rk.IsDeleteOpen))
-        || (Cashiers is { } cj && cj.IsDialogOpen);
+        || (Cashiers is { } cashiers && cashiers.IsDialogOpen);
 
     /// <summary>Forwarded from the receipt printer section: raised after its settings are saved.</summary>
     public event Action? PrinterSaved

@@ -125,12 +125,12 @@ public sealed partial class ReceiptLineViewModel : ObservableObject
             // dividing by zero.
             decimal perPiece = valid.Cost / Math.Max(valid.PackSize, 1);
             // A pack-level warning speaks the owner's terms: a box costs more than it sells for.
-            if (Packs is { } property)
+            if (Packs is { } packs)
             {
                 // This takes the first level, in CountLevels order, where that many pieces cost
                 // more than the level sells for. At 12 a piece, a strip of 10 priced 100 costs 120
                 // and triggers the warning. SellingPrice is not consulted on this path.
-                var level = property.CountLevels.FirstOrDefault(l => perPiece * l.Tablets > l.Price);
+                var level = packs.CountLevels.FirstOrDefault(l => perPiece * l.Tablets > l.Price);
                 return level is null ? null
                     : $"Costs more than it sells for: Rs {Money.Format(level.Price)} a {level.Name.ToLowerInvariant()}";
             }

@@ -486,14 +486,14 @@ public sealed partial class ReceiveGoodsViewModel : ObservableObject
             line.CostText = ProductRules.FormatAmount(remembered.LastCost);
             line.ItemCode = remembered.SupplierItemCode ?? string.Empty;
             // Remembered at another pack size: the cost is restated for the product's own box.
-            if (product.Packs is { } packsTwins && remembered.PackSize != packsTwins.TabletsPerBox)
+            if (product.Packs is { } packs && remembered.PackSize != packs.TabletsPerBox)
             {
                 // For example, a remembered cost of 50 for a pack of 10, with the product boxed in
                 // 20, becomes 50 / 10 × 20 = 100; Math.Max keeps a pack size of 0 from dividing by
                 // zero.
-                line.PackSizeText = packsTwins.TabletsPerBox.ToString(Display);
+                line.PackSizeText = packs.TabletsPerBox.ToString(Display);
                 line.CostText = ProductRules.FormatAmount(Math.Round(remembered.LastCost
-                    / Math.Max(remembered.PackSize, 1) * packsTwins.TabletsPerBox, 2));
+                    / Math.Max(remembered.PackSize, 1) * packs.TabletsPerBox, 2));
             }
         }
         else if (product.Packs is { } packs)

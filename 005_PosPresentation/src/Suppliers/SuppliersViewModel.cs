@@ -427,8 +427,8 @@ public sealed partial class SuppliersViewModel : ObservableObject, IModule, IDia
             if (IsReceiptsPage && Receipts is not null) return Receipts.CountText;
             if (IsReturnsPage && ReturnsList is not null) return ReturnsList.CountText;
             if (IsMoneyPage && MoneyOwed is not null) return MoneyOwed.CountText;
-            var matching = _all.Count;
-            return $"{matching.ToString("N0", Display)} {(matching == 1 ? "supplier" : "suppliers")}";
+            var total = _all.Count;
+            return $"{total.ToString("N0", Display)} {(total == 1 ? "supplier" : "suppliers")}";
         }
     }
 
@@ -698,11 +698,11 @@ public sealed partial class SuppliersViewModel : ObservableObject, IModule, IDia
     {
         // Chip counts come from the full list: the Active chip gets the number of active
         // suppliers, Inactive gets the rest, and All gets the total.
-        var inactive = _all.Count(s => s.IsActive);
+        var active = _all.Count(s => s.IsActive);
         Chips =
         [
-            new SupplierFilterChip(SupplierFilter.Active, "Active", inactive),
-            new SupplierFilterChip(SupplierFilter.Inactive, "Inactive", _all.Count - inactive),
+            new SupplierFilterChip(SupplierFilter.Active, "Active", active),
+            new SupplierFilterChip(SupplierFilter.Inactive, "Inactive", _all.Count - active),
             new SupplierFilterChip(SupplierFilter.All, "All", _all.Count),
         ];
         IEnumerable<SupplierListItem> matching = Filter switch
