@@ -187,8 +187,7 @@ public sealed partial class BusinessFeaturesViewModel : SettingsFormViewModel
         {
             // _saved and the rows change only after the store returns. A failed read keeps the
             // previous ticks on screen.
-            var profile = await _store.GetAsync();
-            _saved = profile;
+            _saved = await _store.GetAsync();
             Reset();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -121,11 +121,9 @@ public sealed partial class ReceiptPrinterViewModel : ObservableObject, ISetting
 
         try
         {
-            var saved = await _setup.GetAsync();
-            _saved = saved;
+            _saved = await _setup.GetAsync();
 
-            var branding = await _setup.BrandingAsync();
-            _branding = branding;
+            _branding = await _setup.BrandingAsync();
 
             var printers = (await _setup.ListPrintersAsync()).Select(p => new PrinterOption(p.Name, p.PortLabel, p.State)).ToList();
             // _saved is not null here because GetAsync's result was just stored in it.

@@ -124,8 +124,7 @@ public sealed partial class StoreInfoViewModel : SettingsFormViewModel
         {
             // _saved is replaced only after the fetch returns. If the fetch throws, the fields and
             // _saved keep what they held before.
-            var saved = await _setup.GetInfoAsync();
-            _saved = saved;
+            _saved = await _setup.GetInfoAsync();
             Reset();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

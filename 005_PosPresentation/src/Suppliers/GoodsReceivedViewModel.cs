@@ -225,8 +225,7 @@ public sealed partial class GoodsReceivedViewModel : ObservableObject
         LoadError = null;
         try
         {
-            var all = await receipts.ListAsync();
-            _all = all;
+            _all = await receipts.ListAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
