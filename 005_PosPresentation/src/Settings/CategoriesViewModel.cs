@@ -127,9 +127,9 @@ public sealed partial class CategoriesViewModel : ObservableObject, ISettingsSec
                         ? "follow the store default (POS preferences)"
                         : days switch
                         {
-                            0 => "not allowed",
-                            -1 => "allowed at any time",
-                            1 => "allowed on the same day only",
+                            Pos.Core.Sales.ReturnWindows.NoReturns => "not allowed",
+                            Pos.Core.Sales.ReturnWindows.NoLimit => "allowed at any time",
+                            Pos.Core.Sales.ReturnWindows.SameDay => "allowed on the same day only",
                             _ => $"allowed within {days} days",
                         })}.";
                 break;

@@ -71,7 +71,7 @@ public sealed partial class LabelPrinterViewModel : SettingsFormViewModel
     /// The "50x30" default matches the fallback in Reset; changing the id also re-raises Size and
     /// PreviewSizeText.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Size), nameof(PreviewSizeText))] private string _sizeId = "50x30";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Size), nameof(PreviewSizeText))] private string _sizeId = LabelSizes.DefaultId;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(PreviewStore))] private bool _showStoreName = true;
     [ObservableProperty] private string? _printerError;
 
@@ -229,7 +229,7 @@ public sealed partial class LabelPrinterViewModel : SettingsFormViewModel
     {
         _resetting = true;
         SelectedPrinter = Printers.FirstOrDefault(p => p.Name == _saved?.PrinterName);
-        SizeId = _saved?.SizeId ?? "50x30";
+        SizeId = _saved?.SizeId ?? LabelSizes.DefaultId;
         ShowStoreName = _saved?.ShowStoreName ?? true;
         Language = _saved?.Language ?? LabelLanguage.Tspl;
         OffsetXMm = _saved?.OffsetXMm ?? 0;
@@ -245,14 +245,14 @@ public sealed partial class LabelPrinterViewModel : SettingsFormViewModel
     private void Nudge(string which)
     {
         // Half-millimetre steps, kept within three millimetres either way.
-        var step = which.EndsWith('-') ? -0.5m : 0.5m;
+        var step = which.EndsWith('-') ? -LabelRules.OffsetStep : LabelRules.OffsetStep;
         if (which.StartsWith('x'))
         {
-            OffsetXMm = Math.Clamp(OffsetXMm + step, -3, 3);
+            OffsetXMm = Math.Clamp(OffsetXMm + step, LabelRules.OffsetMin, LabelRules.OffsetMax);
         }
         else
         {
-            OffsetYMm = Math.Clamp(OffsetYMm + step, -3, 3);
+            OffsetYMm = Math.Clamp(OffsetYMm + step, LabelRules.OffsetMin, LabelRules.OffsetMax);
         }
     }
 

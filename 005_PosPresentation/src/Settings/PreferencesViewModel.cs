@@ -200,8 +200,8 @@ public sealed partial class PreferencesViewModel : SettingsFormViewModel
         AllowDiscount != _saved.AllowDiscount ||
         ScanSound != _saved.ScanSound ||
         (RefundMode?.Value ?? 0) != (int)_saved.RefundMode ||
-        (ReturnDays?.Value ?? 7) != _saved.DefaultReturnDays ||
-        (ExpiryWarn?.Value ?? 30) != _saved.ExpiryWarnDays ||
+        (ReturnDays?.Value ?? Pos.Core.Sales.ReturnWindows.DefaultDays) != _saved.DefaultReturnDays ||
+        (ExpiryWarn?.Value ?? Pos.Core.Inventory.ExpiryRules.DefaultWarnDays) != _saved.ExpiryWarnDays ||
         PaymentModesNow() != Pos.Core.Billing.PaymentModes.Format(Pos.Core.Billing.PaymentModes.Parse(_saved.PaymentModes)) ||
         ReceiptBorders != _saved.ReceiptBorders;
 
@@ -238,7 +238,7 @@ public sealed partial class PreferencesViewModel : SettingsFormViewModel
         // A return window off the offered list falls back to 7 days; an expiry warning off
         // the list keeps its own row.
         ReturnDays = ReturnDayOptions.FirstOrDefault(o => o.Value == _saved.DefaultReturnDays)
-                     ?? ReturnDayOptions.First(o => o.Value == 7);
+                     ?? ReturnDayOptions.First(o => o.Value == Pos.Core.Sales.ReturnWindows.DefaultDays);
         // The off-list row is built from the stored value. For a stored 45, the selection is 45
         // and IsDirty stays false, though that row is not among ExpiryWarnOptions.
         ExpiryWarn = ExpiryWarnOptions.FirstOrDefault(o => o.Value == _saved.ExpiryWarnDays)
@@ -264,8 +264,8 @@ public sealed partial class PreferencesViewModel : SettingsFormViewModel
             Copies?.Value ?? 1,
             AllowDiscount,
             (Pos.Core.Sales.RefundDiscountMode)(RefundMode?.Value ?? 0),
-            ReturnDays?.Value ?? 7,
-            ExpiryWarn?.Value ?? 30,
+            ReturnDays?.Value ?? Pos.Core.Sales.ReturnWindows.DefaultDays,
+            ExpiryWarn?.Value ?? Pos.Core.Inventory.ExpiryRules.DefaultWarnDays,
             ScanSound,
             // Only someone allowed to change payment modes writes them; otherwise the stored list stays.
             CanChangePaymentModes ? PaymentModesNow() : _saved.PaymentModes,

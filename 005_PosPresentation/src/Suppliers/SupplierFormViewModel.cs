@@ -314,7 +314,7 @@ public sealed partial class SupplierFormViewModel : ObservableObject
                     OpeningText, 2, out var amount)
                 || amount is null
                 || amount <= 0
-                || amount > 9999999m)
+                || amount > ProductRules.MaxMoney)
             {
                 OpeningError = "Enter the amount in rupees";
                 return;
