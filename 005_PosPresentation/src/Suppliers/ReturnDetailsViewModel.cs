@@ -171,7 +171,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
                             + (r.SupplierRef is not null ? " · their ref " + r.SupplierRef : string.Empty));
             }
 
-            // The switch treats every decision other than Credit, Refund or Replace as a
+            // The switch treats every decision other than Credit, Refund or Replacement as a
             // rejection, and every outcome except BackOnSale as a write-off.
             if (r.DecidedAtUtc is { } decided)
             {
@@ -213,7 +213,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
 
     /// <summary>
     /// Every action gate also requires WhyReadOnly to be null, so a single read-only reason from
-    /// the service turns all of them off. Hand-over needs a requested return with no decision yet.
+    /// the service turns all of them off. Hand-over needs a held return with no decision yet.
     /// </summary>
     public bool CanHandOver => Status == SupplierReturnStatus.Held
         && Detail.Return.Decision == SupplierDecision.Pending
@@ -237,7 +237,7 @@ public sealed partial class ReturnDetailsViewModel : ObservableObject
     public bool CanCancel => CanHandOver;
 
     /// <summary>
-    /// A replacement needs a Replace decision while the status is still Requested or Collected.
+    /// A replacement needs a Replacement decision while the status is still Held or HandedOver.
     /// </summary>
     public bool CanReceiveReplacement => Status is SupplierReturnStatus.Held or SupplierReturnStatus.HandedOver
         && Detail.Return.Decision == SupplierDecision.Replacement

@@ -68,7 +68,7 @@ public sealed partial class ReturnEditorViewModel : ObservableObject
         SupplierId = id;
     }
 
-    /// <summary>The shell opens <see cref="SupplierEditorViewModel"/> above this sheet and
+    /// <summary>The shell opens <see cref="SupplierFormViewModel"/> above this sheet and
     /// hands back the new supplier's id, so a return that ran ahead of time is one step.</summary>
     public Func<Task<int?>>? AddSupplierOnTop
     {
