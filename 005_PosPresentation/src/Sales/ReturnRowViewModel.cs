@@ -16,7 +16,7 @@ using Pos.Presentation.Billing;
 namespace Pos.Presentation.Sales;
 
 /// <summary>
-/// One sold line in the return picker (999): how much was sold, how much may
+/// One sold line in the return picker: how much was sold, how much may
 /// still come back, a quantity stepper, and the restock choice — all of it
 /// driven by the figures the core, not re-derived here.
 /// </summary>
@@ -43,7 +43,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
 
     public ReturnableLine Line { get; }
 
-    /// <summary>The product name (999), with its units kept.</summary>
+    /// <summary>The product name, with its units kept.</summary>
     public string Name => DisplayText.KeepUnits(Line.Name);
 
     /// <summary>
@@ -53,13 +53,13 @@ public sealed partial class ReturnRowViewModel : ObservableObject
     /// </summary>
     private bool PerPiece => !Line.HasPacks || Line.UnitPrice * Line.SoldQty == Line.Amount;
 
-    /// <summary>The amount each unit came back at (995): the per-piece price, or the pack price.</summary>
+    /// <summary>The amount each unit came back at: the per-piece price, or the pack price.</summary>
     public string PriceText => Money.Format(PerPiece ? Line.UnitPrice : Line.Amount);
 
-    /// <summary>"each" on a per-piece sale, nothing on a pack one (998).</summary>
+    /// <summary>"each" on a per-piece sale, nothing on a pack one.</summary>
     public string EachText => PerPiece ? " each" : string.Empty;
 
-    /// <summary>What was sold, and what of it came back already (999): "Sold 2 · 1 returned".</summary>
+    /// <summary>What was sold, and what of it came back already: "Sold 2 · 1 returned".</summary>
     public string SoldText => Line.HasPacks
         ? $"Sold {Line.PackText}" + (Line.ReturnedQty > 0
             ? $" · {Line.ReturnedQty.ToString("0.###", Display)} {Line.PackUnit} returned"
@@ -86,7 +86,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
     [ObservableProperty]
     private bool _isSelected;
 
-    /// <summary>The quantity to return, whole — what "qty" means on the return (999).</summary>
+    /// <summary>The quantity to return, whole — what "qty" means on the return.</summary>
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(IncreaseCommand), nameof(DecreaseCommand))]
     private int _qty;
@@ -99,7 +99,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
         _changed();
     }
 
-    /// <summary>Whether the quantity may rise — only while the line is not blocked and has something left to return (1009).</summary>
+    /// <summary>Whether the quantity may rise — only while the line is not blocked and has something left to return.</summary>
     private bool CanIncrease() => !IsBlocked && Qty + 1 <= Line.Returnable;
     private bool CanDecrease() => Qty > 0;
 
@@ -109,7 +109,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanDecrease))]
     private void Decrease() { _select?.Invoke(this); Qty--; }
 
-    /// <summary>Take all that may still come back (999) — a whole quantity, so it lands on the same step a stepper takes.</summary>
+    /// <summary>Take all that may still come back — a whole quantity, so it lands on the same step a stepper takes.</summary>
     [RelayCommand]
     private void All()
     {
@@ -119,7 +119,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
         Qty = (int)Line.Returnable;
     }
 
-    /// <summary>Restock on is the normal return; off writes it off (998).</summary>
+    /// <summary>Restock on is the normal return; off writes it off.</summary>
     [ObservableProperty]
     private bool _restock = true;
 
@@ -128,7 +128,7 @@ public sealed partial class ReturnRowViewModel : ObservableObject
     /// </summary>
     partial void OnRestockChanged(bool value) => _changed();
 
-    /// <summary>The amount — free-typed so the owner can settle what the customer actually took home (1009).</summary>
+    /// <summary>The amount — free-typed so the owner can settle what the customer actually took home.</summary>
     [ObservableProperty]
     private string _amountText = "0";
 }

@@ -2,7 +2,7 @@ namespace Pos.Presentation.Shell;
 
 /// <summary>
 /// What one dot of the PIN keypad shows: whether it is filled, and the digit it represents (blank when it shows
-/// "&#8226;"). The two "show" flags drive which of the dot or the digit text is visible (#287).
+/// "&#8226;"). The two "show" flags drive which of the dot or the digit text is visible.
 /// </summary>
 public sealed record PinCell(bool Filled, string? Digit)
 {
