@@ -1456,7 +1456,7 @@ public sealed partial class BillingViewModel
 
         // The chosen-bill callback starts OnBillChosenAsync without awaiting it; that method
         // catches its own load failures.
-        var dialog = new FindBillViewModel(_history!, _clock ?? (IClock)new SystemTimeClock(), id => _ = OnBillChosenAsync(id));
+        var dialog = new FindBillViewModel(_history!, _clock ?? new SystemTimeClock(), id => _ = OnBillChosenAsync(id));
         FindBill = dialog;
         // FindBill is set before loading, so the dialog is open while its list loads.
         await dialog.LoadAsync();
@@ -1467,7 +1467,7 @@ public sealed partial class BillingViewModel
     {
         // OnScanned reaches this only with no dialog open and CanReturn true, so no guard is
         // repeated here.
-        var dialog = new FindBillViewModel(_history!, _clock ?? (IClock)new SystemTimeClock(), id => _ = OnBillChosenAsync(id))
+        var dialog = new FindBillViewModel(_history!, _clock ?? new SystemTimeClock(), id => _ = OnBillChosenAsync(id))
         {
             SearchText = billNo,
         };

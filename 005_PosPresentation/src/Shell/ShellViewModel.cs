@@ -447,7 +447,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The keys are exactly the placeholder ids: a built module takes its placeholder's slot,
         // any missing one stays a placeholder, and a built module whose id has no placeholder is
         // dropped.
-        _modules = placeholders.ToDictionary(p => p.Id, p => built.GetValueOrDefault(p.Id) ?? (IModule)p);
+        _modules = placeholders.ToDictionary(p => p.Id, p => built.GetValueOrDefault(p.Id) ?? p);
 
         NavItems = placeholders.Select(p => new NavItem(p.Id, p.Title, TabShortcut(TabNumber(p.Id)))).ToList();
         // An exchange started from a past sale continues on the billing screen.
