@@ -256,8 +256,7 @@ public sealed partial class BillingViewModel
             {
                 // A failed reload keeps the previous list; the new product is then not found below
                 // and is not added to the bill.
-                var fresh = await _catalog.ListAsync();
-                _products = fresh;
+                _products = await _catalog.ListAsync();
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -745,8 +744,7 @@ public sealed partial class BillingViewModel
         {
             try
             {
-                var preferences = await _preferences.GetPreferencesAsync();
-                ApplyPreferences(preferences);
+                ApplyPreferences(await _preferences.GetPreferencesAsync());
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -760,8 +758,7 @@ public sealed partial class BillingViewModel
         {
             try
             {
-                var profile = await _businessProfiles.GetAsync();
-                ApplyBusinessProfile(profile);
+                ApplyBusinessProfile(await _businessProfiles.GetAsync());
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -791,13 +788,11 @@ public sealed partial class BillingViewModel
         {
             // Products, categories, the frequent list and the bill number load in sequence; a
             // failure at any step keeps what was already assigned and shows LoadError.
-            var products = await _catalog.ListAsync();
-            _products = products;
+            _products = await _catalog.ListAsync();
             var categories = await _catalog.CategoriesAsync();
             Settings.CategoryTiles.Update(categories);
             // Always asks for WideTiles ids, whatever the current TileLimit.
-            var frequent = await _billing.FrequentAsync(WideTiles);
-            _frequent = frequent;
+            _frequent = await _billing.FrequentAsync(WideTiles);
 
             // Frequent comes first, then at most ChipCategories categories ordered by SortOrder
             // and then name.
@@ -876,8 +871,7 @@ public sealed partial class BillingViewModel
         try
         {
             // One reload per miss; when it fails the second lookup runs on the old list.
-            var fresh = await _catalog.ListAsync();
-            _products = fresh;
+            _products = await _catalog.ListAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

@@ -219,10 +219,8 @@ public sealed partial class PrintLabelsViewModel : ObservableObject
         {
             // The saved settings are read first because the selection below matches against their
             // printer name.
-            var saved = await _setup.GetAsync();
-            _saved = saved;
-            var store = await _setup.StoreNameAsync();
-            _storeName = store;
+            _saved = await _setup.GetAsync();
+            _storeName = await _setup.StoreNameAsync();
 
             var printers = await _setup.ListPrintersAsync();
             var options = System.Linq.Enumerable.ToList(
