@@ -503,7 +503,7 @@ public sealed partial class BillingViewModel
         var newDefault = PrintReceiptByDefault != preferences.PrintReceiptAfterSale;
         PrintReceiptByDefault = preferences.PrintReceiptAfterSale;
         // Example: 5 copies become 3, and 0 becomes 1.
-        ReceiptCopies = Math.Clamp(preferences.ReceiptCopies, 1, 3);
+        ReceiptCopies = Math.Clamp(preferences.ReceiptCopies, StoreRules.CopiesMin, StoreRules.CopiesMax);
         _discountPreference = preferences.AllowDiscount;
         ScanSoundOn = preferences.ScanSound;
         // Applied again here because the store preference may have changed while the licence did

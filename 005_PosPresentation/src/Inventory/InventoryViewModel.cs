@@ -194,9 +194,9 @@ public sealed partial class InventoryViewModel : ObservableObject, IModule, ISca
             // For example, with 10 categories, Chips holds "All" plus the first 6 by SortOrder and
             // then Name, and MoreChips holds the other 4.
             var ordered = new List<CategoryChip> { new(null, "All", _all.Count) };
-            ordered.AddRange(cats.Take(6));
+            ordered.AddRange(cats.Take(ProductsViewModel.ChipLimit));
             Chips = ordered;
-            MoreChips = cats.Skip(6).ToList();
+            MoreChips = cats.Skip(ProductsViewModel.ChipLimit).ToList();
             // Chips are rebuilt on each load, so the active chip is matched again by Id. If its
             // category is gone, or no chip was active, it falls back to "All".
             ActiveChip = (Chips.Concat(MoreChips)).FirstOrDefault(c => c.Id == ActiveChip?.Id) ?? Chips[0];

@@ -220,7 +220,7 @@ public sealed partial class ProductFormViewModel : ObservableObject
         // Core's message when the name is invalid or the save failed. The second callback closes
         // the box by setting NameEntry back to null.
         NameEntry = new NameEntryViewModel("Add category", "Category name",
-            "A short name, e.g. Syrups or Baby care", 40, async name =>
+            "A short name, e.g. Syrups or Baby care", CategoryRules.NameMax, async name =>
             {
                 switch (await _categoryAdmin!.AddAsync(name))
                 {
@@ -244,7 +244,7 @@ public sealed partial class ProductFormViewModel : ObservableObject
     private void AddRack()
     {
         NameEntry = new NameEntryViewModel("Add rack", "Rack name", "A short name, e.g. B-3 or Fridge",
-            20, async name =>
+            RackRules.NameMax, async name =>
             {
                 switch (await _rackAdmin!.AddAsync(name))
                 {

@@ -336,8 +336,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
         ConfirmError = PasswordError is null && ConfirmPassword != Password ? "The passwords don't match" : null;
         var address = AccountRules.SplitLines(AddressText);
         var header = AccountRules.SplitLines(HeaderText);
-        AddressError = AccountRules.Lines(address, maximumLines: 3, maximumLineLength: 60, field: "address");
-        HeaderError = AccountRules.Lines(header, maximumLines: 3, maximumLineLength: 48, field: "receipt header");
+        AddressError = AccountRules.Lines(address, maximumLines: AccountRules.AddressLines, maximumLineLength: AccountRules.AddressLineMax, field: "address");
+        HeaderError = AccountRules.Lines(header, maximumLines: AccountRules.HeaderLines, maximumLineLength: AccountRules.HeaderLineMax, field: "receipt header");
         // Every field is checked first so that all errors appear together; any single one stops
         // before the network call.
         if ((OwnerNameError ?? ShopNameError ?? EmailError ?? AddressError ?? HeaderError ?? PasswordError ?? ConfirmError) is not null) return;
@@ -587,7 +587,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
     /// </summary>
     public string PasswordStrengthText => PasswordStrength switch
     {
-        0 => $"Too short: use at least {8} characters",
+        0 => $"Too short: use at least {AccountRules.MinPassword} characters",
         1 => "Weak: add numbers, symbols or capital letters",
         2 => "Fair: a longer password is harder to guess",
         3 => "Good",
@@ -602,7 +602,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
     public static int Strength(string password)
     {
         var value = password ?? string.Empty;
-        if (value.Length < 8) return 0;
+        if (value.Length < AccountRules.MinPassword) return 0;
         int score = 1;
         if (value.Length >= 12) score++;
         if (value.Any(char.IsLower) && value.Any(char.IsUpper)) score++;
