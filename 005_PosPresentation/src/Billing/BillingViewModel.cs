@@ -1296,8 +1296,8 @@ public sealed partial class BillingViewModel
         PaymentError  = errors.GetValueOrDefault(BillingField.Payment); // may be null — clears a fixed row
 
         // The bill-wide message is only set here, never cleared.
-        if (errors.TryGetValue(BillingField.Bill, out var orderWide))
-            BillMessage = orderWide;
+        if (errors.TryGetValue(BillingField.Bill, out var billWide))
+            BillMessage = billWide;
 
         if (errors.Count == 0)
             return false;

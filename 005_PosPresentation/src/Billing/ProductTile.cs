@@ -46,8 +46,8 @@ public sealed record ProductTile(ProductListItem Product, int InBill)
         {
             // A rack of "A12" and a generic name of "Paracetamol" give "Rack A12 · Paracetamol".
             // With no rack only the generic name is left, and with neither the caption is empty.
-            string[] lines = [RackText, Generic];
-            return string.Join(" · ", System.Linq.Enumerable.Where(lines, t => t.Length > 0));
+            string[] parts = [RackText, Generic];
+            return string.Join(" · ", System.Linq.Enumerable.Where(parts, t => t.Length > 0));
         }
     }
 

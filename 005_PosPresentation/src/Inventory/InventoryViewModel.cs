@@ -74,9 +74,9 @@ public sealed partial class InventoryViewModel : ObservableObject, IModule, ISca
     {
         get
         {
-            var l = Expiry;
+            var expiry = Expiry;
             // For example, an AttentionCount of 3 gives "Expiry · 3", and 0 gives plain "Expiry".
-            return l is not null && l.AttentionCount > 0 ? $"Expiry · {l.AttentionCount}" : "Expiry";
+            return expiry is not null && expiry.AttentionCount > 0 ? $"Expiry · {expiry.AttentionCount}" : "Expiry";
         }
     }
     [ObservableProperty] private bool _isMoreOpen;

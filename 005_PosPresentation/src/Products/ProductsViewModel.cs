@@ -213,16 +213,16 @@ public sealed partial class ProductsViewModel : ObservableObject, IModule, IScan
             // Keep the settings tiles in step.
             CategoryTiles.Update(categories);
             // Categories in sort order, then name: the first six as chips, the rest under More.
-            var byName = categories
+            var sorted = categories
                 .OrderBy(c => c.SortOrder).ThenBy(c => c.Name)
                 .Select(c => new CategoryChip(c.Id, c.Name, c.ProductCount))
                 .ToList();
             // The All chip counts the loaded products, while each category chip uses the
             // ProductCount the catalogue reports.
             var chips = new List<CategoryChip> { new(null, "All", _all.Count) };
-            chips.AddRange(byName.Take(ChipLimit));
+            chips.AddRange(sorted.Take(ChipLimit));
             Chips = chips;
-            MoreChips = byName.Skip(ChipLimit).ToList();
+            MoreChips = sorted.Skip(ChipLimit).ToList();
             // Chips are rebuilt as new objects, so the active one is found again by Id; if its
             // category is gone, the selection falls back to All.
             ActiveChip = Chips.Concat(MoreChips).FirstOrDefault(c => c.Id == ActiveChip?.Id) ?? Chips[0];

@@ -121,17 +121,17 @@ public sealed partial class ReturnItemsViewModel : ObservableObject
         var request = Request();
         // When no lines are picked, the service is not called, so the total shows 0 and both
         // actions stay disabled.
-        var pick = request.Lines.Count == 0 ? (priced: null, problem: null) : _returns.Preview(Context, request);
-        _priced = pick.priced;
-        Problem = request.Lines.Count == 0 ? null : pick.problem;
-        TotalText = Money.Format(pick.priced?.Total ?? 0m);
+        var preview = request.Lines.Count == 0 ? (priced: null, problem: null) : _returns.Preview(Context, request);
+        _priced = preview.priced;
+        Problem = request.Lines.Count == 0 ? null : preview.problem;
+        TotalText = Money.Format(preview.priced?.Total ?? 0m);
         foreach (var row in Rows)
         {
             // A row's amount sums every priced line with its sale line id. Rows missing from the
             // preview show 0.
-            row.AmountText = Money.Format(pick.priced?.Lines.Where(l => l.SaleLineId == row.Line.SaleLineId).Sum(l => l.Amount) ?? 0m);
+            row.AmountText = Money.Format(preview.priced?.Lines.Where(l => l.SaleLineId == row.Line.SaleLineId).Sum(l => l.Amount) ?? 0m);
         }
-        CanSubmit = pick.priced is not null;
+        CanSubmit = preview.priced is not null;
         // RefundText is computed from _priced, so it needs an explicit change notification.
         OnPropertyChanged(nameof(RefundText));
     }

@@ -565,11 +565,11 @@ public sealed partial class SalesViewModel : ObservableObject, IModule, IScanTar
     {
         // Now is read once for its offset, so the bill's moment is shown in the clock's zone
         // rather than the machine's.
-        var offset = _clock.Now;
+        var now = _clock.Now;
         // SpecifyKind treats the stored value as UTC whatever its Kind says. For example, 18:30
         // UTC at a +05:30 offset becomes 00:00 on the next day, so the label can name a different
         // day than the UTC date.
-        var local = new DateTimeOffset(DateTime.SpecifyKind(atUtc, DateTimeKind.Utc)).ToOffset(offset.Offset);
+        var local = new DateTimeOffset(DateTime.SpecifyKind(atUtc, DateTimeKind.Utc)).ToOffset(now.Offset);
         var time = local.ToString("h:mm tt", Display);
         var day = DateOnly.FromDateTime(local.DateTime);
         // Today comes from the same clock, so the label agrees with the period filter's idea of
