@@ -256,8 +256,7 @@ public sealed partial class BillingViewModel
             {
                 // A failed reload keeps the previous list; the new product is then not found below
                 // and is not added to the bill.
-                var fresh = await _catalog.ListAsync();
-                _products = fresh;
+                _products = await _catalog.ListAsync();
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -504,7 +503,7 @@ public sealed partial class BillingViewModel
         var newDefault = PrintReceiptByDefault != preferences.PrintReceiptAfterSale;
         PrintReceiptByDefault = preferences.PrintReceiptAfterSale;
         // Example: 5 copies become 3, and 0 becomes 1.
-        ReceiptCopies = Math.Clamp(preferences.ReceiptCopies, 1, 3);
+        ReceiptCopies = Math.Clamp(preferences.ReceiptCopies, StoreRules.CopiesMin, StoreRules.CopiesMax);
         _discountPreference = preferences.AllowDiscount;
         ScanSoundOn = preferences.ScanSound;
         // Applied again here because the store preference may have changed while the licence did
@@ -745,8 +744,7 @@ public sealed partial class BillingViewModel
         {
             try
             {
-                var preferences = await _preferences.GetPreferencesAsync();
-                ApplyPreferences(preferences);
+                ApplyPreferences(await _preferences.GetPreferencesAsync());
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -760,8 +758,7 @@ public sealed partial class BillingViewModel
         {
             try
             {
-                var profile = await _businessProfiles.GetAsync();
-                ApplyBusinessProfile(profile);
+                ApplyBusinessProfile(await _businessProfiles.GetAsync());
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -791,13 +788,11 @@ public sealed partial class BillingViewModel
         {
             // Products, categories, the frequent list and the bill number load in sequence; a
             // failure at any step keeps what was already assigned and shows LoadError.
-            var products = await _catalog.ListAsync();
-            _products = products;
+            _products = await _catalog.ListAsync();
             var categories = await _catalog.CategoriesAsync();
             Settings.CategoryTiles.Update(categories);
             // Always asks for WideTiles ids, whatever the current TileLimit.
-            var frequent = await _billing.FrequentAsync(WideTiles);
-            _frequent = frequent;
+            _frequent = await _billing.FrequentAsync(WideTiles);
 
             // Frequent comes first, then at most ChipCategories categories ordered by SortOrder
             // and then name.
@@ -876,8 +871,7 @@ public sealed partial class BillingViewModel
         try
         {
             // One reload per miss; when it fails the second lookup runs on the old list.
-            var fresh = await _catalog.ListAsync();
-            _products = fresh;
+            _products = await _catalog.ListAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -1302,8 +1296,8 @@ public sealed partial class BillingViewModel
         PaymentError  = errors.GetValueOrDefault(BillingField.Payment); // may be null — clears a fixed row
 
         // The bill-wide message is only set here, never cleared.
-        if (errors.TryGetValue(BillingField.Bill, out var orderWide))
-            BillMessage = orderWide;
+        if (errors.TryGetValue(BillingField.Bill, out var billWide))
+            BillMessage = billWide;
 
         if (errors.Count == 0)
             return false;
@@ -1456,7 +1450,7 @@ public sealed partial class BillingViewModel
 
         // The chosen-bill callback starts OnBillChosenAsync without awaiting it; that method
         // catches its own load failures.
-        var dialog = new FindBillViewModel(_history!, _clock ?? (IClock)new SystemTimeClock(), id => _ = OnBillChosenAsync(id));
+        var dialog = new FindBillViewModel(_history!, _clock ?? new SystemTimeClock(), id => _ = OnBillChosenAsync(id));
         FindBill = dialog;
         // FindBill is set before loading, so the dialog is open while its list loads.
         await dialog.LoadAsync();
@@ -1467,7 +1461,7 @@ public sealed partial class BillingViewModel
     {
         // OnScanned reaches this only with no dialog open and CanReturn true, so no guard is
         // repeated here.
-        var dialog = new FindBillViewModel(_history!, _clock ?? (IClock)new SystemTimeClock(), id => _ = OnBillChosenAsync(id))
+        var dialog = new FindBillViewModel(_history!, _clock ?? new SystemTimeClock(), id => _ = OnBillChosenAsync(id))
         {
             SearchText = billNo,
         };
