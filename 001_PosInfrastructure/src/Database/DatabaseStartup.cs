@@ -92,9 +92,9 @@ public sealed class DatabaseStartup
 
         // A non-null string is a reason to refuse these settings; it becomes the message, and the
         // settings path goes into the result's detail.
-        var householdRefusal = CounterConfigStore.WhyNotAllowed(config);
-        if (householdRefusal is not null)
-            return new StartupResult(StartupOutcome.NotConfigured, householdRefusal,
+        var refusal = CounterConfigStore.WhyNotAllowed(config);
+        if (refusal is not null)
+            return new StartupResult(StartupOutcome.NotConfigured, refusal,
                 Array.Empty<string>(), null, CounterConfigStore.DefaultPath);
 
         string connectionString;

@@ -28,14 +28,14 @@ public sealed class SampleExpiryStore : IExpiryStore
             .Select(p => new ExpiryProduct(p.Id, p.Name, p.Unit, p.StockQty, p.Barcode, p.TrackExpiry, p.Packs)).ToList();
         if (_empty) return (products, []);
         // Id uses Single, so each named product must appear exactly once among the tracked
-        // products, or loading throws; the variable id holds the milk product.
-        var id = Id(products, "Olper's Full Cream Milk 1 L"); var bread = Id(products, "Dawn Bread Large"); var yogurt = Id(products, "Nestlé Dahi 400 g");
+        // products, or loading throws.
+        var milk = Id(products, "Olper's Full Cream Milk 1 L"); var bread = Id(products, "Dawn Bread Large"); var yogurt = Id(products, "Nestlé Dahi 400 g");
         var butter = Id(products, "Nurpur Butter 200 g");
         var batches = new List<ExpiryBatch>
         {
-            Batch(1, id, "OL-2311", new DateOnly(2026, 11, 10), 24, "G02-000002", "Punjab Dairy Distributors", -8),
-            Batch(2, id, "OL-2318", new DateOnly(2026, 11, 18), 24, "G02-000002", "Punjab Dairy Distributors", -1),
-            Batch(3, id, "OL-2402", new DateOnly(2026, 12, 20), 24, "G02-000005", "Punjab Dairy Distributors", 0),
+            Batch(1, milk, "OL-2311", new DateOnly(2026, 11, 10), 24, "G02-000002", "Punjab Dairy Distributors", -8),
+            Batch(2, milk, "OL-2318", new DateOnly(2026, 11, 18), 24, "G02-000002", "Punjab Dairy Distributors", -1),
+            Batch(3, milk, "OL-2402", new DateOnly(2026, 12, 20), 24, "G02-000005", "Punjab Dairy Distributors", 0),
             Batch(4, bread, "DB-1111", new DateOnly(2026, 11, 12), 30, "G02-000004", "City Bakers", 0),
             Batch(5, yogurt, "ND-88", new DateOnly(2026, 11, 9), 12, "G01-000003", "Punjab Dairy Distributors", -5),
             Batch(6, yogurt, "ND-91", new DateOnly(2026, 11, 25), 20, "G02-000005", "Punjab Dairy Distributors", 0),

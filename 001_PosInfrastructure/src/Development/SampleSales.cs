@@ -391,13 +391,13 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
 
             var lines = sale.Lines.Select(l =>
             {
-                var (category, categoryId) = _catalog.CategoryOf(l.ProductId);
+                var (category, returnDays) = _catalog.CategoryOf(l.ProductId);
                 // Quantity already returned from this exact bought line across earlier returns,
                 // matched by line id rather than product, so two lines of the same product stay
                 // apart.
                 var raised = mine.SelectMany(r => r.Lines).Where(x => x.SaleLineId == l.Id).Sum(x => x.Qty);
                 return new Pos.Core.Sales.ReturnableLine(l.Id, l.ProductId, l.NameSnapshot, l.UnitPrice, l.Qty,
-                    raised, l.Amount, category, categoryId ?? DefaultReturnDays, l.PackText,
+                    raised, l.Amount, category, returnDays ?? DefaultReturnDays, l.PackText,
                     l.PackText is null ? null : PackSizes.Plural(_catalog.SmallestUnitOf(l.ProductId)));
             }).ToList();
 

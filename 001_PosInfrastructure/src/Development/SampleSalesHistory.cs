@@ -30,7 +30,7 @@ public static class SampleSalesHistory
     {
         // Total charged on the sample receipt bill; Bill records any gap below the line sum as
         // Discount.
-        const int largest = 11100;
+        const int sampleBillTotal = 11100;
         // Blocks on the catalogue call because Build itself is synchronous.
         var all = catalog.ListAsync().GetAwaiter().GetResult();
         // ToDictionary throws on duplicate product names; the sample receipt lines are looked up
@@ -72,7 +72,7 @@ public static class SampleSalesHistory
         }
 
         // Bill 18342 at 14:32 sits one number above, and later than, the newest design bill.
-        bills.Add(Bill(18342, At(0, 14, 32), SampleHistory.BillLines.Select(l => (byName[l.Item1], l.Item2)), largest, 12000));
+        bills.Add(Bill(18342, At(0, 14, 32), SampleHistory.BillLines.Select(l => (byName[l.Item1], l.Item2)), sampleBillTotal, 12000));
 
         // The design bills ring up exactly their totals.
         foreach (var (bill, hour, minute, items, total, cash) in DesignBills)

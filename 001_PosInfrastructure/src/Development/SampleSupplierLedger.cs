@@ -78,7 +78,7 @@ public sealed class SampleSupplierLedger : ISupplierLedgerStore
                 // A reversal row takes its display fields from the row it reverses, so it shows
                 // the original's receipt and references. Any other row, or a reversal whose target
                 // id is not found, uses its own fields.
-                var target = r.E.ReversesEntryId is long target_id && byId.TryGetValue(target_id, out var t) ? t : r;
+                var target = r.E.ReversesEntryId is long targetId && byId.TryGetValue(targetId, out var t) ? t : r;
                 // The kind of the reversed entry is filled in only for reversal rows. Reversed is
                 // true for any row that another row names as its target.
                 return new LedgerLine(r.E, target.ReceiptNumber, target.Ref, target.ReturnRef,

@@ -157,8 +157,8 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         }
 
         // Null means the supplier row is missing and false means inactive; both are refused.
-        var takesDues = await db.Suppliers.Where(s => s.Id == receipt.SupplierId).Select(s => (bool?)s.IsActive).FirstOrDefaultAsync(ct);
-        if (takesDues != true)
+        var supplierActive = await db.Suppliers.Where(s => s.Id == receipt.SupplierId).Select(s => (bool?)s.IsActive).FirstOrDefaultAsync(ct);
+        if (supplierActive != true)
             return new ReceiptOutcome.Refused("This supplier is inactive. Make it active in Suppliers first.");
 
         // The update both locks the counter row and advances it, so concurrent posts on one

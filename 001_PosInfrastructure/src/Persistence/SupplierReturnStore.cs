@@ -275,12 +275,12 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
                 .ToListAsync(ct);
             var source = delivered.FirstOrDefault();
             var already = await ReturnedAsync(db, [row.Key], saved.Id, ct);
-            var still = row.Sum(l => l.Qty);
+            var requested = row.Sum(l => l.Qty);
 
             // For example, 10 delivered, 6 on other returns and 5 wanted gives 11, which is over
             // 10, so the save is refused with 4 left. A delivery line that no longer exists is
             // refused with 0 left.
-            if (source is null || already.GetValueOrDefault(row.Key) + still > source.StockQty)
+            if (source is null || already.GetValueOrDefault(row.Key) + requested > source.StockQty)
             {
                 // Rolling back undoes the row flushed above and the counter's sequence increment,
                 // so nothing from this attempt remains.
