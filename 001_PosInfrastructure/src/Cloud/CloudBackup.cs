@@ -69,7 +69,7 @@ public sealed class CloudBackup : ICloudBackup
             await CompactAsync(connection, ct);
 
             // Uploading needs both the cloud_backup feature and a device token. Without either,
-            // the run ends as NotEntitled.
+            // the run ends as NotIncluded.
             if (!_licence.Has("cloud_backup") || _licence.DeviceToken is not { } token)
                 return new BackupOutcome(BackupState.NotIncluded, 0, null);
 

@@ -27,7 +27,7 @@ public sealed class SampleReceipts : IReceiptPrinter
 
     /// <summary>
     /// Returned by both print methods as the printer used; CheckAsync withholds it when State is
-    /// NotSet.
+    /// NotSetUp.
     /// </summary>
     private string _printerName;
 
@@ -61,10 +61,10 @@ public sealed class SampleReceipts : IReceiptPrinter
 
     public Task<PrinterCheck> CheckAsync(CancellationToken ct = default)
     {
-        // NotSet means no printer is chosen, so the message builder gets a null name rather than
+        // NotSetUp means no printer is chosen, so the message builder gets a null name rather than
         // the default one.
         var printer = State == PrinterState.NotSetUp ? null : _printerName;
-        // Ready and NotSet both fall to the default arm and report a ready spooler; only Problem
+        // Ready and NotSetUp both fall to the default arm and report a ready spooler; only Problem
         // carries a reason text.
         var status = State switch
         {

@@ -198,7 +198,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
     public async Task<ReturnOutcome> ReturnNowAsync(SupplierReturn ret, string supplierName, AuditEvent audit, CancellationToken ct = default)
     {
         var done = await SetAsideAsync(ret, supplierName, audit, ct);
-        // Only a return that SetAsideAsync leaves in SetAside is moved on, so a repeat for one
+        // Only a return that SetAsideAsync leaves in Held is moved on, so a repeat for one
         // already handed over or returned comes back unchanged; handover and decision copy the
         // set-aside time and person, credited for the full claim.
         if (done is ReturnOutcome.Done d && d.Return is { Status: SupplierReturnStatus.Held } r)
@@ -233,7 +233,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
         => Step(id, SupplierReturnStatus.HandedOver, r =>
         {
             r.Decision = decision; r.AgreedAmount = amount; r.DecisionNote = note; r.DecidedBy = user; r.DecidedAtUtc = nowUtc;
-            // A Refused decision keeps the return in Handed, but since the decision is no longer
+            // A Rejected decision keeps the return in HandedOver, but since the decision is no longer
             // Pending, Step refuses every later step for it, including another decision or a
             // rejection.
             if (decision != SupplierDecision.Rejected) r.Status = SupplierReturnStatus.Closed;

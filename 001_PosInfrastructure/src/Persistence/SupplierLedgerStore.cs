@@ -56,8 +56,8 @@ public sealed class SupplierLedgerStore : ISupplierLedgerStore
 
         return entries.Select(e =>
         {
-            // A reversal borrows its original's references, so reversing a Ledger entry tied to
-            // receipt 7 shows receipt 7's numbers and kind Ledger; if the original was not loaded,
+            // A reversal borrows its original's references, so reversing a Bill entry tied to
+            // receipt 7 shows receipt 7's numbers and kind Bill; if the original was not loaded,
             // the entry stands in for itself.
             var original = e.ReversesEntryId is { } id && byId.TryGetValue(id, out var o) ? o : e;
             var (receiptNo, invoiceNo) = original.GoodsReceiptId is { } gr && receipts.TryGetValue(gr, out var r)

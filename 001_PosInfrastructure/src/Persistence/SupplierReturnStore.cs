@@ -186,7 +186,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         int counterId, DateTime nowUtc, AuditEvent audit, CancellationToken ct = default)
         => StepAsync(id, audit, async (db, r) =>
         {
-            // Both a settled hand-over from ReturnNowAsync and a LessInFuture decision from
+            // Both a settled hand-over from ReturnNowAsync and a Credit decision from
             // DecideAsync leave this state. Because the reversal ends in Cancelled, a second
             // attempt fails here.
             if (r.Status != SupplierReturnStatus.Closed ||
@@ -200,7 +200,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
 
             var credit = await db.SupplierLedger.FirstOrDefaultAsync(e =>
                 e.SupplierReturnId == r.Id && e.Kind == LedgerKind.Credit, ct);
-            // There is nothing to reverse when LessInFuture was decided without an amount. A
+            // There is nothing to reverse when Credit was decided without an amount. A
             // credit that already has a reversing entry is not reversed again.
             if (credit is not null &&
                 !await db.SupplierLedger.AnyAsync(e => e.ReversesEntryId == credit.Id, ct))
@@ -259,7 +259,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
 
         // This flush gives a new return its Id. The Id is needed to leave this return's own lines
         // out of ReturnedAsync's count and to tag the stock movements. Its lines now sit in the
-        // table with status SetAside.
+        // table with status Held.
         await db.SaveChangesAsync(ct);
 
         // Each delivery line can only go back as far as what other returns
@@ -320,7 +320,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             saved.Status = SupplierReturnStatus.Closed;
             saved.HandedOverBy = saved.SetAsideBy;
             saved.HandedOverAtUtc = settledAt;
-            // Returned with LessInFuture is exactly the state ReverseReturnAsync accepts, so this
+            // Closed with Credit is exactly the state ReverseReturnAsync accepts, so this
             // settlement can later be reversed.
             saved.Decision = SupplierDecision.Credit;
             // What was actually asked for, so the hand-over card and the ledger
@@ -427,7 +427,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             if (decision != SupplierDecision.Replacement)
                 r.Status = SupplierReturnStatus.Closed;
 
-            // When the decision is LessInFuture but no amount was given, no ledger entry is
+            // When the decision is Credit but no amount was given, no ledger entry is
             // written, and ReverseReturnAsync later finds no credit to undo.
             if (decision == SupplierDecision.Credit && amount is { } cash)
                 // Signed negative: the supplier owes us.
@@ -569,7 +569,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
     }
 
     /// <summary>
-    /// Cancelled and Returned get fixed wording whatever the step. HandedOver has special wording
+    /// Cancelled and Closed get fixed wording whatever the step. HandedOver has special wording
     /// for the hand-over and cancel steps. Every other case falls to the generic text, for example
     /// "was already decided".
     /// </summary>

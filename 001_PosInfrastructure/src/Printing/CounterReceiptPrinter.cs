@@ -27,7 +27,7 @@ public sealed class CounterReceiptPrinter : IReceiptPrinter
     private readonly int _counterId;
     private readonly IRawPrinterPort _port;
     /// <summary>
-    /// This may be null, which only matters for the Driver method: the print call then throws
+    /// This may be null, which only matters for the WindowsDriver method: the print call then throws
     /// InvalidOperationException, and the catch turns it into a ReceiptPrinterException.
     /// </summary>
     private readonly IDriverReceiptPort _driver;

@@ -35,7 +35,7 @@ public sealed class ReceiptPrinterSetup : IReceiptPrinterSetup
     private readonly int _counterId;
     private readonly IRawPrinterPort _port;
     /// <summary>
-    /// May be null; only the PrinterDriver path of PrintTestAsync needs it, and that path throws
+    /// May be null; only the WindowsDriver path of PrintTestAsync needs it, and that path throws
     /// when it is missing.
     /// </summary>
     private readonly IDriverReceiptPort? _driver;
@@ -70,7 +70,7 @@ public sealed class ReceiptPrinterSetup : IReceiptPrinterSetup
         var counter = await db.Counters.AsNoTracking().FirstOrDefaultAsync(x => x.Id == _counterId, ct);
 
         // A missing counter row still yields settings: for id 7 the name is "Counter 7", with no
-        // printer, 80 mm paper and RawBytes. A blank stored printer name also reads as no printer.
+        // printer, 80 mm paper and EscPos. A blank stored printer name also reads as no printer.
         return new ReceiptPrinterSettings(
             _counterId,
             counter?.Name ?? $"Counter {_counterId}",
