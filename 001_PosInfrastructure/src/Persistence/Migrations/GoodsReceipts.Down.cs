@@ -11,7 +11,7 @@ namespace Pos.Infrastructure.Persistence.Migrations
     {
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // Čiščenje sync triggerjev PRED brisanjem tabel.
+            // Removes the sync triggers BEFORE the tables are dropped.
             foreach (var t in SyncedTables)
                 migrationBuilder.Sql($"drop trigger if exists trg_{t}_sync on {t};");
 
