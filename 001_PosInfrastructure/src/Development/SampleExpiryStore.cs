@@ -20,7 +20,7 @@ public sealed class SampleExpiryStore : IExpiryStore
     /// methods only read them.
     /// </summary>
     private SampleCatalog _catalog; private int _warnDays; private bool _empty;
-    public SampleExpiryStore(SampleCatalog catalog, int warnDays = 30, bool empty = false) { _catalog = catalog; _warnDays = warnDays; _empty = empty; }
+    public SampleExpiryStore(SampleCatalog catalog, int warnDays = ExpiryRules.DefaultWarnDays, bool empty = false) { _catalog = catalog; _warnDays = warnDays; _empty = empty; }
 
     public async Task<(IReadOnlyList<ExpiryProduct> Products, IReadOnlyList<ExpiryBatch> Batches)> LoadAsync(CancellationToken ct = default)
     {

@@ -88,7 +88,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
     /// The default return window — <see cref="IReturnsStore"/>, the same settings read as
     /// the live one. Set by <see cref="DevelopmentDataSeeder"/>.
     /// </summary>
-    public int DefaultReturnDays { get; set; } = 7;
+    public int DefaultReturnDays { get; set; } = ReturnWindows.DefaultDays;
 
     /// <summary>What the design's frequent row is made of.</summary>
     public static readonly IReadOnlyList<string> DesignFrequent =

@@ -48,6 +48,6 @@ public sealed class ExpiryStore : IExpiryStore
             .Select(s => (int?)s.ExpiryWarnDays)
             .FirstOrDefaultAsync(ct);
         // Null, from no store row, falls back to 30; a stored 14 returns 14.
-        return days ?? 30;
+        return days ?? ExpiryRules.DefaultWarnDays;
     }
 }

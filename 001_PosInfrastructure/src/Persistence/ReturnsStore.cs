@@ -75,7 +75,7 @@ public sealed class ReturnsStore : IReturnsStore
         // store's default.
         var settings = await db.Store.AsNoTracking().FirstOrDefaultAsync(ct);
         // With no store settings row, items whose category gives no window fall back to 7 days.
-        var defaultDays = settings?.DefaultReturnDays ?? 7;
+        var defaultDays = settings?.DefaultReturnDays ?? ReturnWindows.DefaultDays;
 
         var productIds = sale.Lines.Select(l => l.ProductId).Distinct().ToList();
         var categories = await db.Products.AsNoTracking()
@@ -251,7 +251,7 @@ public sealed class ReturnsStore : IReturnsStore
 
         // The increment has already happened; the throw leaves it uncommitted, so in SaveAsync it
         // rolls back with everything else.
-        if (rawSeq > 999_999)
+        if (rawSeq > BillNumbers.MaxSequence)
             throw new InvalidOperationException("This counter has used all its return numbers.");
 
         // The total and line amounts are stored as the caller sent them; only the per-bill refund

@@ -85,7 +85,7 @@ public sealed class SalesStore : ISalesStore
         }
         // The increment is discarded with the uncommitted transaction, so every later sale on this
         // counter also fails here.
-        if (sequence > 999_999L)
+        if (sequence > BillNumbers.MaxSequence)
             throw new InvalidOperationException("This counter has used all its bill numbers.");
 
         var header = new Sale

@@ -68,7 +68,7 @@ public static class ShopBootstrap
             return false;
         // The trimmed name is cut to its first 60 characters, so a 75-character name keeps only
         // 60.
-        var named = info with { Name = shopName.Trim()[..Math.Min(shopName.Trim().Length, 60)] };
+        var named = info with { Name = shopName.Trim()[..Math.Min(shopName.Trim().Length, StoreRules.NameMax)] };
         if (string.IsNullOrWhiteSpace(named.Phone) && !string.IsNullOrWhiteSpace(phone))
         {
             var withPhone = named with { Phone = phone.Trim() };

@@ -66,7 +66,7 @@ public sealed class StoreSetupStore(DbContextOptions<PosDbContext> options) : IS
         // Stored copies outside 1..3 are clamped on read, so a stored 5 reads as 3.
         return store is null ? PosPreferences.Default : new PosPreferences(
             store.PrintReceiptByDefault,
-            Math.Clamp(store.ReceiptCopies, 1, 3),
+            Math.Clamp(store.ReceiptCopies, StoreRules.CopiesMin, StoreRules.CopiesMax),
             store.AllowDiscount,
             store.RefundDiscountMode,
             store.DefaultReturnDays,
@@ -80,7 +80,7 @@ public sealed class StoreSetupStore(DbContextOptions<PosDbContext> options) : IS
     {
         // Copies out of range are rejected here rather than clamped, while the day values below
         // are adjusted without an error.
-        if (preferences.ReceiptCopies is < 1 or > 3)
+        if (preferences.ReceiptCopies is < StoreRules.CopiesMin or > StoreRules.CopiesMax)
             throw new ArgumentOutOfRangeException(nameof(preferences), "Copies per receipt is 1 to 3.");
         await using var db = new PosDbContext(options);
         var store = await db.Store.FirstOrDefaultAsync(ct);
@@ -93,7 +93,7 @@ public sealed class StoreSetupStore(DbContextOptions<PosDbContext> options) : IS
         // Return days are floored at -1 and expiry warning days are held to 1..365, so 0 is stored
         // as 1 and 400 as 365.
         store.DefaultReturnDays = Math.Max(-1, preferences.DefaultReturnDays);
-        store.ExpiryWarnDays = Math.Clamp(preferences.ExpiryWarnDays, 1, 365);
+        store.ExpiryWarnDays = Math.Clamp(preferences.ExpiryWarnDays, 1, Core.Inventory.ExpiryRules.MaxWarnDays);
         // The stored text is what PaymentModes.Format produces from the parsed modes, not the raw
         // text passed in.
         store.PaymentModes = Core.Billing.PaymentModes.Format(Core.Billing.PaymentModes.Parse(preferences.PaymentModes));
