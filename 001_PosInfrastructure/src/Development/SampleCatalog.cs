@@ -117,7 +117,7 @@ public sealed class SampleCatalog : IProductCatalog, IStockLedger, ICategoryAdmi
             var p = _products.Single(x => x.Name == m.Product);
             startingStock[p.Name] += m.Delta;
             Record(p, m.Kind, m.Delta, startingStock[p.Name], m.Reason, m.Note,
-                m.Kind == MovementKind.Sale ? "02-018342" : null, "Sana Qureshi", m.At.UtcDateTime);
+                m.Kind == MovementKind.Sale ? SampleHistory.BillNo : null, "Sana Qureshi", m.At.UtcDateTime);
         }
     }
 

@@ -41,7 +41,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
     /// Sequence behind the next bill number; PeekNextBillNoAsync only reads it, and CompleteAsync
     /// advances it only after a whole cart has gone through.
     /// </summary>
-    private long _nextSeq = 18343;
+    private long _nextSeq = SampleHistory.NextBillSeq;
     /// <summary>
     /// One id space for history and today's sales, so a lookup across both lists by id finds a
     /// single bill.
@@ -129,7 +129,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
     {
         // Formats the number the next CompleteAsync would take, without spending it; if another
         // sale completes first, the peeked number no longer matches.
-        lock (_gate) return Task.FromResult(BillNumbers.Format(2, _nextSeq));
+        lock (_gate) return Task.FromResult(BillNumbers.Format(SampleHistory.CounterNumber, _nextSeq));
     }
 
     public Task<Sale> CompleteAsync(NewSale sale, CancellationToken ct = default)
@@ -138,7 +138,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
         {
             // The bill number is fixed before any line so every stock movement of this cart is
             // tagged with it.
-            var billNo = BillNumbers.Format(2, _nextSeq);
+            var billNo = BillNumbers.Format(SampleHistory.CounterNumber, _nextSeq);
             // Holds each line that has reached the catalog, with its movement id: exactly the set
             // the catch block must reverse.
             var applied = new List<(int productId, decimal qty, long movementId)>();

@@ -52,7 +52,7 @@ public static class SampleSalesHistory
             var sale = new Sale
             {
                 Id = id++,
-                BillNo = BillNumbers.Format(2, seq),
+                BillNo = BillNumbers.Format(SampleHistory.CounterNumber, seq),
                 CounterId = 1,
                 Cashier = seq % 5 == 0 ? "Cashier Two" : "Cashier One",
                 CreatedAtUtc = at,
@@ -72,7 +72,7 @@ public static class SampleSalesHistory
         }
 
         // Bill 18342 at 14:32 sits one number above, and later than, the newest design bill.
-        bills.Add(Bill(18342, At(0, 14, 32), SampleHistory.BillLines.Select(l => (byName[l.Item1], l.Item2)), sampleBillTotal, 12000));
+        bills.Add(Bill(18342, At(0, 14, 32), SampleHistory.BillLines.Select(l => (byName[l.Item1], l.Item2)), sampleBillTotal, SampleHistory.BillCash));
 
         // The design bills ring up exactly their totals.
         foreach (var (bill, hour, minute, items, total, cash) in DesignBills)

@@ -232,7 +232,7 @@ public static class DevelopmentSeed
         });
         // The counter takes the caller's id instead of a generated one. Its NextBillSeq is one
         // past the sequence in the sample bill number below, so the next real bill follows it.
-        db.Counters.Add(new Counter { Id = counterId, Name = "Counter 02", Number = 2, NextBillSeq = 18343, PaperMm = 80 });
+        db.Counters.Add(new Counter { Id = counterId, Name = "Counter 02", Number = SampleHistory.CounterNumber, NextBillSeq = SampleHistory.NextBillSeq, PaperMm = 80 });
 
         // Only the hash of each PIN is stored.
         foreach (var (name, pin) in SampleHistory.Cashiers)
@@ -298,7 +298,7 @@ public static class DevelopmentSeed
 
         var sale = new Sale
         {
-            BillNo = "02-018342",
+            BillNo = SampleHistory.BillNo,
             CounterId = counterId,
             Cashier = "Sara Malik",
             CreatedAtUtc = At(SampleHistory.DesignNow),
@@ -320,9 +320,9 @@ public static class DevelopmentSeed
         // Total is the subtotal less a discount of 85, and the change is what is left of the
         // 12,000 cash received after that total.
         sale.Subtotal = sale.Lines.Sum(l => l.Amount);
-        sale.Discount = 85;
+        sale.Discount = SampleHistory.BillDiscount;
         sale.Total = sale.Subtotal - sale.Discount;
-        sale.CashReceived = 12_000;
+        sale.CashReceived = SampleHistory.BillCash;
         sale.Change = sale.CashReceived - sale.Total;
         db.Sales.Add(sale);
         // Saved here so sale.Id is set before the Sale movements below refer to it.
