@@ -39,7 +39,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
             Add(OneStep("SR02-000002", 2, t.AddDays(-1), Line(1, "Olper's Full Cream Milk 1 L", 16, ReturnReason.Damaged, 335m, "OL-2311", new DateOnly(2026, 11, 10)),
                 Line(10, "Nestlé Dahi 400 g", 6, ReturnReason.Damaged, 205m, "ND-88", new DateOnly(2026, 11, 9))));
             // 8292m / 100 gives 82.92, so this line's amount is 12 × 82.92 = 995.04.
-            var c = OneStep("SR02-000003", 3, t, Line(5, "Lay's Masala 75 g", 12, ReturnReason.Expired, (decimal)8292m / 100));
+            var c = OneStep("SR02-000003", 3, t, Line(5, "Lay's Masala 75 g", 12, ReturnReason.Expired, 8292m / 100));
             // Cancelled after OneStep, so this return keeps its Credit decision and agreed amount
             // alongside the cancel fields.
             c.Status = SupplierReturnStatus.Cancelled; c.CancelledBy = "Ayesha Khan"; c.CancelledAtUtc = t.AddHours(1); c.CancelReason = "Saved for the wrong supplier";
@@ -65,7 +65,7 @@ public sealed class SampleSupplierReturnStore : ISupplierReturnStore
 
         // Same unit price as in the simple set but 24 units, giving a claim of 1990.08.
         Add(Make("SR02-000003", 3, SupplierReturnStatus.Held, t0,
-            Line(5, "Lay's Masala 75 g", 24, ReturnReason.Expired, (decimal)8292m / 100)));
+            Line(5, "Lay's Masala 75 g", 24, ReturnReason.Expired, 8292m / 100)));
 
         // still being worked on - no number yet
         var draft = Make(null, 4, SupplierReturnStatus.Draft, t0.AddHours(2),

@@ -115,7 +115,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         // skipped so a receipt never matches itself; the latest posted match wins.
         var r = await db.GoodsReceipts.AsNoTracking()
                         .Where(r => r.SupplierId == supplierId
-                                    && (int)r.Status == (int)ReceiptStatus.Posted
+                                    && r.Status == ReceiptStatus.Posted
                                     && r.ClientKey != exceptKey
                                     && r.InvoiceNo != null
                                     && r.InvoiceNo.ToLower() == key)
@@ -330,7 +330,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         }
 
         // reverse the dues this receipt created
-        var bill = await db.SupplierLedger.FirstOrDefaultAsync(e => e.GoodsReceiptId == receipt.Id && (int)e.Kind == (int)LedgerKind.Bill, ct);
+        var bill = await db.SupplierLedger.FirstOrDefaultAsync(e => e.GoodsReceiptId == receipt.Id && e.Kind == LedgerKind.Bill, ct);
         // A receipt with a zero total never had a bill, so there is nothing to reverse.
         if (bill is not null)
         {
