@@ -61,8 +61,7 @@ public sealed class CloudRestore
             return "This PC isn't activated.";
         }
 
-        var connectionString = _connectionString ?? CloudBackup.Connection(_options);
-        await using var connection = new NpgsqlConnection(connectionString);
+        await using var connection = new NpgsqlConnection(_connectionString ?? CloudBackup.Connection(_options));
         await connection.OpenAsync(ct);
 
         // Only onto an empty store: restoring on top of real sales would be
@@ -73,8 +72,7 @@ public sealed class CloudRestore
         {
             // The scalar sums both counts. For example, 0 sales and 3 products gives 3, so the
             // restore is refused.
-            var existingCount = Convert.ToInt64(await existing.ExecuteScalarAsync(ct));
-            if (existingCount > 0)
+            if (Convert.ToInt64(await existing.ExecuteScalarAsync(ct)) > 0)
             {
                 return "This PC already has sales or products, so the backup can't be " +
                     "restored onto it.";

@@ -275,9 +275,8 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
 
             // Equal scores are ordered by the lower product id, so the list comes out the same on
             // every call.
-            var sold = totals.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key)
-                .Select(kv => kv.Key);
-            return sold.Take(take).ToList();
+            return totals.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key)
+                .Select(kv => kv.Key).Take(take).ToList();
         }
     }
 

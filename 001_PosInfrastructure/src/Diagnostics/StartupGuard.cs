@@ -71,8 +71,7 @@ public sealed class StartupGuard
     {
         // Shares the folder the app already uses for its counter config, so the marker, flag and
         // logs sit next to those settings.
-        var folder = Pos.Infrastructure.Database.CounterConfigStore.AppFolder;
-        return new StartupGuard(folder);
+        return new StartupGuard(Pos.Infrastructure.Database.CounterConfigStore.AppFolder);
     }
 
     /// <summary>The per-PC folder everything below lives in.</summary>
@@ -235,9 +234,8 @@ public sealed class StartupGuard
             // Only the flag file's existence matters to SafeGraphics; the text just tells a
             // technician why it is there and how to undo it.
             Directory.CreateDirectory(Folder);
-            var path = SafeGraphicsPath;
             File.WriteAllText(
-                path,
+                SafeGraphicsPath,
                 $"POS Desktop draws with the processor on this PC (safe graphics) because {reason}.{Environment.NewLine}"
                 + $"Turned on {_utcNow().ToLocalTime():yyyy-MM-dd HH:mm:ss}. Delete this file to use the graphics card again.{Environment.NewLine}");
             // The log line comes after the write, so the log claims the fallback only when the

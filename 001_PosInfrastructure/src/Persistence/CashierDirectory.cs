@@ -42,12 +42,11 @@ public sealed class CashierDirectory : ICashierDirectory, ICashierAdmin
         await using var db = new PosDbContext(_options);
         // OrderByDescending on a bool puts true first, so active cashiers come before inactive
         // ones, each group sorted by name; an active Zoe is listed above an inactive Ann.
-        var rows = await db.Cashiers.AsNoTracking()
+        return await db.Cashiers.AsNoTracking()
             .OrderByDescending(c => c.IsActive)
             .ThenBy(c => c.Name)
             .Select(c => new CashierAccount(c.Id, c.Name, c.IsActive, c.IsOwner))
             .ToListAsync(ct);
-        return rows;
     }
 
     /// <inheritdoc/>
@@ -164,12 +163,11 @@ public sealed class CashierDirectory : ICashierDirectory, ICashierAdmin
         await using var db = new PosDbContext(_options);
 
         // Unlike AllAsync, this projects to CashierInfo and includes the cashier's Language.
-        var rows = await db.Cashiers.AsNoTracking()
+        return await db.Cashiers.AsNoTracking()
             .Where(c => c.IsActive)
             .OrderBy(c => c.Name)
             .Select(c => new CashierInfo(c.Id, c.Name, c.IsOwner, c.Language))
             .ToListAsync(ct);
-        return rows;
     }
 
     public async Task<CashierInfo?> VerifyAsync(int cashierId, string pin, CancellationToken ct = default)

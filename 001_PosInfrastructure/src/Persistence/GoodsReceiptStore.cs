@@ -276,8 +276,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         await using var db = new PosDbContext(options);
         // Deletes in the database without loading anything; returns false when the id is missing
         // or the receipt is no longer a draft.
-        var deleted = await db.GoodsReceipts.Where(r => r.Id == id && r.Status == ReceiptStatus.Draft).ExecuteDeleteAsync(ct);
-        return deleted > 0;
+        return await db.GoodsReceipts.Where(r => r.Id == id && r.Status == ReceiptStatus.Draft).ExecuteDeleteAsync(ct) > 0;
     }
 
     public async Task<ReceiptOutcome> ReverseAsync(long id, string reason, string user, int counterId,

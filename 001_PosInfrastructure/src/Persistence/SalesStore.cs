@@ -125,8 +125,7 @@ public sealed class SalesStore : ISalesStore
                 UserName: sale.Cashier, CounterId: sale.CounterId);
             // Any result other than Applied throws before the commit. The whole sale is then
             // undone, including the claimed bill number.
-            var result = await StockLedger.ApplyInTransactionAsync(db, change, true, ct);
-            if (result is not StockChangeResult.Applied)
+            if (await StockLedger.ApplyInTransactionAsync(db, change, true, ct) is not StockChangeResult.Applied)
                 throw new InvalidOperationException($"Product {line.ProductId} ({line.Name}) no longer exists.");
         }
 

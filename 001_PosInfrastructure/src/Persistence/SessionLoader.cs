@@ -26,8 +26,7 @@ public static class SessionLoader
     public static async Task<StartupSession> LoadAsync(
         DbContextOptions<PosDbContext> options, int counterId, CancellationToken ct = default)
     {
-        var db = new PosDbContext(options);
-        await using var _ = db;
+        await using var db = new PosDbContext(options);
 
         // No ordering is applied, so this takes whichever store row comes first; the setup code
         // works with a single store row.

@@ -27,8 +27,7 @@ public static class ShopBootstrap
     public static async Task EnsureCounterAsync(
         DbContextOptions<PosDbContext> options, int counterId, CancellationToken ct = default)
     {
-        var db = new PosDbContext(options);
-        await using var _ = db;
+        await using var db = new PosDbContext(options);
         // An existing row wins, and its name and number are left as they are.
         if (await db.Counters.AnyAsync(c => c.Id == counterId, ct)) return;
         // The display number is held to 1..99 while the Id stays as passed. counterId 7 gives
@@ -100,8 +99,7 @@ public static class ShopBootstrap
     public static async Task<int> SeedCategoriesAsync(
         DbContextOptions<PosDbContext> options, string businessType, CancellationToken ct = default)
     {
-        var db = new PosDbContext(options);
-        await using var _ = db;
+        await using var db = new PosDbContext(options);
         if (await db.Categories.AnyAsync(ct)) return 0;
         // SortOrder follows the business type's list order starting from 1, so three starter
         // categories get 1, 2 and 3, and the method returns 3.

@@ -379,9 +379,8 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         await using var db = new PosDbContext(options);
         // The status condition is part of the single DELETE, so a draft that was set aside in the
         // meantime is left alone. The method returns false when no row matched.
-        int n = await db.SupplierReturns.Where(r => r.Id == id && r.Status == SupplierReturnStatus.Draft)
-            .ExecuteDeleteAsync(ct);
-        return n > 0;
+        return await db.SupplierReturns.Where(r => r.Id == id && r.Status == SupplierReturnStatus.Draft)
+            .ExecuteDeleteAsync(ct) > 0;
     }
 
     /// <summary>

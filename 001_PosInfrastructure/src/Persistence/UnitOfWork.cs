@@ -116,8 +116,7 @@ public sealed class UnitOfWork : IUnitOfWork, IAsyncDisposable
     {
         // The strategy may run the delegate again after a transient failure, so the transaction
         // begins inside it and the work must tolerate being run more than once.
-        var strategy = _db.Database.CreateExecutionStrategy();
-        await strategy.ExecuteAsync(async () =>
+        await _db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
         {
             await using var tx = await _db.Database.BeginTransactionAsync(ct);
             await work(ct);
