@@ -41,7 +41,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
     /// Sequence behind the next bill number; PeekNextBillNoAsync only reads it, and CompleteAsync
     /// advances it only after a whole cart has gone through.
     /// </summary>
-    private long _nextSeq = 18343;
+    private long _nextSeq = SampleHistory.NextBillSeq;
     /// <summary>
     /// One id space for history and today's sales, so a lookup across both lists by id finds a
     /// single bill.
@@ -88,7 +88,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
     /// The default return window — <see cref="IReturnsStore"/>, the same settings read as
     /// the live one. Set by <see cref="DevelopmentDataSeeder"/>.
     /// </summary>
-    public int DefaultReturnDays { get; set; } = 7;
+    public int DefaultReturnDays { get; set; } = ReturnWindows.DefaultDays;
 
     /// <summary>What the design's frequent row is made of.</summary>
     public static readonly IReadOnlyList<string> DesignFrequent =
@@ -129,7 +129,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
     {
         // Formats the number the next CompleteAsync would take, without spending it; if another
         // sale completes first, the peeked number no longer matches.
-        lock (_gate) return Task.FromResult(BillNumbers.Format(2, _nextSeq));
+        lock (_gate) return Task.FromResult(BillNumbers.Format(SampleHistory.CounterNumber, _nextSeq));
     }
 
     public Task<Sale> CompleteAsync(NewSale sale, CancellationToken ct = default)
@@ -138,7 +138,7 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
         {
             // The bill number is fixed before any line so every stock movement of this cart is
             // tagged with it.
-            var billNo = BillNumbers.Format(2, _nextSeq);
+            var billNo = BillNumbers.Format(SampleHistory.CounterNumber, _nextSeq);
             // Holds each line that has reached the catalog, with its movement id: exactly the set
             // the catch block must reverse.
             var applied = new List<(int productId, decimal qty, long movementId)>();
@@ -275,9 +275,8 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
 
             // Equal scores are ordered by the lower product id, so the list comes out the same on
             // every call.
-            var sold = totals.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key)
-                .Select(kv => kv.Key);
-            return sold.Take(take).ToList();
+            return totals.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key)
+                .Select(kv => kv.Key).Take(take).ToList();
         }
     }
 
@@ -391,13 +390,13 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
 
             var lines = sale.Lines.Select(l =>
             {
-                var (category, categoryId) = _catalog.CategoryOf(l.ProductId);
+                var (category, returnDays) = _catalog.CategoryOf(l.ProductId);
                 // Quantity already returned from this exact bought line across earlier returns,
                 // matched by line id rather than product, so two lines of the same product stay
                 // apart.
                 var raised = mine.SelectMany(r => r.Lines).Where(x => x.SaleLineId == l.Id).Sum(x => x.Qty);
                 return new Pos.Core.Sales.ReturnableLine(l.Id, l.ProductId, l.NameSnapshot, l.UnitPrice, l.Qty,
-                    raised, l.Amount, category, categoryId ?? DefaultReturnDays, l.PackText,
+                    raised, l.Amount, category, returnDays ?? DefaultReturnDays, l.PackText,
                     l.PackText is null ? null : PackSizes.Plural(_catalog.SmallestUnitOf(l.ProductId)));
             }).ToList();
 

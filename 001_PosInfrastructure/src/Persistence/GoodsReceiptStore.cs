@@ -115,7 +115,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         // skipped so a receipt never matches itself; the latest posted match wins.
         var r = await db.GoodsReceipts.AsNoTracking()
                         .Where(r => r.SupplierId == supplierId
-                                    && (int)r.Status == (int)ReceiptStatus.Posted
+                                    && r.Status == ReceiptStatus.Posted
                                     && r.ClientKey != exceptKey
                                     && r.InvoiceNo != null
                                     && r.InvoiceNo.ToLower() == key)
@@ -157,8 +157,8 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         }
 
         // Null means the supplier row is missing and false means inactive; both are refused.
-        var takesDues = await db.Suppliers.Where(s => s.Id == receipt.SupplierId).Select(s => (bool?)s.IsActive).FirstOrDefaultAsync(ct);
-        if (takesDues != true)
+        var supplierActive = await db.Suppliers.Where(s => s.Id == receipt.SupplierId).Select(s => (bool?)s.IsActive).FirstOrDefaultAsync(ct);
+        if (supplierActive != true)
             return new ReceiptOutcome.Refused("This supplier is inactive. Make it active in Suppliers first.");
 
         // The update both locks the counter row and advances it, so concurrent posts on one
@@ -276,8 +276,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         await using var db = new PosDbContext(options);
         // Deletes in the database without loading anything; returns false when the id is missing
         // or the receipt is no longer a draft.
-        var deleted = await db.GoodsReceipts.Where(r => r.Id == id && r.Status == ReceiptStatus.Draft).ExecuteDeleteAsync(ct);
-        return deleted > 0;
+        return await db.GoodsReceipts.Where(r => r.Id == id && r.Status == ReceiptStatus.Draft).ExecuteDeleteAsync(ct) > 0;
     }
 
     public async Task<ReceiptOutcome> ReverseAsync(long id, string reason, string user, int counterId,
@@ -330,7 +329,7 @@ public sealed class GoodsReceiptStore : IGoodsReceiptStore
         }
 
         // reverse the dues this receipt created
-        var bill = await db.SupplierLedger.FirstOrDefaultAsync(e => e.GoodsReceiptId == receipt.Id && (int)e.Kind == (int)LedgerKind.Bill, ct);
+        var bill = await db.SupplierLedger.FirstOrDefaultAsync(e => e.GoodsReceiptId == receipt.Id && e.Kind == LedgerKind.Bill, ct);
         // A receipt with a zero total never had a bill, so there is nothing to reverse.
         if (bill is not null)
         {

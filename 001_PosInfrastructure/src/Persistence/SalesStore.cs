@@ -85,7 +85,7 @@ public sealed class SalesStore : ISalesStore
         }
         // The increment is discarded with the uncommitted transaction, so every later sale on this
         // counter also fails here.
-        if (sequence > 999_999L)
+        if (sequence > BillNumbers.MaxSequence)
             throw new InvalidOperationException("This counter has used all its bill numbers.");
 
         var header = new Sale
@@ -125,8 +125,7 @@ public sealed class SalesStore : ISalesStore
                 UserName: sale.Cashier, CounterId: sale.CounterId);
             // Any result other than Applied throws before the commit. The whole sale is then
             // undone, including the claimed bill number.
-            var result = await StockLedger.ApplyInTransactionAsync(db, change, true, ct);
-            if (result is not StockChangeResult.Applied)
+            if (await StockLedger.ApplyInTransactionAsync(db, change, true, ct) is not StockChangeResult.Applied)
                 throw new InvalidOperationException($"Product {line.ProductId} ({line.Name}) no longer exists.");
         }
 

@@ -186,7 +186,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         int counterId, DateTime nowUtc, AuditEvent audit, CancellationToken ct = default)
         => StepAsync(id, audit, async (db, r) =>
         {
-            // Both a settled hand-over from ReturnNowAsync and a LessInFuture decision from
+            // Both a settled hand-over from ReturnNowAsync and a Credit decision from
             // DecideAsync leave this state. Because the reversal ends in Cancelled, a second
             // attempt fails here.
             if (r.Status != SupplierReturnStatus.Closed ||
@@ -200,7 +200,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
 
             var credit = await db.SupplierLedger.FirstOrDefaultAsync(e =>
                 e.SupplierReturnId == r.Id && e.Kind == LedgerKind.Credit, ct);
-            // There is nothing to reverse when LessInFuture was decided without an amount. A
+            // There is nothing to reverse when Credit was decided without an amount. A
             // credit that already has a reversing entry is not reversed again.
             if (credit is not null &&
                 !await db.SupplierLedger.AnyAsync(e => e.ReversesEntryId == credit.Id, ct))
@@ -259,7 +259,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
 
         // This flush gives a new return its Id. The Id is needed to leave this return's own lines
         // out of ReturnedAsync's count and to tag the stock movements. Its lines now sit in the
-        // table with status SetAside.
+        // table with status Held.
         await db.SaveChangesAsync(ct);
 
         // Each delivery line can only go back as far as what other returns
@@ -275,12 +275,12 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
                 .ToListAsync(ct);
             var source = delivered.FirstOrDefault();
             var already = await ReturnedAsync(db, [row.Key], saved.Id, ct);
-            var still = row.Sum(l => l.Qty);
+            var requested = row.Sum(l => l.Qty);
 
             // For example, 10 delivered, 6 on other returns and 5 wanted gives 11, which is over
             // 10, so the save is refused with 4 left. A delivery line that no longer exists is
             // refused with 0 left.
-            if (source is null || already.GetValueOrDefault(row.Key) + still > source.StockQty)
+            if (source is null || already.GetValueOrDefault(row.Key) + requested > source.StockQty)
             {
                 // Rolling back undoes the row flushed above and the counter's sequence increment,
                 // so nothing from this attempt remains.
@@ -320,7 +320,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             saved.Status = SupplierReturnStatus.Closed;
             saved.HandedOverBy = saved.SetAsideBy;
             saved.HandedOverAtUtc = settledAt;
-            // Returned with LessInFuture is exactly the state ReverseReturnAsync accepts, so this
+            // Closed with Credit is exactly the state ReverseReturnAsync accepts, so this
             // settlement can later be reversed.
             saved.Decision = SupplierDecision.Credit;
             // What was actually asked for, so the hand-over card and the ledger
@@ -379,9 +379,8 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
         await using var db = new PosDbContext(options);
         // The status condition is part of the single DELETE, so a draft that was set aside in the
         // meantime is left alone. The method returns false when no row matched.
-        int n = await db.SupplierReturns.Where(r => r.Id == id && r.Status == SupplierReturnStatus.Draft)
-            .ExecuteDeleteAsync(ct);
-        return n > 0;
+        return await db.SupplierReturns.Where(r => r.Id == id && r.Status == SupplierReturnStatus.Draft)
+            .ExecuteDeleteAsync(ct) > 0;
     }
 
     /// <summary>
@@ -427,7 +426,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
             if (decision != SupplierDecision.Replacement)
                 r.Status = SupplierReturnStatus.Closed;
 
-            // When the decision is LessInFuture but no amount was given, no ledger entry is
+            // When the decision is Credit but no amount was given, no ledger entry is
             // written, and ReverseReturnAsync later finds no credit to undo.
             if (decision == SupplierDecision.Credit && amount is { } cash)
                 // Signed negative: the supplier owes us.
@@ -569,7 +568,7 @@ public sealed class SupplierReturnStore(DbContextOptions<PosDbContext> options) 
     }
 
     /// <summary>
-    /// Cancelled and Returned get fixed wording whatever the step. HandedOver has special wording
+    /// Cancelled and Closed get fixed wording whatever the step. HandedOver has special wording
     /// for the hand-over and cancel steps. Every other case falls to the generic text, for example
     /// "was already decided".
     /// </summary>
