@@ -15,11 +15,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using WinMediaBrush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
-using WinControl = System.Windows.Controls.Control;
-using WinColor = System.Windows.Media.Color;
-using WinColors = System.Windows.Media.Colors;
 
 namespace Pos.Desktop.Controls
 {
@@ -314,8 +310,8 @@ namespace Pos.Desktop.Controls
             var move = new TranslateTransform(-1, 0);
             // Both colours share the same white, so only alpha changes across the band, peaking at
             // the 0.5 stop and clear at 0.3 and 0.7.
-            var bright = WinColor.FromArgb(0x70, 0xFF, 0xFF, 0xFF);
-            var clear = WinColor.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
+            var bright = Color.FromArgb(0x70, 0xFF, 0xFF, 0xFF);
+            var clear = Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
             band.Background = new LinearGradientBrush
             {
                 StartPoint = new Point(0, 0.5),

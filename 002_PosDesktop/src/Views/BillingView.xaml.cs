@@ -345,7 +345,7 @@ public partial class BillingView : UserControl
         box.SelectAll();
     }
 
-    /// <summary>P1: the first open charge's amount box, or null. The async ItemControl container may not
+    /// <summary>P1: the first open charge's amount box, or null. The async ItemsControl container may not
     /// exist in the same dispatcher slice as the new row, so refresh layout before asking it.</summary>
     private TextBox? PaymentAmountBox()
     {
