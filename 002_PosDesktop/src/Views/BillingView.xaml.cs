@@ -20,9 +20,9 @@ using Pos.Presentation.Billing;
 
 namespace Pos.Desktop.Views;
 
-/// <summary>Billing (BILL-1): owns the billing keymap (AM-19) and the spots that must read the
-/// physical screen — tile-count auto-fit (AM-18), line sizing (AM-20), and scrolling the current
-/// scan into view (AM-21).</summary>
+/// <summary>Billing: owns the billing keymap and the spots that must read the
+/// physical screen — tile-count auto-fit, line sizing, and scrolling the current
+/// scan into view.</summary>
 public partial class BillingView : UserControl
 {
     /// <summary>
@@ -74,7 +74,7 @@ public partial class BillingView : UserControl
             if (_window != null) _window.PreviewKeyDown -= OnWindowKeyDown;   // a revisit must not count this view twice
             _window = null;
         };
-        // One Box cursor (BIUX-43): the view lives in a tab — going to Reports and back (no dialog
+        // One Box cursor: the view lives in a tab — going to Reports and back (no dialog
         // floats) lands the cursor in the box again.
         IsVisibleChanged += (_, e) =>
         {
@@ -104,7 +104,7 @@ public partial class BillingView : UserControl
         }
     }
 
-    // Returns rides with pack quantities (BIUX-46) so both columns start at the same left edge.
+    // Returns rides with pack quantities so both columns start at the same left edge.
     private void ApplyPackQuantities()
     {
         // The quantity column is 156 wide when pack quantities show and 104 otherwise. It is
@@ -150,7 +150,7 @@ public partial class BillingView : UserControl
 
     private void OnTileAreaSizeChanged(object sender, SizeChangedEventArgs e) => SizeTiles();
 
-    /// <summary>AM-18: choose 3-5 whole rows so the tiles fill the window without a scrollbar.</summary>
+    /// <summary>Choose 3-5 whole rows so the tiles fill the window without a scrollbar.</summary>
     private void SizeTiles()
     {
         var available = TileScroll.ActualHeight;
@@ -170,7 +170,7 @@ public partial class BillingView : UserControl
 
     private void OnLinesAreaSizeChanged(object sender, SizeChangedEventArgs e) => SizeLines();
 
-    /// <summary>AM-20: show as many whole lines as fit the space left beside the next-line box.</summary>
+    /// <summary>Show as many whole lines as fit the space left beside the next-line box.</summary>
     private void SizeLines()
     {
         // Falls back to 52 if the resource is missing or is not a double.
@@ -185,7 +185,7 @@ public partial class BillingView : UserControl
         Dispatcher.BeginInvoke(ScrollToSelected, System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
-    /// <summary>AM-21: the newest scan is on screen; a selection brought back into view stays there.</summary>
+    /// <summary>The newest scan is on screen; a selection brought back into view stays there.</summary>
     private void ScrollToSelected()
     {
         var line = _vm?.SelectedLine;
@@ -211,11 +211,11 @@ public partial class BillingView : UserControl
             var wantSearch = SearchBox.IsKeyboardFocusWithin || BillSearchBox.IsKeyboardFocusWithin;
             // A zero width means no layout yet; the first SizeChanged will apply the preset then.
             if (ActualWidth > 0) ApplyPreset(ActualWidth);               // re-lays columns, resources, tiles
-            if (wantSearch) Dispatcher.BeginInvoke(() => Focus(BillingFocus.Search), System.Windows.Threading.DispatcherPriority.Input);   // the hide moved focus with it (BIUX-47)
+            if (wantSearch) Dispatcher.BeginInvoke(() => Focus(BillingFocus.Search), System.Windows.Threading.DispatcherPriority.Input);   // the hide moved focus with it
         }
     }
 
-    /// <summary>AM-19. Quantity keys, Delete, the arrows and the function keys belong to the window
+    /// <summary>Quantity keys, Delete, the arrows and the function keys belong to the window
     /// (they work wherever focus is), unless a dialog is open over the bill.</summary>
     private void OnWindowKeyDown(object sender, KeyEventArgs e)
     {
@@ -289,10 +289,10 @@ public partial class BillingView : UserControl
         e.Handled = true;
     }
 
-    /// <summary>AM-37 — a click anywhere else on a panel is handled and ignored (mouse parity).</summary>
+    /// <summary>A click anywhere else on a panel is handled and ignored (mouse parity).</summary>
     private void OnScrimClick(object sender, MouseButtonEventArgs e) => e.Handled = true;
 
-    /// <summary>X-2 — Enter adds the first result; Escape clears the search text when there is any.</summary>
+    /// <summary>Enter adds the first result; Escape clears the search text when there is any.</summary>
     private void OnSearchKeyDown(object sender, KeyEventArgs e)
     {
         if (_vm == null) return;
@@ -345,7 +345,7 @@ public partial class BillingView : UserControl
         box.SelectAll();
     }
 
-    /// <summary>P1: the first open charge's amount box, or null. The async ItemsControl container may not
+    /// <summary>The first open charge's amount box, or null. The async ItemsControl container may not
     /// exist in the same dispatcher slice as the new row, so refresh layout before asking it.</summary>
     private TextBox? PaymentAmountBox()
     {
@@ -359,7 +359,7 @@ public partial class BillingView : UserControl
             : null;
     }
 
-    /// <summary>X-1 — whole rupees with thousands separators, reformatted while the caret is at the end.</summary>
+    /// <summary>Whole rupees with thousands separators, reformatted while the caret is at the end.</summary>
     private void OnRupeesTextChanged(object sender, TextChangedEventArgs e)
     {
         // Reformats only when the caret is at the end of the text.
@@ -405,7 +405,7 @@ public partial class BillingView : UserControl
         if (_vm is { } vm && sender is FrameworkElement { DataContext: BillLineViewModel line }) vm.SelectedLine = line;
     }
 
-    /// <summary>AM-6: focusing a quantity selects its line and its text.</summary>
+    /// <summary>Focusing a quantity selects its line and its text.</summary>
     private void OnQtyGotFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
         if (_vm == null || sender is not TextBox box || box.DataContext is not BillLineViewModel line) return;
