@@ -8,7 +8,7 @@ using Pos.Presentation.Updates;
 
 namespace Pos.Desktop.Views
 {
-    /// <summary>Dialog gözətçisi: dialog göründükdə focus əsas düyməyə keçir; Escape "sonra hatırlat" yoluna və ya dialoqu bağlamağa gedir.</summary>
+    /// <summary>Dialog keeper: when the dialog shows, focus moves to its main button; Escape takes the "remind me later" path or closes the dialog.</summary>
     public partial class UpdateDialogView : UserControl
     {
         public UpdateDialogView()
