@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         // out, while an update prompt is up or while the calculator is open.
         Scanner = ScannerInputRouter.Attach(this, () =>
             shell.IsSignedIn && !shell.IsUpdatePromptVisible && !shell.IsCalculatorOpen
-                ? (IScanTarget?)shell.Lookup ?? shell.CurrentModule as IScanTarget
+                ? shell.Lookup ?? shell.CurrentModule as IScanTarget
                 : null);
         // While the calculator is open the router finds no target, and the scanned code is handed
         // to the calculator's UndoScan.

@@ -354,7 +354,7 @@ public partial class BillingView : UserControl
         PaymentsList.UpdateLayout();
         // Searches the charge's row container depth-first for the box named PaymentAmountBox; null
         // if the container or box is not found.
-        return (PaymentsList.ItemContainerGenerator.ContainerFromItem(awaiting) as DependencyObject) is { } row
+        return PaymentsList.ItemContainerGenerator.ContainerFromItem(awaiting) is { } row
             ? FindNamed<TextBox>(row, "PaymentAmountBox")
             : null;
     }

@@ -56,16 +56,16 @@ public partial class SignInView : UserControl
         {
             // A selection made without keyboard focus in the list sends input to the PIN.
             if (!CashierList.IsKeyboardFocusWithin && CashierList.SelectedItem is not null)
-                Dispatcher.BeginInvoke((Func<bool>)(() => PinBox.Focus()), DispatcherPriority.Input);
+                Dispatcher.BeginInvoke(() => PinBox.Focus(), DispatcherPriority.Input);
         };
 
         // When the sign-in surface re-shows, put the caret somewhere useful.
         IsVisibleChanged += (_, e) =>
         {
             if (e.NewValue is true && _vm != null)
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.BeginInvoke(() =>
                     OnFocusRequested(_vm.IsAdding ? SignInFocus.NewName
-                        : _vm.SelectedCashier is null ? SignInFocus.Cashiers : SignInFocus.Pin)),
+                        : _vm.SelectedCashier is null ? SignInFocus.Cashiers : SignInFocus.Pin),
                     DispatcherPriority.Input);
         };
     }
@@ -81,7 +81,7 @@ public partial class SignInView : UserControl
         }
     }
 
-    private void OnFocusRequested(SignInFocus target) => Dispatcher.BeginInvoke((Action)(() =>
+    private void OnFocusRequested(SignInFocus target) => Dispatcher.BeginInvoke(() =>
     {
         switch (target)
         {
@@ -106,7 +106,7 @@ public partial class SignInView : UserControl
                 PinBox.Focus();
                 break;
         }
-    }), DispatcherPriority.Input);
+    }, DispatcherPriority.Input);
 
     /// <summary>
     /// Only ASCII digits reach the PIN; all other text input is swallowed.
