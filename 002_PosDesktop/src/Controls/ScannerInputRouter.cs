@@ -117,7 +117,7 @@ public sealed class ScannerInputRouter
       // LastScan and the target get the normalized code, while Scanned gets the raw sequence with
       // the U+001D group separators stripped.
       var scan = ScanCode.Normalize(sequence);
-      var bare = sequence.Replace('\u001D'.ToString(), string.Empty, StringComparison.Ordinal);
+      var bare = sequence.Replace(ScanBurstDetector.Gs.ToString(), string.Empty, StringComparison.Ordinal);
       // A still-focused, editable box marked KeepsScan shows the scan itself, and the target is
       // not called.
       if (_box is { IsReadOnly: false } box && Ui.GetKeepsScan(box) && Keyboard.FocusedElement == box)

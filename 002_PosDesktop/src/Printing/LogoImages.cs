@@ -30,7 +30,7 @@ public static class LogoImages
         {
             // A missing file throws from FileInfo.Length as an IOException and ends in the generic
             // read-error message.
-            if (new FileInfo(path).Length > 10 * 1024 * 1024)
+            if (new FileInfo(path).Length > ReceiptLogo.MaxFileBytes)
                 return (null, "This image is over 10 MB. Choose a smaller one.");
             var image = new BitmapImage();
             image.BeginInit();
@@ -57,8 +57,8 @@ public static class LogoImages
     {
         // Fit within 320 x 160 dots, enlarging a small picture at most twice.
         double scale = Math.Min(2.0,
-            Math.Min(320.0 / source.PixelWidth,
-                     160.0 / source.PixelHeight));
+            Math.Min((double)ReceiptLogo.MaxWidth / source.PixelWidth,
+                     (double)ReceiptLogo.MaxHeight / source.PixelHeight));
         // Example: 640 x 480 scales by min(2, 0.5, 0.333) to 213 x 160, and 100 x 50 would scale
         // by 3.2 but is capped at 2, giving 200 x 100. Math.Max keeps a very thin picture at least
         // one dot wide or high.

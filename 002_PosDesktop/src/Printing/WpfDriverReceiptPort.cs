@@ -172,7 +172,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
                         // lines DrawFrame adds; the line's other characters still print in their
                         // columns.
                         dc.DrawText(Text(EscPos.Printable(new string(line.Text.Select(
-                            ch => "┌┐└┘├┤─│".Contains(ch) ? ' ' : ch).ToArray())),
+                            ch => ReceiptText.BoxCharacters.Contains(ch) ? ' ' : ch).ToArray())),
                             line.Bold ? charFace : typeface, fontSize), new Point(left, y));
                         // The cell width matches one character cell because the font was sized so
                         // that columns characters fill contentWidth.

@@ -117,7 +117,7 @@ public partial class BillingView : UserControl
     private void ApplyPreset(double width)
     {
         // A width of 1400 or more picks the wide preset; for example, 1399 is compact.
-        var wide = width >= 1400;
+        var wide = width >= ModulePresets.WideMinWidth;
         // The catalog column collapses to 0 only when quick picks are explicitly off; with no view
         // model the comparison is false and the column keeps its preset width.
         CatalogColumn.Width = new GridLength(_vm?.ShowQuickPicks == false ? 0 : wide ? WideCatalog : CompactCatalog);

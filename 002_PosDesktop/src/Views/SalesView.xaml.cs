@@ -44,7 +44,7 @@ public partial class SalesView : UserControl
             ModulePresets.Apply(Resources, e.NewSize.Width, 50, 48);
             // At 1400 or wider the dialog is 880 wide and rows are 34 tall; at 1200 they are 820
             // and 32.
-            bool wide = e.NewSize.Width >= 1400;
+            bool wide = e.NewSize.Width >= ModulePresets.WideMinWidth;
             Resources["Ps.DialogW"] = wide ? 880.0 : 820.0;
             Resources["Ps.ItemH"] = wide ? 34.0 : 32.0;
         };
