@@ -64,8 +64,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
         {
             // If the driver cannot report capabilities, area stays null and Draw centres within
             // the full page width with a top of 0.
-            var capabilities = queue.GetPrintCapabilities(ticket);
-            var imageable = capabilities.PageImageableArea;
+            var imageable = queue.GetPrintCapabilities(ticket).PageImageableArea;
             if (imageable is not null && imageable.ExtentWidth > 0)
             {
                 area = (imageable.OriginWidth, imageable.ExtentWidth);
