@@ -104,7 +104,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
         int columns = ReceiptText.Columns(paperMm);
         var typeface = new Typeface(new FontFamily("Consolas"), FontStyles.Normal, FontWeights.Normal,
             FontStretches.Normal);
-        var charFace = new Typeface(new FontFamily("Consolas"), FontStyles.Normal, FontWeights.Bold,
+        var boldFace = new Typeface(new FontFamily("Consolas"), FontStyles.Normal, FontWeights.Bold,
             FontStretches.Normal);
         // Size the font so one character cell is contentWidth / columns
         // wide, matching the receipt's column grid.
@@ -146,7 +146,7 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
                     case ReceiptLineKind.Title:
                         // Headings are trimmed, bold, double size and centred, and they advance
                         // two lines.
-                        var heading = Text(EscPos.Printable(line.Text.Trim()), charFace, fontSize * 2);
+                        var heading = Text(EscPos.Printable(line.Text.Trim()), boldFace, fontSize * 2);
                         dc.DrawText(heading, new Point(left + (contentWidth - heading.WidthIncludingTrailingWhitespace) / 2, y));
                         break;
                     case ReceiptLineKind.Logo when line.Logo is { } logo:
@@ -172,13 +172,13 @@ public sealed class WpfDriverReceiptPort : IDriverReceiptPort
                         // columns.
                         dc.DrawText(Text(EscPos.Printable(new string(line.Text.Select(
                             ch => ReceiptText.BoxCharacters.Contains(ch) ? ' ' : ch).ToArray())),
-                            line.Bold ? charFace : typeface, fontSize), new Point(left, y));
+                            line.Bold ? boldFace : typeface, fontSize), new Point(left, y));
                         // The cell width matches one character cell because the font was sized so
                         // that columns characters fill contentWidth.
                         DrawFrame(dc, line.Text, left, y, contentWidth / columns, lineHeight);
                         break;
                     default:
-                        dc.DrawText(Text(EscPos.Printable(line.Text), line.Bold ? charFace : typeface, fontSize),
+                        dc.DrawText(Text(EscPos.Printable(line.Text), line.Bold ? boldFace : typeface, fontSize),
                             new Point(left, y));
                         break;
                 }
