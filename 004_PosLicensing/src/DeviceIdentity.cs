@@ -10,7 +10,7 @@ using System.Text;
 namespace Pos.Licensing;
 
 /// <summary>
-/// The device id a licence names (licensing.md section 3): a truncated SHA-256 of the
+/// The device id a licence names: a truncated SHA-256 of the
 /// machine's MachineGuid and an install salt. Store the salt under the data folder next
 /// to the rest of the install's state; it must not be regenerated between runs.
 /// </summary>

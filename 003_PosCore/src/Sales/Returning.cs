@@ -66,7 +66,7 @@ public static class ReturnRules
                    : $"{name}: only {left.ToString("0.###", Display)} can be returned";
 
     /// <summary>
-    /// The agreed refund per unit. FULL hands back what was paid; PRORATED
+    /// The agreed refund per unit. Full hands back what was paid; Share
     /// takes off the line's share of the bill-level discount.
     /// </summary>
     public static decimal UnitRefund(ReturnableLine line, Sale sale, RefundDiscountMode mode)

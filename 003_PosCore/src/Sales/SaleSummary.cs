@@ -1,8 +1,8 @@
 namespace Pos.Core.Sales;
 
-/// <summary>One bill in the sales history (<see cref="DynamicDataStore.SaleSummaries"/>).</summary>
+/// <summary>One bill in the sales history (<see cref="ISalesStore.ListAsync"/>).</summary>
 /// <param name="Id">The sale's table id; stable and unique.</param>
-/// <param name="BillNo">The human bill number (<c>SL-26-00112</c>).</param>
+/// <param name="BillNo">The human bill number (<c>01-000004</c>).</param>
 /// <param name="AtUtc">When the bill was saved.</param>
 /// <param name="Items">Units sold (qty of generic lines plus one per classified line).</param>
 /// <param name="Total">The bill total.</param>

@@ -3,7 +3,7 @@ using Pos.Core.Suppliers;
 namespace Pos.Core.Sales;
 
 /// <summary>The sales totals over a date range.</summary>
-/// <param name="ByMethod">The sales total split by payment method (<see cref="DynamicDataStore.SalesTotalsByMethod"/>).</param>
+/// <param name="ByMethod">The sales total split by payment method (<see cref="ISalesStore.TotalsAsync"/>).</param>
 /// <param name="CashRefunded">The cash handed back over returns.</param>
 public sealed record SalesTotals(
     int Bills, decimal Sales, decimal Returned,

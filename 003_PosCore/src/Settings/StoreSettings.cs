@@ -41,5 +41,5 @@ public class StoreSettings
     /// per return at the till.</summary>
     public RefundDiscountMode RefundDiscountMode { get; set; }
     public int ExpiryWarnDays { get; set; } = 30;
-    public string BusinessType { get; set; } = "general";     // "general" or "optica"
+    public string BusinessType { get; set; } = "general";     // "general", "pharmacy" or "clothing"
 }

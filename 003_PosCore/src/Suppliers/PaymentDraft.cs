@@ -7,7 +7,7 @@ namespace Pos.Core.Suppliers;
 
 /// <summary>What the payment form holds, as the attendant typed it - raw text for
 /// the amount and the date, because both want a hint and a message while they are
-/// still wrong. Validation in <see cref="SupplierService.RecordPayment"/> brings
+/// still wrong. Validation in <see cref="SupplierAccountService.RecordPaymentAsync"/> brings
 /// the text to a figure, not the other way round.</summary>
 /// <remarks>Keyed, see <see cref="PaymentCommit"/>.</remarks>
 public sealed record PaymentDraft
