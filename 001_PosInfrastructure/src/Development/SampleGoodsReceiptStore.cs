@@ -49,22 +49,22 @@ public sealed class SampleGoodsReceiptStore : IGoodsReceiptStore
         _suppliers = suppliers;
         if (empty) return;
 
-        var disposable = Product(2);
+        var bread = Product(2);
         var milk = Product(1);
-        var butter = Product(5);
-        var bread = Product(4);
+        var lays = Product(5);
+        var pepsi = Product(4);
 
-        // Line derives the stock and amount, so butter is 4 packs of 24 plus 6 bonus, 102 units at
+        // Line derives the stock and amount, so Lay's is 4 packs of 24 plus 6 bonus, 102 units at
         // 4 × 1990 = 7960.
         Add(Posted("G02-000003", 1, "AMT-4512", new DateTime(2026, 11, 11, 6, 20, 0, DateTimeKind.Utc), "Sara Malik",
-            Line(butter.Id, butter.Name, 4, 24, 1990, bonus: 6), Line(bread.Id, bread.Name, 3, 6, 1020)));
+            Line(lays.Id, lays.Name, 4, 24, 1990, bonus: 6), Line(pepsi.Id, pepsi.Name, 3, 6, 1020)));
         // The milk line is 5 × 12 − 2 rejected, 58 units.
         Add(Posted("G02-000002", 2, "PD-2291", new DateTime(2026, 11, 10, 4, 5, 0, DateTimeKind.Utc), "Omar Farooq",
             Line(milk.Id, milk.Name, 5, 12, 4020, rejected: 2)));
 
         // Reversed - so the owner sees why a supplier's history has a hole in it.
         var reversed = Posted("G01-000001", 4, "SS-118", new DateTime(2026, 11, 8, 9, 40, 0, DateTimeKind.Utc), "Sara Malik",
-            Line(disposable.Id, disposable.Name, 30, 1, 186));
+            Line(bread.Id, bread.Name, 30, 1, 186));
         reversed.Status = ReceiptStatus.Reversed; reversed.ReversedBy = "Sara Malik";
         reversed.ReversedAtUtc = new DateTime(2026, 11, 8, 10, 2, 0, DateTimeKind.Utc);
         reversed.ReverseReason = "Wrong supplier chosen";
@@ -72,12 +72,12 @@ public sealed class SampleGoodsReceiptStore : IGoodsReceiptStore
 
         // A draft in progress - the unfinished-work banner.
         var draft = Posted(null!, 3, "KBA-77", new DateTime(2026, 11, 11, 8, 55, 0, DateTimeKind.Utc),
-            "Omar Farooq", Line(butter.Id, butter.Name, 2, 24, 1990));
+            "Omar Farooq", Line(lays.Id, lays.Name, 2, 24, 1990));
         draft.Status = ReceiptStatus.Draft; draft.PostedBy = null; draft.PostedAtUtc = null;
         Add(draft);
 
         // Memory the API would report too: the packs this supplier actually sent you.
-        Remember(1, butter.Id, 24, 1990); Remember(1, bread.Id, 6, 1020); Remember(2, milk.Id, 12, 4020);
+        Remember(1, lays.Id, 24, 1990); Remember(1, pepsi.Id, 6, 1020); Remember(2, milk.Id, 12, 4020);
     }
 
     /// <summary>How many times <see cref="PostAsync"/> was called.</summary>
