@@ -162,6 +162,15 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
                         throw new InvalidOperationException("Simulated failure part-way through the sale.");
                     }
                 }
+
+                // The exchange, if any — a return on the original bill, saved under the same lock
+                // and marked with the id this sale is about to take; its number (RTN) is spent
+                // inside. If SaveLocked refuses it, the catch below undoes the lines, so nothing
+                // of the sale is kept or spent.
+                if (sale.Exchange is { } ret)
+                {
+                    SaveLocked(ret, _nextId);
+                }
             }
             catch
             {
@@ -214,30 +223,6 @@ public sealed class SampleSales : ISalesStore, IReturnsStore
             };
             _sales.Add(completed);
 
-            // The exchange, if any — a return on the original bill, saved under the same lock
-            // and marked with the sale just completed; its number (RTN) is spent inside.
-            if (sale.Exchange is { } ret)
-            {
-                // The exchange return is stamped with the new sale's id; if SaveLocked refuses it,
-                // the sale, its stock and its numbers are taken back before the exception
-                // propagates.
-                try
-                {
-                    SaveLocked(ret, completed.Id);
-                }
-                catch
-                {
-                    _sales.Remove(completed);
-                    foreach (var (productId, qty, movementId) in applied)
-                    {
-                        _catalog.UndoSale(productId, qty, movementId);
-                    }
-                    _nextLineId -= completed.Lines.Count();
-                    _nextId--;
-                    _nextSeq--;
-                    throw;
-                }
-            }
             return Task.FromResult(completed);
         }
     }
