@@ -96,15 +96,7 @@ public sealed partial class ReceiptPrinterViewModel : ObservableObject, ISetting
 
     public async Task<bool> SaveChangesAsync()
     {
-        if (SaveCommand.CanExecute(null))
-        {
-            await SaveCommand.ExecuteAsync(null);
-        }
-        else if (SaveCommand.ExecutionTask is { } running)
-        {
-            // A save is already running, so wait for it instead of starting a second one.
-            await running;
-        }
+        await SettingsFormViewModel.SaveOnceAsync(SaveCommand);
         // True only if the save went through. A missing printer sets PrinterError, and a store
         // failure sets MessageIsError, so either returns false.
         return !IsDirty && !MessageIsError && PrinterError is null;

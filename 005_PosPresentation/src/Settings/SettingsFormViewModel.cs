@@ -90,18 +90,26 @@ public abstract partial class SettingsFormViewModel : ObservableObject, ISetting
     /// </summary>
     public async Task<bool> SaveChangesAsync()
     {
-        if (SaveCommand.CanExecute(null))
-        {
-            await SaveCommand.ExecuteAsync(null);
-        }
-        else if (SaveCommand.ExecutionTask is { } running)
-        {
-            // A save is already running, so wait for it instead of starting a second one.
-            await running;
-        }
+        await SaveOnceAsync(SaveCommand);
         // Success means the section ended clean with no error flag. A save that threw leaves
         // MessageIsError true, so false comes back even if IsDirty reads false.
         return !IsDirty && !MessageIsError;
+    }
+
+    /// <summary>
+    /// Runs a section's save command, or, while a save is already running, waits for it instead of
+    /// starting a second one: ExecuteAsync itself ignores CanExecute.
+    /// </summary>
+    internal static async Task SaveOnceAsync(IAsyncRelayCommand save)
+    {
+        if (save.CanExecute(null))
+        {
+            await save.ExecuteAsync(null);
+        }
+        else if (save.ExecutionTask is { } running)
+        {
+            await running;
+        }
     }
 
     /// <summary>
